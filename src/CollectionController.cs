@@ -1,0 +1,1128 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Cysharp.Threading.Tasks;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.UIElements;
+using UnityEngine.EventSystems;
+using FMODUnity;
+using TMPro;
+using FMOD.Studio;
+using TagLib;
+using Debug = UnityEngine.Debug;
+using Path = System.IO.Path;
+using Button = UnityEngine.UI.Button;
+using VocalizePackageEditor = Vocalize.PackageEditor.VocalizePackageEditor;
+
+public partial class CollectionController : MonoBehaviour
+{
+    // 2. ДЛЯ ПОРЯДКА ТРЕКОВ В ОЧЕРЕДИ (ПЕРЕТАСКИВАНИЕ)
+    // ----------------------------
+
+    /// <summary>
+    /// Начинает перетаскивание элемента порядка треков
+    /// </summary>
+    private void StartPlaylistReorderDrag(VisualElement item)
+    {
+        // Without a ghost object there is nothing to show, so the reorder drag is not started at
+        // all.
+        if (_currentDragGhost == null) return;
+
+        // A stale or reset index (-1) means no valid source row, so the drag is refused.
+        if (_playlistDragFromIndex < 0 || _playlistDragFromIndex >= _allTracksPlaylist.Count) return;
+
+
+        _isPlaylistReorderDragging = true;
+        
+        // Показываем призрак
+        _currentDragGhost.SetActive(true);
+        
+        // Показываем название и путь трека в призраке
+        var track = _allTracksPlaylist[_playlistDragFromIndex];
+        if (_dragGhostTexts != null && _dragGhostTexts.Length > 0)
+        {
+            // The ghost may have only one text field; the name goes in the first and the path only
+            // if a second exists.
+            if (_dragGhostTexts.Length > 0) 
+                _dragGhostTexts[0].text = track.name;
+            if (_dragGhostTexts.Length > 1)
+                _dragGhostTexts[1].text = track.path;
+        }
+        
+        // Устанавливаем позицию призрака под курсором
+        UpdateDragGhostPosition(_playlistDragStartPos);
+        
+        // Подсвечиваем перетаскиваемый элемент
+        item.AddToClassList("dragging");
+    }
+
+    /// <summary>
+    /// Завершает перетаскивание порядка треков
+    /// </summary>
+    private void CompletePlaylistReorderDrag(PointerUpEvent evt)
+    {
+        // 1. Скрываем призрак
+        if (_currentDragGhost != null)
+        {
+            _currentDragGhost.SetActive(false);
+        }
+        
+        // Если текущий источник данных — не очередь, выходим
+        if (_listViewPlaylist.itemsSource != _allTracksPlaylist) return;
+
+        // The index is copied before any reset so later state changes do not alter this drop.
+        int fromIndex = _playlistDragFromIndex;
+        if (fromIndex < 0 || fromIndex >= _allTracksPlaylist.Count) return;
+    
+        // Определяем индекс сброса по позиции мыши
+        int toIndex = GetPlaylistDropIndex(evt.position);
+
+        // The drop index is clamped to the current queue range so MovePlaylistItem never rejects
+        // it for being out of bounds.
+        if (toIndex < 0)
+        {
+            toIndex = 0;
+        }
+        if (toIndex >= _allTracksPlaylist.Count)
+        {
+            toIndex = _allTracksPlaylist.Count - 1;
+        }
+
+        // Dropping onto the same slot leaves the queue untouched and skips the rebuild.
+        if (toIndex == fromIndex) return;
+
+        // Перемещаем элемент в данных
+        MovePlaylistItem(fromIndex, toIndex);
+
+        // Перестраиваем ListView
+        _listViewPlaylist.Rebuild();
+        
+        // Переустанавливаем выбор (важно, чтобы подсветка осталась корректной)
+        _listViewPlaylist.selectedIndex = toIndex;
+        // Scrolling after Rebuild keeps the moved item visible when it landed outside the
+        // viewport.
+        _listViewPlaylist.ScrollToItem(toIndex);
+    }
+
+    private int GetPlaylistDropIndex(Vector2 pointerPos)
+    {
+        try
+        {
+            // Pick can return a child label of a row rather than the row itself, hence the parent
+            // walk below.
+            var picked = _root?.panel?.Pick(pointerPos);
+            int safety = 0;
+            // The walk up the parent chain is capped at 32 steps so a deep or cyclic hierarchy
+            // cannot loop forever.
+            while (picked != null && safety++ < 32)
+            {
+                // Only elements whose userData is the (path, name, index, created) tuple count as
+                // rows; Item3 is the row index.
+                if (picked.userData is ValueTuple<string, string, int, string> itemData)
+                {
+                    // Rows from other lists carry the same tuple shape, so the hit must also be
+                    // inside the playlist ListView.
+                    if (_listViewPlaylist != null && _listViewPlaylist.Contains(picked))
+                        return itemData.Item3;
+                }
+                picked = picked.parent;
+            }
+        }
+        catch
+        {
+            // ignored
+        }
+
+        // Если курсор у краёв ListView, возвращаем первый или последний индекс, иначе исходный
+        if (_listViewPlaylist != null)
+        {
+            // A 5-pixel band at the top and bottom edges of the list maps to the first or last
+            // slot, so drops just past the visible items still land at an end.
+            if (pointerPos.y <= _listViewPlaylist.worldBound.yMin + 5f) return 0;
+            if (pointerPos.y >= _listViewPlaylist.worldBound.yMax - 5f) return _allTracksPlaylist.Count - 1;
+        }
+
+        // Falling back to the starting index makes the caller's toIndex == fromIndex check treat
+        // the drop as a no-op.
+        return _playlistDragFromIndex;
+    }
+
+    /// <summary>
+    /// Перемещает элемент в списке данных
+    /// </summary>
+    private void MovePlaylistItem(int fromIndex, int toIndex)
+    {
+        // Защита от выхода за пределы при самом движении
+        if (fromIndex < 0 || fromIndex >= _allTracksPlaylist.Count) return;
+        if (toIndex < 0 || toIndex >= _allTracksPlaylist.Count) return;
+
+        // The item is read before removal because RemoveAt shifts every later index down by one.
+        var item = _allTracksPlaylist[fromIndex];
+
+        // Удаляем из старого места
+        _allTracksPlaylist.RemoveAt(fromIndex);
+        
+        // Защищаем целевой индекс
+        toIndex = Mathf.Clamp(toIndex, 0, _allTracksPlaylist.Count);
+
+        // Вставляем на новое место
+        _allTracksPlaylist.Insert(toIndex, item);
+    }
+
+    /// <summary>
+    /// Сбрасывает состояние перетаскивания порядка
+    /// </summary>
+    private void ResetPlaylistReorderDrag()
+    {
+        if (_playlistDraggedItem != null)
+        {
+            _playlistDraggedItem.RemoveFromClassList("dragging");
+            // Освобождаем захват мыши у этого элемента
+            _playlistDraggedItem.ReleaseMouse();
+        }
+
+        if (_currentDragGhost != null)
+        {
+            _currentDragGhost.SetActive(false);
+        }
+
+        _playlistDraggedItem = null;
+        _isPlaylistReorderDragging = false;
+        // -1 marks "no reorder in progress" and is what the range checks above reject.
+        _playlistDragFromIndex = -1;
+    }
+
+    private void OnPointerDownEvent(PointerDownEvent evt)
+    {
+        // Убедимся, что событие произошло на нашем элементе
+        if (evt.currentTarget is not VisualElement itemRoot)
+            return;
+
+        // Игнорируем, если кликнули не по самому элементу, а по скроллбару
+        if (evt.target != itemRoot)
+        {
+            // Clicks on descendants of the row are accepted; anything outside it, such as the
+            // scrollbar, is ignored.
+            if (itemRoot.Contains(evt.target as VisualElement) == false) return;
+        }
+
+        // Безопасное получение userData
+        if (itemRoot.userData is not ValueTuple<string, string, int, string> itemData) return;
+        var (path, name, index, created) = itemData;
+
+        // Any open dialog is closed on every press in the collection list.
+        Destroy(ApplicationData.currentDialog);
+        
+        // Выделяем элемент (если еще не выделен)
+        if (_listViewCollection.selectedIndex != index)
+            _listViewCollection.selectedIndex = index;
+
+        // ОБРАБОТКА ПРАВОЙ КНОПКИ МЫШИ
+        if (evt.button == 1) // Правая кнопка
+        {
+            // The context menu is positioned with the panel-to-screen scale but without Y
+            // inversion; ShowContextMenu inverts Y itself.
+            ShowContextMenu(PanelToScreenWithoutInverse(evt.position), name, path, created, itemRoot);
+            evt.StopPropagation();
+            return;
+        }
+
+        // ОБРАБОТКА ЛЕВОЙ КНОПКИ МЫШИ
+        if (evt.button == 0)
+        {
+            // 1. Проверяем, не нажал ли пользователь на "Избранное" (звездочку)
+            var targetElement = evt.target as VisualElement;
+            var favLabel = itemRoot.Q<Label>("favourite-label");
+            
+            // A click on the star toggles the favourite and returns before mouse capture, so it
+            // never starts a drag.
+            if (favLabel != null)
+            {
+                // Если цель клика — сама звездочка или ее контейнер
+                if (targetElement == favLabel || (targetElement != null && favLabel.Contains(targetElement)))
+                {
+                    AddTrackToFavourite(name, path, itemRoot);
+                    evt.StopPropagation();
+                    return; // Выходим, чтобы не запускать Drag
+                }
+            }
+
+            // 2. Подготовка к Перетаскиванию (Дрегу)
+
+            _dragStartPos = evt.position;
+            _isDragging = false;
+            // Drag state is only armed here; the actual drag starts in OnPointerMove once the
+            // pointer moves more than 10 pixels.
+            _draggedItem = evt.currentTarget as VisualElement;
+
+            // ЗАХВАТ МЫШИ!
+            _draggedItem.CaptureMouse();
+
+            // 3. Логика двойного клика (Запуск трека)
+            float currentTime = Time.realtimeSinceStartup;
+
+            // A second left click on the same row index within DoubleClickTime starts the track,
+            // and only when the setting allows it.
+            if (ApplicationData.doubleClickStartTracks && 
+                _lastClickedData.HasValue &&
+                _lastClickedData.Value.index == index && currentTime - _lastClickTime < DoubleClickTime)
+            {
+                StartTrack(path, itemRoot);
+                // Clearing the last click stops a third quick click from counting as another
+                // double click.
+                _lastClickedData = null;
+                evt.StopPropagation();
+                return; 
+            }
+
+            // The row is remembered by index, so a click on a different row always restarts the
+            // double-click timing.
+            _lastClickedData = (path, index);
+            _lastClickTime = currentTime;
+
+            evt.StopPropagation();
+        }
+    }
+
+    /// <summary>
+    /// Обработчик движения мыши при перетаскивании расположения
+    /// </summary>
+    private void OnPointerMove(PointerMoveEvent evt)
+    {
+        // A move without an armed item clears leftover drag state instead of acting on it.
+        if (_draggedItem == null)
+        {
+            ResetDrag();
+            return;
+        }
+
+        // Проверяем, начали ли мы перетаскивание (порог 10 пикселей)
+        if (!_isDragging && Vector2.Distance(_dragStartPos, evt.position) > 10f)
+        {
+            StartDrag(_draggedItem);
+        }
+
+        // Если перетаскиваем, обновляем позицию призрака
+        if (_isDragging)
+        {
+            UpdateDragGhostPosition(evt.position);
+        }
+    }
+    
+    
+    
+    /// <summary>
+    /// Получить все UI-элементы под заданной позицией курсора
+    /// </summary>
+    /// <param name="position">Позиция курсора на экране</param>
+    /// <returns>Список GameObject с UI-компонентами под курсором</returns>
+    public static List<GameObject> GetUIElementsUnderPosition(Vector2 position)
+    {
+        // Создаем временный PointerEventData для raycast
+        var pointerEventData = new PointerEventData(EventSystem.current)
+        {
+            position = position
+        };
+
+        return GetUIElementsUnderPointer(pointerEventData);
+    }
+
+    /// <summary>
+    /// Получить все UI-элементы под текущей позицией курсора из существующего PointerEventData
+    /// </summary>
+    /// <param name="pointerEventData">Данные события указателя</param>
+    /// <returns>Список GameObject с UI-компонентами под курсором</returns>
+    public static List<GameObject> GetUIElementsUnderPointer(PointerEventData pointerEventData)
+    {
+        var results = new List<RaycastResult>();
+        // RaycastAll uses every raycaster registered with the current EventSystem, so this needs
+        // one to exist.
+        EventSystem.current.RaycastAll(pointerEventData, results);
+
+        var uiElements = new List<GameObject>();
+        foreach (var result in results)
+        {
+            uiElements.Add(result.gameObject);
+        }
+
+        return uiElements;
+    }
+
+    /// <summary>
+    /// Обработчик отпускания кнопки мыши
+    /// </summary>
+    private void OnPointerUp(PointerUpEvent evt)
+    {
+        // A release with no armed item still resets state, covering events that arrive after a
+        // reset.
+        if (_draggedItem == null)
+        {
+            ResetDrag();
+            return;
+        }
+
+        // Проверяем, было ли перетаскивание или просто клик
+        if (_isDragging)
+        {
+            // Если перетаскивали, выполняем действие
+            CompleteDrag(evt);
+        }
+
+        // Сбрасываем состояние перетаскивания
+        evt.StopPropagation();
+        
+        ResetDrag();
+    }
+
+    /// <summary>
+    /// Завершает перетаскивание и выполняет действие (добавление в плейлист)
+    /// </summary>
+    private void CompleteDrag(PointerUpEvent evt)
+    {
+        // CompleteDrag assumes the ghost exists; StartDrag already activated it.
+        _currentDragGhost.SetActive(false);
+        
+        // Проверяем, был ли отпущен над плейлистом
+        if (_listViewPlaylist.worldBound.Contains(evt.position))
+        {
+            // Получаем данные перетаскиваемого элемента
+            if (_draggedItem.userData is ValueTuple<string, string, int, string> itemData)
+            {
+                var (path, name, index, created) = itemData;
+                // Добавляем трек в плейлист
+                AddToPlaylist(name, path, created, "");
+            }
+        }
+        // ResetDrag runs again in OnPointerUp; calling it twice is harmless because the second
+        // call finds no dragged item.
+        ResetDrag();
+    }
+
+
+
+    /// <summary>
+    /// Обработчик покидания курсором области
+    /// </summary>
+    private void OnPointerLeave(PointerLeaveEvent evt)
+    {
+        if (_draggedItem == null)
+        {
+            ResetDrag();
+            return;
+        }
+
+        // Leaving the row while dragging keeps the ghost following the pointer, since the mouse
+        // stays captured.
+        if (_isDragging)
+            UpdateDragGhostPosition(evt.position);
+    }
+
+    /// <summary>
+    /// Начинает перетаскивание элемента с призраком
+    /// </summary>
+    private void StartDrag(VisualElement item)
+    {
+        // An item without the expected tuple cannot be dragged, and _isDragging stays false.
+        if (item.userData is not ValueTuple<string, string, int, string> itemData) return;
+        var (path, name, index, created) = itemData;
+
+        _isDragging = true;
+
+        
+        
+        // 2. Подготовка призрака
+        _currentDragGhost.SetActive(true);
+        // Устанавливаем контент призрака
+        if (_dragGhostTexts.Length > 1)
+        {
+            _dragGhostTexts[1].text = path;
+        }
+
+        if (_dragGhostTexts.Length > 0)
+        {
+            _dragGhostTexts[0].text = name;
+        }
+        
+        // Устанавливаем позицию призрака под курсором
+        UpdateDragGhostPosition(_dragStartPos);
+        
+        // Подсвечиваем перетаскиваемый элемент
+        item.AddToClassList("dragging");
+    }
+
+    /// <summary>
+    /// Обновляет позицию призрака
+    /// </summary>
+    private void UpdateDragGhostPosition(Vector2 mouseOnScreenPosition)
+    {
+        if (_currentDragGhost == null) return;
+
+        // The ghost lives in a screen-space canvas, so panel coordinates are scaled and Y is
+        // flipped to screen space.
+        _currentDragGhost.transform.position = PanelToScreen(new Vector2(mouseOnScreenPosition.x, mouseOnScreenPosition.y));
+    }
+
+    /// <summary>
+    /// Сбрасывает состояние перетаскивания
+    /// </summary>
+    private void ResetDrag()
+    {
+        if (_draggedItem != null)
+        {
+            _draggedItem.RemoveFromClassList("dragging");
+            // Releasing capture here pairs with CaptureMouse on pointer down; without it the row
+            // would keep receiving pointer events.
+            _draggedItem.ReleaseMouse();
+        }
+
+        _draggedItem = null;
+        _isDragging = false;
+    }
+
+    /// <summary>
+    /// Уничтожает призрак при уничтожении объекта
+    /// </summary>
+    private void OnDestroy()
+    {
+        // Убеждаемся, что призрак уничтожен
+        if (_currentDragGhost != null)
+        {
+            // The ghost is a separate GameObject and is destroyed with this controller so it does
+            // not outlive the screen.
+            Destroy(_currentDragGhost);
+        }
+    }
+    
+    /* UI SCALE */
+
+    public Vector2 PanelToScreen(Vector2 panelPosition)
+    {
+        // Panel Y grows downward and screen Y upward; e.g. with uiScale 2 and a 1080-pixel screen,
+        // panel (100, 50) becomes (200, 980).
+        Vector2 pos = new Vector2(panelPosition.x * uiScale, Screen.height - panelPosition.y * uiScale);
+        return pos;
+    }
+    
+    /// <summary>
+    /// Scaling only; with uiScale 2, panel (100, 50) becomes (200, 100).
+    /// </summary>
+    public Vector2 PanelToScreenWithoutInverse(Vector2 panelPosition)
+    {
+        Vector2 pos = new Vector2(panelPosition.x * uiScale, panelPosition.y * uiScale);
+        return pos;
+    }
+    
+    /// <summary>
+    /// Inverse of the scaling only, with no Y flip; uiScale must not be zero.
+    /// </summary>
+    public Vector2 ScreenToPanel(Vector2 panelPosition)
+    {
+        Vector2 pos = new Vector2(panelPosition.x / uiScale, panelPosition.y / uiScale);
+        return pos;
+    }
+
+    /// <summary>
+    /// Показывает контекстное меню для трека в списке очереди воспроизведения
+    /// </summary>
+    /// <param name="screenPosition">Позиция на экране, где нажата правая кнопка мыши</param>
+    /// <param name="name">Название трека</param>
+    /// <param name="path">Путь к файлу трека</param>
+    /// <param name="item">Визуальный элемент, в котором нажата графа</param>
+    private void ShowContextMenuPlaylistItem(Vector2 screenPosition, string name, string path, int index, VisualElement item)
+    {
+        // Создаем контекстное меню
+        var menu = Instantiate(playlistItemContextMenuPrefab, dialogTransform);
+        var menuComponent = menu.GetComponent<PrefabContextMenu>();
+        menuComponent.SetTitle(ApplicationData.ENGLISH ? "Queue" : "Очередь");
+        menuComponent.SetQueueOptions(true);
+
+        // Получаем rectTransform для установки позиции
+        RectTransform menuRect = menu.GetComponent<RectTransform>();
+        
+        // Инвертируем Y-координату для правильного позиционирования
+        float invertedY = Screen.height - screenPosition.y;
+        // The menu is shifted by a sixth of its own size from the cursor so it does not sit
+        // exactly under the pointer.
+        var position = new Vector2(screenPosition.x + menuRect.rect.width / 6, invertedY + menuRect.rect.height / 6)
+        ;
+        // Устанавливаем позицию меню
+        menuRect.position = position;
+
+        // Находим кнопки меню
+        Button[] buttons = menu.GetComponentsInChildren<Button>();
+
+        // Настраиваем обработчики событий для каждой кнопки
+        // Кнопка 0: Закрить/back
+        buttons[0].onClick.AddListener(() =>
+        {
+            // Уничтожаем меню при любом действии
+            Destroy(menu);
+        });
+        
+        // The track is started before it is removed from the queue, with the index captured when
+        // the menu opened.
+        buttons[1].onClick.AddListener(() =>
+        {
+            StartTrack(path, item);
+
+            // Uses the index captured when the menu opened, so it refers to the row's position at
+            // that time.
+            RemoveTrackFromPlaylist(name, path, index);
+            
+            // Уничтожаем меню при любом действии
+            Destroy(menu);
+        });
+        
+        // Кнопка 2: Переместить вверх
+        buttons[2].onClick.AddListener(() =>
+        {
+            // Перемещаем трек вверх
+            MoveTrackUp(name, path);
+            
+            // Уничтожаем меню при любом действии
+            Destroy(menu);
+        });
+        
+        // Кнопка 3: Переместить вниз
+        buttons[3].onClick.AddListener(async () =>
+        {
+            // Перемещаем трек вниз
+            MoveTrackDown(name, path);
+            
+            // Уничтожаем меню при любом действии
+            Destroy(menu);
+        });
+        
+        // Кнопка 4: Удалить из плейлиста
+        buttons[4].onClick.AddListener(() =>
+        {
+            RemoveTrackFromPlaylist(name, path, index);
+            
+            // Уничтожаем меню при любом действии
+            Destroy(menu);
+        });
+    }
+
+    /// <summary>
+    /// Показывает контекстное меню для трека в Заказе
+    /// </summary>
+    /// <param name="screenPosition">Позиция на экране, где нажата правая кнопка мыши</param>
+    /// <param name="name">Название трека</param>
+    /// <param name="path">Путь к файлу трека</param>
+    /// <param name="index">Индекс трека в списке заказа</param>
+    /// <param name="teamName">Имя коллекции, в которой находится трек</param>
+    private void ShowContextMenuOrderItem(Vector2 screenPosition, string name, string path, int index, string teamName)
+    {
+        // Создаем контекстное меню для Заказа
+        var menu = Instantiate(playlistItemContextMenuPrefab, dialogTransform);
+        var menuComponent = menu.GetComponent<PrefabContextMenu>();
+        menuComponent.SetTitle(ApplicationData.ENGLISH ? "Order" : "Заказ");
+        
+        // Получаем rectTransform для установки позиции
+        RectTransform menuRect = menu.GetComponent<RectTransform>();
+        
+        // Инвертируем Y-координату для правильного позиционирования
+        float invertedY = Screen.height - screenPosition.y;
+        var position = new Vector2(screenPosition.x + menuRect.rect.width / 6, invertedY + menuRect.rect.height / 6);
+        // Устанавливаем позицию меню
+        menuRect.position = position;
+
+        // Находим кнопки меню
+        Button[] buttons = menu.GetComponentsInChildren<Button>();
+        
+        // Переименовываем кнопки для Заказа
+        // Кнопка 1 должна быть "Добавить в очередь" вместо обычного "Воспроизвести"
+        if (buttons.Length > 1)
+        {
+            // Получаем компонент TextMeshProUGUI из кнопки
+            var button1Text = buttons[1].GetComponentInChildren<TextMeshProUGUI>();
+            if (button1Text != null)
+            {
+                // Переименовываем кнопку
+                button1Text.text = ApplicationData.ENGLISH ? "Add to Queue" : "Добавить в очередь";
+            }
+        }
+
+        // Настраиваем обработчики событий для каждой кнопки
+        // Кнопка 0: Закрыть/back
+        if (buttons.Length > 0)
+        {
+            buttons[0].onClick.AddListener(() =>
+            {
+                // Уничтожаем меню при любом действии
+                Destroy(menu);
+            });
+        }
+        
+        // Обработчик для Кнопки 1: "Добавить в очередь" (переименованная кнопка "Воспроизвести")
+        if (buttons.Length > 1)
+        {
+            // The track moves from the order list into the queue; the order entry is removed by
+            // its captured index.
+            buttons[1].onClick.AddListener(() =>
+            {
+                // Добавляем выбранный трек в очередь воспроизведения
+                AddToPlaylist(name, path, null, teamName);
+                
+                // Удаляем трек из Заказа
+                RemoveTrackFromOrder(name, path, index);
+                
+                // Уничтожаем меню при любом действии
+                Destroy(menu);
+            });
+        }
+        
+        // Обработчик для Кнопки 2: Переместить вверх
+        if (buttons.Length > 2)
+        {
+            buttons[2].onClick.AddListener(() =>
+            {
+                // Перемещаем трек вверх в списке Заказа
+                MoveTrackOrderUp(name, path);
+                
+                // Уничтожаем меню при любом действии
+                Destroy(menu);
+            });
+        }
+        
+        // Обработчик для Кнопки 3: Переместить вниз
+        if (buttons.Length > 3)
+        {
+            buttons[3].onClick.AddListener(() =>
+            {
+                // Перемещаем трек вниз в списке Заказа
+                MoveTrackOrderDown(name, path);
+                
+                // Уничтожаем меню при любом действии
+                Destroy(menu);
+            });
+        }
+        
+        // Обработчик для Кнопки 4: Удалить из Заказа
+        if (buttons.Length > 4)
+        {
+            buttons[4].onClick.AddListener(() =>
+            {
+                // Удаляем трек из Заказа
+                RemoveTrackFromOrder(name, path, index);
+                
+                // Уничтожаем меню при любом действии
+                Destroy(menu);
+            });
+        }
+    }
+
+    /// <summary>
+    /// Перемещает трек вверх в списке очереди
+    /// </summary>
+    /// <param name="name">Название трека</param>
+    /// <param name="path">Путь к файлу трека</param>
+    private void MoveTrackUp(string name, string path)
+    {
+        // Ищем индекс трека в очереди по названию и пути
+        int currentIndex = _allTracksPlaylist.FindIndex(track => track.name == name && track.path == path);
+        
+        // Если трек найден и он не первый в списке
+        if (currentIndex > 0)
+        {
+            // Меняем местами с предыдущим треком
+            var temp = _allTracksPlaylist[currentIndex - 1];
+            // Swapping with the neighbour moves the track one step; a track not found (-1) or
+            // already first is left alone.
+            _allTracksPlaylist[currentIndex - 1] = _allTracksPlaylist[currentIndex];
+            _allTracksPlaylist[currentIndex] = temp;
+            
+            // Обновляем отображение списка
+            _listViewPlaylist.itemsSource = null;
+            _listViewPlaylist.itemsSource = _allTracksPlaylist;
+            
+            // Выбираем перемещенный трек
+            _listViewPlaylist.selectedIndex = currentIndex - 1;
+        }
+    }
+    
+    private void MoveTrackOrderUp(string name, string path)
+    {
+        // Ищем индекс трека в Заказе по названию и пути
+        int currentIndex = _allTracksOrder.FindIndex(track => track.name == name && track.path == path);
+        
+        // Если трек найден и он не первый в списке
+        if (currentIndex > 0)
+        {
+            // Меняем местами с предыдущим треком
+            var temp = _allTracksOrder[currentIndex - 1];
+            _allTracksOrder[currentIndex - 1] = _allTracksOrder[currentIndex];
+            _allTracksOrder[currentIndex] = temp;
+            
+            // Обновляем отображение списка
+            _listViewPlaylist.itemsSource = null;
+            _listViewPlaylist.itemsSource = _allTracksOrder;
+            
+            // Выбираем перемещенный трек
+            _listViewPlaylist.selectedIndex = currentIndex - 1;
+        }
+    }
+    
+
+    /// <summary>
+    /// Перемещает трек вниз в списке очереди
+    /// </summary>
+    /// <param name="name">Название трека</param>
+    /// <param name="path">Путь к файлу трека</param>
+    private void MoveTrackDown(string name, string path)
+    {
+        // Ищем индекс трека в очереди по названию и пути
+        int currentIndex = _allTracksPlaylist.FindIndex(track => track.name == name && track.path == path);
+        
+        // Если трек найден и он не последний в списке
+        if (currentIndex >= 0 && currentIndex < _allTracksPlaylist.Count - 1)
+        {
+            // Меняем местами со следующим треком
+            var temp = _allTracksPlaylist[currentIndex + 1];
+            _allTracksPlaylist[currentIndex + 1] = _allTracksPlaylist[currentIndex];
+            _allTracksPlaylist[currentIndex] = temp;
+            
+            // Обновляем отображение списка
+            _listViewPlaylist.itemsSource = null;
+            _listViewPlaylist.itemsSource = _allTracksPlaylist;
+            
+            // Выбираем перемещенный трек
+            _listViewPlaylist.selectedIndex = currentIndex + 1;
+        }
+    }
+
+    private void MoveTrackOrderDown(string name, string path)
+    {
+        // Ищем индекс трека в Заказе по названию и пути
+        int currentIndex = _allTracksOrder.FindIndex(track => track.name == name && track.path == path);
+        
+        // Если трек найден и он не последний в списке
+        if (currentIndex >= 0 && currentIndex < _allTracksOrder.Count - 1)
+        {
+            // Меняем местами со следующим треком
+            var temp = _allTracksOrder[currentIndex + 1];
+            _allTracksOrder[currentIndex + 1] = _allTracksOrder[currentIndex];
+            _allTracksOrder[currentIndex] = temp;
+            
+            // Обновляем отображение списка
+            _listViewPlaylist.itemsSource = null;
+            _listViewPlaylist.itemsSource = _allTracksOrder;
+            
+            // Выбираем перемещенный трек
+            _listViewPlaylist.selectedIndex = currentIndex + 1;
+        }
+    }
+
+    /// <summary>
+    /// Показывает контекстное меню для трека
+    /// </summary>
+    /// <param name="screenPosition">Позиция на экране, где нажата правая кнопка мыши</param>
+    /// <param name="name">Название трека</param>
+    /// <param name="path">Путь к файлу трека</param>
+    /// <param name="created">Дата создания</param>
+    private void ShowContextMenu(Vector2 screenPosition, string name, string path, string created,
+        VisualElement item)
+    {
+        // Создаем контекстное меню
+        string menuName = new string((name ?? "").ToCharArray());
+        string menuPath = new string((path ?? "").ToCharArray());
+        string menuCreated = new string((created ?? "").ToCharArray());
+        var menuItem = item;
+        
+        var menu = Instantiate(contextMenuPrefab, dialogTransform);
+        // Получаем размеры меню
+        RectTransform menuRect = menu.GetComponent<RectTransform>();
+
+        // Инвертируем Y-координату для правильного позиционирования
+        float invertedY = Screen.height - screenPosition.y;
+        var position = new Vector2(screenPosition.x + menuRect.rect.width / 6, invertedY + menuRect.rect.height / 6)
+        ;
+        // Устанавливаем позицию меню
+        menuRect.position = position;
+
+        // Находим кнопки меню
+        Button[] buttons = menu.GetComponentsInChildren<Button>();
+        
+        // The favourite state is matched by path only, so tracks with different names but the same
+        // path count as one.
+        bool haveFavourite = _allTracksFavourite.list.Any(r => r.path == menuPath);
+        menu.GetComponent<PrefabContextMenu>().FavChange(haveFavourite);
+        
+        // The start button is shown by default and hidden below for web paths.
+        buttons[7].gameObject.SetActive(true);
+
+        
+        // Настраиваем обработчики событий для каждой кнопки
+        buttons[0].onClick.AddListener(() =>
+        {
+            ShowWindow(menuPath);
+            Destroy(menu);
+        });
+        
+        buttons[1].onClick.AddListener(() =>
+        {
+            Destroy(menu);
+            
+            if (IsWebPath(menuPath))
+            {
+                Dialog dialog = InitDialog("information", $"{menuName}",  ApplicationData.ENGLISH ? "This is a queue function only for track tracks." : "Это функция очереди только для треков треков.");
+        
+                dialog.okButton.onClick.AddListener(() =>
+                {
+                    Destroy(ApplicationData.currentDialog);
+                });
+        
+                dialog.cancelButton.onClick.AddListener(() =>
+                {
+                    Destroy(ApplicationData.currentDialog);
+                });
+            }
+            else
+            {
+                Dialog dialog = InitDialog("information", $"{menuName}", $"{(ApplicationData.ENGLISH ? "Actually asked: " : "Фактически спросил: ")}{menuName}?");
+        
+                dialog.okButton.onClick.AddListener(async () =>
+                {
+                    SendTeamTrackToStudio(menuName);
+                    Destroy(ApplicationData.currentDialog);
+                
+                });
+                
+                dialog.cancelButton.onClick.AddListener(() =>
+                {
+                    Destroy(ApplicationData.currentDialog);
+                });
+            }
+        });
+        
+        buttons[2].onClick.AddListener(() =>
+        {
+            AddTrackToFavourite(menuPath, menuName, menuItem);
+            Destroy(menu);
+        });
+        
+        buttons[3].onClick.AddListener(() =>
+        {
+            Destroy(menu);
+
+            Dialog dialog = InitDialog("information", $"{menuName}",  $"{(ApplicationData.ENGLISH ? "Confirm deletion " : "Подтвердить удаление ")}{menuName}?");
+        
+            dialog.okButton.onClick.AddListener(async () =>
+            {
+                DeleteTrack(menuName, menuPath);
+                Destroy(ApplicationData.currentDialog);
+            });
+        
+            dialog.cancelButton.onClick.AddListener(() =>
+            {
+                Destroy(ApplicationData.currentDialog);
+            });
+        });
+        
+        buttons[4].onClick.AddListener(async () =>
+            {
+                if (IsWebPath(menuPath))
+                {
+                    Dialog dialog = InitDialog("information", $"{menuName}",  ApplicationData.ENGLISH ? "This is a track metadata panel only for track tracks." : "Это панель метаданных трека только для треков.");
+        
+                    dialog.okButton.onClick.AddListener(() =>
+                    {
+                        Destroy(ApplicationData.currentDialog);
+                    });
+        
+                    dialog.cancelButton.onClick.AddListener(() =>
+                    {
+                        Destroy(ApplicationData.currentDialog);
+                    }); 
+                }
+                else
+                {
+                    var teamName = TeamName(menuPath);
+                    TrackInfo trackInfo = new TrackInfo(menuCreated, teamName, menuName, menuPath);
+                    // The info panel is opened only after TrackInfo reports its setup complete.
+                    await UniTask.WaitUntil(() => trackInfo.awakeComplete);
+                    if (trackInfo != null) trackInfo.StartDialog();
+                }
+                Destroy(menu);
+                
+            }); 
+        
+        buttons[5].onClick.AddListener(() =>
+        { 
+            if (IsWebPath(menuPath))
+            {
+                Dialog dialog = InitDialog("information", $"{menuName}",  ApplicationData.ENGLISH ? "This is a function that only works for track tracks." : "Это функция, которая работает только для треков треков.");
+        
+                dialog.okButton.onClick.AddListener(() =>
+                {
+                    Destroy(ApplicationData.currentDialog);
+                });
+        
+                dialog.cancelButton.onClick.AddListener(() =>
+                {
+                    Destroy(ApplicationData.currentDialog);
+                });
+            }
+            else
+            {
+                // The cover task is passed unawaited, so DownloadTrack receives it while it may
+                // still be running.
+                DownloadTrack(menuPath, TrackCoverAsync(menuPath));
+            }
+            Destroy(menu);
+        }); 
+
+        // Web tracks get the QR button instead of the start button; local files get the start
+        // button and no QR.
+        if (IsWebPath(menuPath))
+        {
+            buttons[7].gameObject.SetActive(false);
+            buttons[6].onClick.AddListener(() =>
+            {
+                // Показываем окно с QR-кодом
+                string qrCodePath = null;
+
+                qrCodePath = menuPath;
+                
+                var qrCodePopup = Instantiate(qrCodePopupPrefab, dialogTransform);
+                qrCodePopup.GetComponent<PrefabQRCodeDialog>().Initialize(qrCodePath);
+                ApplicationData.currentDialog = qrCodePopup;
+                Destroy(menu);
+            });
+        }
+        else
+        {
+            buttons[6].gameObject.SetActive(false);
+        }
+        
+        
+        // Кнопка 7: запуск трека
+        buttons[7].onClick.AddListener(() =>
+        {
+            Destroy(menu);
+            StartTrack(menuPath, item);
+        }); 
+        
+        // --- ЛОГИКА ПРОВЕРКИ LYRICS (ТОЛЬКО ЧЕРЕЗ TAGLIB) ---
+        bool haveVocalizeLRC = false;
+    
+        // Lyrics state is read with TagLib only for files ending in mp3; for all others the LRC
+        // button is hidden.
+        if (menuPath.EndsWith("mp3", StringComparison.OrdinalIgnoreCase))
+        {
+            try
+            {
+                var file = TagLib.File.Create(menuPath);
+                
+                // Проверяем, есть ли Tag и Lyrics, и есть ли в них наш маркер
+                haveVocalizeLRC = file != null && file.Tag != null && HasVocalizeLyricsHeader(file.Tag.Lyrics);
+                
+                // Обновляем кэш, чтобы визуальные элементы знали актуальный статус
+                SetMp3VocalizeLyricsCache(menuPath, haveVocalizeLRC);
+
+                if (haveVocalizeLRC)
+                {
+                    // When lyrics with the header are present, the same button is relabelled to
+                    // clear them; its click still opens the editor.
+                    buttons[8].gameObject.GetComponentInChildren<TextMeshProUGUI>().text = ApplicationData.ENGLISH ? "Clear LRC" : "Очистить LRC";
+                }
+            }
+            catch (Exception ex)
+            {
+                // On a read failure the cache entry is dropped rather than set, so no stale status
+                // is kept.
+                InvalidateMp3VocalizeLyricsCache(menuPath);
+                Debug.LogWarning($"Failed to read MP3 lyrics state from {menuPath}: {ex.Message}");
+            }
+        }
+        else 
+        {
+            buttons[8].gameObject.SetActive(false);
+        }
+
+        buttons[8].onClick.AddListener(() =>
+        {
+            OpenKaraokeEditor(menuPath);
+            Destroy(menu);
+        }); 
+        
+        // Button 9 is always hidden in this menu.
+        buttons[9].gameObject.SetActive(false);
+    }
+
+    public void OpenKaraokeEditor(string filePath)
+    {
+        // Inactive objects are included in the search, since the editor is usually disabled until
+        // opened.
+        VocalizePackageEditor editor = FindObjectOfType<VocalizePackageEditor>(true);
+        if (editor == null)
+        {
+            Debug.LogError($"{ApplicationData.ProductName}" + "PackageEditor not found in scene.");
+            return;
+        }
+
+        // Both the editor object and its canvas are activated before loading so the file opens in
+        // a visible editor.
+        editor.gameObject.SetActive(true);
+        if (editor.canvas != null)
+            editor.canvas.gameObject.SetActive(true);
+
+        editor.OpenFromPath(filePath);
+    }
+
+    private IEnumerator SmoothRotate(Label label, float speed = 180f)
+    {
+        if (label == null) yield break;
+
+        // The rotator is reused if the label already has one, so repeated calls do not stack
+        // children; a new one is created only the first time.
+        Label rotator = label.Q<Label>(BusyRotatorLabelName);
+        if (rotator == null)
+        {
+            rotator = new Label
+            {
+                name = BusyRotatorLabelName
+            };
+            // Picking is ignored so the overlay does not steal pointer events from the label
+            // underneath.
+            rotator.pickingMode = PickingMode.Ignore;
+            rotator.style.position = Position.Absolute;
+            rotator.style.left = 0;
+            rotator.style.right = 0;
+            rotator.style.top = 0;
+            rotator.style.bottom = 0;
+            rotator.style.unityTextAlign = TextAnchor.MiddleCenter;
+            rotator.style.overflow = Overflow.Visible;
+            rotator.style.whiteSpace = WhiteSpace.NoWrap;
+            rotator.style.marginLeft = 0;
+            rotator.style.marginRight = 0;
+            rotator.style.marginTop = 0;
+            rotator.style.marginBottom = 0;
+            rotator.style.paddingLeft = 0;
+            rotator.style.paddingRight = 0;
+            rotator.style.paddingTop = 0;
+            rotator.style.paddingBottom = 0;
+            label.Add(rotator);
+        }
+
+        // The rotator child carries the glyph so only it rotates; the parent label's text is
+        // cleared so the glyph is not drawn twice. An empty label falls back to "↻".
+        rotator.text = string.IsNullOrEmpty(label.text) ? "↻" : label.text;
+        label.text = "";
+        float angle = 0f;
+
+        // The loop runs until the rotator is detached from the label, so whoever stops the busy
+        // state must remove the child (or stop the coroutine) for this to end.
+        while (rotator.parent != null)
+        {
+            // Angle advances by speed degrees per second and wraps at 360; at the default 180 and
+            // 60 fps each frame adds 3 degrees, a full turn every 2 seconds.
+            angle = (angle + speed * Time.deltaTime) % 360f;
+            rotator.transform.rotation = Quaternion.Euler(0, 0, angle);
+            yield return null;
+        }
+    }
+}
