@@ -15,7 +15,7 @@ using Cysharp.Threading.Tasks;
 using Mono.Data.Sqlite;
 using MyBox;
 using NKStudio;
-using SQL;
+using static SQL;
 using Color = UnityEngine.Color;
 using Image = UnityEngine.UIElements.Image;
 using Application = UnityEngine.Application;

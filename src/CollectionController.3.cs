@@ -25,7 +25,7 @@ using Object = UnityEngine.Object;
 using ScaleMode = UnityEngine.ScaleMode;
 using Slider = UnityEngine.UI.Slider;
 using Cursor = UnityEngine.Cursor;
-using SQL;
+using static SQL;
 
 public partial class CollectionController : MonoBehaviour
 {
@@ -584,8 +584,8 @@ public partial class CollectionController : MonoBehaviour
                     StringComparison.OrdinalIgnoreCase));
     }
     
-    public List<(string a, string b, string c, string d)> _allTracksPlaylist = new List<(string menuName, string menuPath, string menuCreated, string song)>();
-    public List<(string a, string b, string c, string d)> _allTracksOrder = new List<(string menuName, string menuPath, string menuCreated, string song)>();
+    public List<(string name, string path, string created, string teamName)> _allTracksPlaylist = new List<(string menuName, string menuPath, string menuCreated, string song)>();
+    public List<(string name, string path, string created, string teamName)> _allTracksOrder = new List<(string menuName, string menuPath, string menuCreated, string song)>();
     private bool _collectionSortAscending = true;
     private float _collectionNameColumnWidth = 360f;
     private float _collectionSourceColumnWidth = 360f;

@@ -900,7 +900,7 @@ public partial class CollectionController : MonoBehaviour
         
         buttons[2].onClick.AddListener(() =>
         {
-            AddTrackToFavourite(menuPath, menuName, menuItem);
+            AddTrackToFavourite(menuName, menuPath, menuItem);
             Destroy(menu);
         });
         
@@ -1124,5 +1124,687 @@ public partial class CollectionController : MonoBehaviour
             rotator.transform.rotation = Quaternion.Euler(0, 0, angle);
             yield return null;
         }
+    }
+    /* ЭКРАН КОЛЛЕКЦИИ */
+
+    private const string AllTracksTableName = "Tracks";
+    private const string FavouritesTableName = "Favourites";
+    private const string BusyRotatorLabelName = "busy-rotator";
+    private const float DoubleClickTime = 0.3f;
+    private const float CollectionItemHeight = 28f;
+
+    [SerializeField] private GameObject dialogPrefab;
+    [SerializeField] private GameObject contextMenuPrefab;
+    [SerializeField] private GameObject playlistItemContextMenuPrefab;
+    [SerializeField] private GameObject qrCodePopupPrefab;
+    [SerializeField] private GameObject prefabFormAddExt;
+    [SerializeField] private Transform dialogTransform;
+    [SerializeField] private GameObject settingsGameObject;
+    [SerializeField] private GameObject _currentDragGhost;
+    [SerializeField] private TMP_Text[] _dragGhostTexts;
+    [SerializeField] private Texture2D collectionWaitCursor;
+
+    private VisualElement _root;
+    private ListView _listViewCollection;
+    private ListView _listViewPlaylist;
+    private VisualElement _collectionTabs;
+    private readonly List<Label> _collectionHeaderLabels = new List<Label>();
+    private readonly List<VisualElement> _collectionRows = new List<VisualElement>();
+    private string _collectionSearchText = "";
+
+    private VisualElement _draggedItem;
+    private VisualElement _playlistDraggedItem;
+    private Vector2 _dragStartPos;
+    private Vector2 _playlistDragStartPos;
+    private bool _isDragging;
+    private bool _isPlaylistReorderDragging;
+    private (string path, int index)? _lastClickedData;
+    private float _lastClickTime;
+
+    private SQL.Playlist _currentCollection;
+    private SQL.Playlist _allTracksCollection;
+    private SQL.Playlist _allTracksFavourite;
+    private string connectionPath;
+    private UnityEngine.Networking.UnityWebRequest _activeRequest;
+    private Button[] buttons;
+
+    private int _collectionOperationVersion;
+    private int _collectionSearchVersion;
+    private int _collectionFilterOperationVersion;
+    private bool _isCollectionFilterOperationRunning;
+    private CollectionSortColumn _collectionSortColumn = CollectionSortColumn.None;
+    private bool _isListViewOrderInitialized;
+    private bool _downloadQueueRunning;
+    private bool _isUpdatingAllPlaylists;
+
+    private void Awake()
+    {
+        ApplicationData.collectionController = this;
+        connectionPath = SQL.connectionString;
+    }
+
+    private void Start()
+    {
+        BuildCollectionScreen();
+        LoadCollectionsAsync().Forget();
+    }
+
+    private void BuildCollectionScreen()
+    {
+        _root = GetComponent<UIDocument>().rootVisualElement;
+
+        var search = new TextField { name = "collection-search" };
+        SetRect(search, 0, 4, 600, 32);
+        search.RegisterValueChangedCallback(evt =>
+        {
+            _collectionSearchText = evt.newValue ?? "";
+            SearchTracksAsync(_collectionSearchText, ++_collectionSearchVersion).Forget();
+        });
+        _root.Add(search);
+
+        _collectionTabs = new VisualElement { name = "collection-tabs" };
+        _collectionTabs.style.flexDirection = FlexDirection.Row;
+        SetRect(_collectionTabs, 0, 40, 1200, 30);
+        _root.Add(_collectionTabs);
+
+        var header = new VisualElement { name = "collection-header" };
+        header.style.flexDirection = FlexDirection.Row;
+        SetRect(header, 0, 74, 1200, 28);
+        var columns = new[] { CollectionSortColumn.Name, CollectionSortColumn.Source, CollectionSortColumn.Type, CollectionSortColumn.Online, CollectionSortColumn.Content, CollectionSortColumn.Favourite };
+        foreach (var column in columns)
+        {
+            var label = new Label { name = column.ToString().ToLowerInvariant() + "-header" };
+            label.style.width = GetCollectionColumnWidth(column);
+            label.style.borderRightWidth = 1;
+            label.style.borderRightColor = CollectionColumnDividerColor;
+            label.RegisterCallback<PointerDownEvent>(evt =>
+            {
+                if (evt.button != 0) return;
+                // Повторный клик по тому же столбцу меняет направление
+                if (_collectionSortColumn == column) _collectionSortAscending = !_collectionSortAscending;
+                else
+                {
+                    _collectionSortColumn = column;
+                    _collectionSortAscending = true;
+                }
+                UpdateCollectionHeaderTitles();
+                InitializeListViewCollection();
+            });
+            _collectionHeaderLabels.Add(label);
+            header.Add(label);
+        }
+        _root.Add(header);
+
+        _listViewCollection = new ListView
+        {
+            name = "collection-list",
+            fixedItemHeight = CollectionItemHeight,
+            selectionType = SelectionType.Single,
+            makeItem = MakeCollectionItem,
+            bindItem = BindCollectionItem
+        };
+        _listViewCollection.style.borderBottomWidth = 1;
+        _listViewCollection.style.borderBottomColor = CollectionTableBorderColor;
+        SetRect(_listViewCollection, 0, 104, 1200, 946);
+        _root.Add(_listViewCollection);
+
+        _listViewPlaylist = new ListView
+        {
+            name = "playlist-list",
+            fixedItemHeight = CollectionItemHeight,
+            selectionType = SelectionType.Single,
+            makeItem = MakePlaylistItem,
+            bindItem = BindPlaylistItem
+        };
+        SetRect(_listViewPlaylist, 1220, 44, 680, 1006);
+        _root.Add(_listViewPlaylist);
+
+        UpdateCollectionHeaderTitles();
+        ShowPlaylist();
+    }
+
+    private static void SetRect(VisualElement element, float left, float top, float width, float height)
+    {
+        element.style.position = Position.Absolute;
+        element.style.left = left;
+        element.style.top = top;
+        element.style.width = width;
+        element.style.height = height;
+    }
+
+    private float GetCollectionColumnWidth(CollectionSortColumn column)
+    {
+        switch (column)
+        {
+            case CollectionSortColumn.Name: return _collectionNameColumnWidth;
+            case CollectionSortColumn.Source: return _collectionSourceColumnWidth;
+            case CollectionSortColumn.Type: return _collectionTypeColumnWidth;
+            case CollectionSortColumn.Online: return _collectionOnlineColumnWidth;
+            case CollectionSortColumn.Content: return _collectionContentColumnWidth;
+            default: return _collectionFavouriteColumnWidth;
+        }
+    }
+
+    /// <summary>
+    /// Коллекции загружаются по очереди: помощники SQL пропускают вызов, пока база занята.
+    /// </summary>
+    private async UniTask LoadCollectionsAsync()
+    {
+        SetStatus("Loading collections...", "Загрузка коллекций...");
+
+        CreateDatabase(AllTracksTableName);
+        await WaitForDatabase();
+        var allTracks = await SQL.PlaylistStatic.GetTracksAsync(AllTracksTableName);
+        _allTracksCollection = new SQL.Playlist(new SQL.PlaylistInfo(AllTracksTableName, 0), allTracks ?? new List<(string name, string path, string created)>());
+
+        await WaitForDatabase();
+        var favourites = await SQL.PlaylistStatic.GetTracksAsync(FavouritesTableName);
+        _allTracksFavourite = new SQL.Playlist(new SQL.PlaylistInfo(FavouritesTableName, 0), favourites ?? new List<(string name, string path, string created)>());
+
+        await UniTask.WaitUntil(() => !SQL.PlaylistsInfo.isBusy);
+        await SQL.PlaylistsInfo.CreateTable();
+        var infos = await SQL.PlaylistsInfo.GetAllPlaylistsInfo() ?? new List<SQL.PlaylistInfo>();
+        ApplicationData.globalKaraokeLists.Clear();
+        foreach (var info in infos)
+        {
+            await WaitForDatabase();
+            var tracks = await SQL.PlaylistStatic.GetTracksAsync(info.Name);
+            ApplicationData.globalKaraokeLists.Add(new SQL.Playlist(info, tracks ?? new List<(string name, string path, string created)>()));
+        }
+
+        MarkCollectionLookupDirty();
+        RefreshCollectionTabs();
+        SelectCollection(_allTracksCollection);
+    }
+
+    private static UniTask WaitForDatabase() => UniTask.WaitUntil(() => !SQL.isBusy);
+
+    /// <summary>
+    /// Вкладки: все треки, избранное и каждая коллекция из PlaylistsInfo.
+    /// </summary>
+    public void RefreshCollectionTabs()
+    {
+        if (_collectionTabs == null) return;
+        _collectionTabs.Clear();
+        AddCollectionTab(_allTracksCollection, ApplicationData.ENGLISH ? "All tracks" : "Все треки");
+        AddCollectionTab(_allTracksFavourite, ApplicationData.ENGLISH ? "Favourites" : "Избранное");
+        foreach (var playlist in ApplicationData.globalKaraokeLists)
+            AddCollectionTab(playlist, playlist.playlistInfo.Name);
+    }
+
+    private void AddCollectionTab(SQL.Playlist playlist, string title)
+    {
+        if (playlist == null) return;
+        var tab = new UnityEngine.UIElements.Button { name = "tab-" + playlist.playlistInfo.Name, text = title };
+        tab.style.width = 160;
+        tab.clicked += () => SelectCollection(playlist);
+        _collectionTabs.Add(tab);
+    }
+
+    public void SelectCollection(SQL.Playlist playlist)
+    {
+        _currentCollection = playlist;
+        InitializeListViewCollection();
+    }
+
+    private void SetStatus(string english, string russian)
+    {
+        if (ApplicationData.StringInfo != null)
+            ApplicationData.StringInfo.text = ApplicationData.ENGLISH ? english : russian;
+    }
+
+    /// <summary>
+    /// Показывает текущую коллекцию через текущий поиск и сортировку.
+    /// </summary>
+    public void InitializeListViewCollection()
+    {
+        if (_listViewCollection == null) return;
+        SearchTracksAsync(_collectionSearchText, ++_collectionSearchVersion).Forget();
+    }
+
+    /// <summary>
+    /// Таблицы путей (web-коллекции, избранное) перестраиваются при следующем обращении.
+    /// </summary>
+    public void MarkCollectionLookupDirty()
+    {
+        _onlineCollectionLookupDirty = true;
+        _favouriteLookupDirty = true;
+    }
+
+    private void EnsureCollectionLookups()
+    {
+        if (_onlineCollectionLookupDirty)
+        {
+            _onlineCollectionNameByPath.Clear();
+            _downloadedOnlineCollectionNameByPath.Clear();
+            foreach (var playlist in ApplicationData.globalKaraokeLists)
+            {
+                if (playlist?.playlistInfo?.Type != 1 || playlist.list == null) continue;
+                foreach (var track in playlist.list)
+                {
+                    if (string.IsNullOrEmpty(track.path)) continue;
+                    _onlineCollectionNameByPath[track.path] = playlist.playlistInfo.Name;
+                    if (!IsWebPath(track.path))
+                        _downloadedOnlineCollectionNameByPath[track.path] = playlist.playlistInfo.Name;
+                }
+            }
+            _onlineCollectionLookupDirty = false;
+        }
+
+        if (_favouriteLookupDirty)
+        {
+            _favouritePathSet.Clear();
+            if (_allTracksFavourite?.list != null)
+                foreach (var track in _allTracksFavourite.list)
+                    if (!string.IsNullOrEmpty(track.path)) _favouritePathSet.Add(track.path);
+            _favouriteLookupDirty = false;
+        }
+    }
+
+    private VisualElement MakeCollectionItem()
+    {
+        var row = new VisualElement { name = "collection-item" };
+        row.style.flexDirection = FlexDirection.Row;
+        var columns = new[] { ("name-label", _collectionNameColumnWidth), ("source-label", _collectionSourceColumnWidth), ("type-label", _collectionTypeColumnWidth), ("online-label", _collectionOnlineColumnWidth), ("content-label", _collectionContentColumnWidth), ("favourite-label", _collectionFavouriteColumnWidth) };
+        foreach (var (labelName, width) in columns)
+        {
+            var label = new Label { name = labelName };
+            label.style.width = width;
+            label.style.whiteSpace = WhiteSpace.NoWrap;
+            label.style.overflow = Overflow.Hidden;
+            row.Add(label);
+        }
+        row.RegisterCallback<PointerDownEvent>(OnPointerDownEvent);
+        row.RegisterCallback<PointerMoveEvent>(OnPointerMove);
+        row.RegisterCallback<PointerUpEvent>(OnPointerUp);
+        row.RegisterCallback<PointerLeaveEvent>(OnPointerLeave);
+        _collectionRows.Add(row);
+        return row;
+    }
+
+    private void BindCollectionItem(VisualElement row, int index)
+    {
+        if (!(_listViewCollection.itemsSource is List<(string, string, string)> items) || index < 0 || index >= items.Count) return;
+        var (name, path, created) = items[index];
+        row.userData = (path, name, index, created);
+        EnsureCollectionLookups();
+
+        row.Q<Label>("name-label").text = name;
+        row.Q<Label>("source-label").text = GetTrackSourceName(path, _currentCollection?.playlistInfo?.Name, _currentCollection?.playlistInfo?.Type ?? 0, ApplicationData.globalKaraokeLists);
+        row.Q<Label>("type-label").text = GetTrackType(path);
+        row.Q<Label>("content-label").text = IsMp3WithVocalizeLyrics(path) ? "LRC" : "";
+        row.Q<Label>("favourite-label").text = _favouritePathSet.Contains(path ?? "") ? "★" : "☆";
+
+        var onlineLabel = row.Q<Label>("online-label");
+        _onlineCollectionNameByPath.TryGetValue(path ?? "", out string onlineName);
+        SetCollectionOnlineLabelStatus(onlineLabel, onlineName ?? "");
+        if (path != null && (_downloadProcessingPaths.Contains(path) || _neuroCreatorProcessingPaths.Contains(path)))
+            _collectionBusyRotationsByLabel[onlineLabel] = StartCoroutine(SmoothRotate(onlineLabel));
+    }
+
+    /// <summary>
+    /// Пишет состояние в столбец «онлайн» и останавливает вращение, если оно шло.
+    /// </summary>
+    private void SetCollectionOnlineLabelStatus(Label label, string status)
+    {
+        if (label == null) return;
+        if (_collectionBusyRotationsByLabel.TryGetValue(label, out var rotation))
+        {
+            if (rotation != null) StopCoroutine(rotation);
+            _collectionBusyRotationsByLabel.Remove(label);
+            SmootRotateStop(label);
+        }
+        label.text = status;
+    }
+
+    private string GetTrackType(string path)
+    {
+        if (string.IsNullOrEmpty(path)) return "";
+        if (!_trackTypeCacheByPath.TryGetValue(path, out var type))
+        {
+            type = Path.GetExtension(path).TrimStart('.').ToUpperInvariant();
+            _trackTypeCacheByPath[path] = type;
+        }
+        return type;
+    }
+
+    /// <summary>
+    /// Источник трека: открытая коллекция, если это не «все треки», иначе первая коллекция, где он есть.
+    /// </summary>
+    private static string GetTrackSourceName(string path, string currentName, int currentType, List<SQL.Playlist> collections)
+    {
+        if (!string.IsNullOrEmpty(currentName) && currentName != AllTracksTableName && currentName != FavouritesTableName)
+            return currentName;
+        if (collections != null)
+            foreach (var playlist in collections)
+                if (playlist?.list != null && playlist.list.Any(t => string.Equals(t.path, path, StringComparison.OrdinalIgnoreCase)))
+                    return playlist.playlistInfo.Name;
+        return ApplicationData.ENGLISH ? "All tracks" : "Все треки";
+    }
+
+    private static string FileStamp(string path)
+    {
+        try { return System.IO.File.GetLastWriteTimeUtc(path).Ticks.ToString(); }
+        catch { return ""; }
+    }
+
+    /// <summary>
+    /// Есть ли в mp3 текст с нашим заголовком; ответ кэшируется по пути и времени записи файла.
+    /// </summary>
+    private bool IsMp3WithVocalizeLyrics(string path)
+    {
+        if (string.IsNullOrEmpty(path) || !path.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase) || !System.IO.File.Exists(path))
+            return false;
+        string stamp = FileStamp(path);
+        if (_mp3VocalizeLyricsCacheByPath.TryGetValue(path, out bool cached) &&
+            _mp3VocalizeLyricsCacheStampByPath.TryGetValue(path, out string cachedStamp) && cachedStamp == stamp)
+            return cached;
+        bool has = false;
+        try
+        {
+            var file = TagLib.File.Create(path);
+            has = file.Tag != null && HasVocalizeLyricsHeader(file.Tag.Lyrics);
+        }
+        catch (Exception ex)
+        {
+            Debug.LogWarning($"Failed to read MP3 lyrics state from {path}: {ex.Message}");
+        }
+        SetMp3VocalizeLyricsCache(path, has);
+        return has;
+    }
+
+    private bool HasVocalizeLyricsHeader(string lyrics) => LrcLyrics.HasHeader(lyrics);
+
+    private void SetMp3VocalizeLyricsCache(string path, bool hasLyrics)
+    {
+        _mp3VocalizeLyricsCacheByPath[path] = hasLyrics;
+        _mp3VocalizeLyricsCacheStampByPath[path] = FileStamp(path);
+    }
+
+    private void InvalidateMp3VocalizeLyricsCache(string path)
+    {
+        _mp3VocalizeLyricsCacheByPath.Remove(path);
+        _mp3VocalizeLyricsCacheStampByPath.Remove(path);
+    }
+
+    /// <summary>
+    /// Перечитывает тег вне главного потока после записи и сообщает, есть ли в нём наш текст.
+    /// </summary>
+    private async UniTask<bool> RefreshMp3VocalizeLyricsStateAfterWrite(string path)
+    {
+        bool has = await UniTask.RunOnThreadPool(() =>
+        {
+            var file = TagLib.File.Create(path);
+            return file.Tag != null && LrcLyrics.HasHeader(file.Tag.Lyrics);
+        });
+        SetMp3VocalizeLyricsCache(path, has);
+        return has;
+    }
+
+    private void RefreshVisibleCollectionItemsForPath(string path)
+    {
+        foreach (var row in _collectionRows)
+            if (row.parent != null && IsItemStillBoundToPath(row, path))
+                BindCollectionItem(row, ((ValueTuple<string, string, int, string>)row.userData).Item3);
+    }
+
+    private static bool IsItemStillBoundToPath(VisualElement item, string path) =>
+        item?.userData is ValueTuple<string, string, int, string> data &&
+        string.Equals(data.Item1, path, StringComparison.OrdinalIgnoreCase);
+
+    private void UpdateCollectionHeaderTitles()
+    {
+        string[] titles = ApplicationData.ENGLISH
+            ? new[] { "Name", "Source", "Type", "Online", "Content", "★" }
+            : new[] { "Название", "Источник", "Тип", "Онлайн", "Содержимое", "★" };
+        for (int i = 0; i < _collectionHeaderLabels.Count; i++)
+        {
+            var column = (CollectionSortColumn)(i + 1);
+            string arrow = column == _collectionSortColumn ? (_collectionSortAscending ? " ▲" : " ▼") : "";
+            _collectionHeaderLabels[i].text = titles[i] + arrow;
+        }
+    }
+
+    private CollectionSortContext CaptureCollectionSortContext(CollectionSortColumn column)
+    {
+        EnsureCollectionLookups();
+        return new CollectionSortContext
+        {
+            CurrentCollectionName = _currentCollection?.playlistInfo?.Name,
+            CurrentCollectionType = _currentCollection?.playlistInfo?.Type ?? 0,
+            GlobalCollections = new List<SQL.Playlist>(ApplicationData.globalKaraokeLists),
+            FavouriteTracks = _allTracksFavourite?.list?.Select(t => (t.name, t.path, "")).ToList() ?? new List<(string Name, string Path, string Source)>(),
+            TrackTypeCacheSnapshot = new Dictionary<string, string>(_trackTypeCacheByPath, StringComparer.OrdinalIgnoreCase),
+            Mp3VocalizeLyricsCacheSnapshot = new Dictionary<string, bool>(_mp3VocalizeLyricsCacheByPath, StringComparer.OrdinalIgnoreCase),
+            DownloadedOnlineCollectionNameSnapshot = new Dictionary<string, string>(_onlineCollectionNameByPath, StringComparer.OrdinalIgnoreCase)
+        };
+    }
+
+    /// <summary>
+    /// Сортирует по выбранному столбцу (None сохраняет порядок, равные — по названию). Работает в пуле
+    /// потоков, поэтому берёт всё из снимка и не трогает объекты Unity.
+    /// </summary>
+    private static void SortCollectionListInPlace(List<(string, string, string)> list, CollectionSortColumn column, bool ascending, CollectionSortContext context)
+    {
+        if (column == CollectionSortColumn.None || list.Count < 2) return;
+        var favourites = new HashSet<string>(context.FavouriteTracks?.Select(t => t.Path) ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
+
+        string Key((string, string, string) track)
+        {
+            string path = track.Item2 ?? "";
+            switch (column)
+            {
+                case CollectionSortColumn.Source:
+                    return GetTrackSourceName(path, context.CurrentCollectionName, context.CurrentCollectionType, context.GlobalCollections);
+                case CollectionSortColumn.Type:
+                    return context.TrackTypeCacheSnapshot != null && context.TrackTypeCacheSnapshot.TryGetValue(path, out var type)
+                        ? type : Path.GetExtension(path).TrimStart('.').ToUpperInvariant();
+                case CollectionSortColumn.Online:
+                    return context.DownloadedOnlineCollectionNameSnapshot != null && context.DownloadedOnlineCollectionNameSnapshot.TryGetValue(path, out var online) ? online : "";
+                case CollectionSortColumn.Content:
+                    return context.Mp3VocalizeLyricsCacheSnapshot != null && context.Mp3VocalizeLyricsCacheSnapshot.TryGetValue(path, out var lrc) && lrc ? "LRC" : "";
+                case CollectionSortColumn.Favourite:
+                    return favourites.Contains(path) ? "★" : "";
+                default:
+                    return track.Item1 ?? "";
+            }
+        }
+
+        var keyed = list.Select(t => (key: Key(t), name: t.Item1 ?? "", track: t)).ToList();
+        var sorted = ascending
+            ? keyed.OrderBy(k => k.key, StringComparer.CurrentCultureIgnoreCase)
+            : keyed.OrderByDescending(k => k.key, StringComparer.CurrentCultureIgnoreCase);
+        var result = sorted.ThenBy(k => k.name, StringComparer.CurrentCultureIgnoreCase).Select(k => k.track).ToList();
+        list.Clear();
+        list.AddRange(result);
+    }
+
+    private (int version, string english, string russian) BeginCollectionFilterOperation(string english, string russian)
+    {
+        int version = ++_collectionFilterOperationVersion;
+        _isCollectionFilterOperationRunning = true;
+        SetStatus(english, russian);
+        Cursor.SetCursor(collectionWaitCursor, collectionWaitCursorHotspot, CursorMode.Auto);
+        return (version, english, russian);
+    }
+
+    /// <summary>
+    /// Завершает только последнюю начатую операцию: устаревшая не трогает строку состояния и курсор.
+    /// </summary>
+    private void CompleteCollectionFilterOperation((int version, string english, string russian) operation, string english, string russian)
+    {
+        if (operation.version != _collectionFilterOperationVersion) return;
+        _isCollectionFilterOperationRunning = false;
+        SetStatus(english, russian);
+        Cursor.SetCursor(null, Vector2.zero, CursorMode.Auto);
+    }
+
+    /* ОЧЕРЕДЬ И ЗАКАЗЫ */
+
+    public void ShowPlaylist()
+    {
+        _isListViewOrderInitialized = false;
+        _listViewPlaylist.itemsSource = _allTracksPlaylist;
+        _listViewPlaylist.Rebuild();
+    }
+
+    public void InitializeListViewOrder(bool scrollToLast)
+    {
+        _listViewPlaylist.itemsSource = _allTracksOrder;
+        _listViewPlaylist.Rebuild();
+        if (scrollToLast && _allTracksOrder.Count > 0)
+            _listViewPlaylist.ScrollToItem(_allTracksOrder.Count - 1);
+        _isListViewOrderInitialized = true;
+        InitUIToolkit.Instance.playlistOrderBtn.RemoveFromClassList("blink");
+    }
+
+    private VisualElement MakePlaylistItem()
+    {
+        var row = new VisualElement { name = "playlist-item" };
+        row.style.flexDirection = FlexDirection.Row;
+        var label = new Label { name = "name-label" };
+        label.style.flexGrow = 1;
+        row.Add(label);
+        row.RegisterCallback<PointerDownEvent>(OnPlaylistItemPointerDown);
+        row.RegisterCallback<PointerMoveEvent>(OnPlaylistItemPointerMove);
+        row.RegisterCallback<PointerUpEvent>(OnPlaylistItemPointerUp);
+        return row;
+    }
+
+    private void BindPlaylistItem(VisualElement row, int index)
+    {
+        if (!(_listViewPlaylist.itemsSource is List<(string name, string path, string created, string teamName)> items) || index < 0 || index >= items.Count) return;
+        var item = items[index];
+        row.userData = (item.path, item.name, index, item.created);
+        row.Q<Label>("name-label").text = $"{index + 1}. {item.name}" + (string.IsNullOrEmpty(item.teamName) ? "" : $" — {item.teamName}");
+    }
+
+    private void OnPlaylistItemPointerDown(PointerDownEvent evt)
+    {
+        if (!(evt.currentTarget is VisualElement itemRoot) || !(itemRoot.userData is ValueTuple<string, string, int, string> itemData)) return;
+        var (path, name, index, created) = itemData;
+        bool isQueue = _listViewPlaylist.itemsSource == _allTracksPlaylist;
+        _listViewPlaylist.selectedIndex = index;
+
+        if (evt.button == 1)
+        {
+            var screenPosition = PanelToScreenWithoutInverse(evt.position);
+            if (isQueue)
+                ShowContextMenuPlaylistItem(screenPosition, name, path, index, itemRoot);
+            else
+                ShowContextMenuOrderItem(screenPosition, name, path, index, _allTracksOrder[index].teamName);
+            evt.StopPropagation();
+            return;
+        }
+
+        // Перетаскивание меняет порядок только в очереди
+        if (evt.button == 0 && isQueue)
+        {
+            _playlistDragFromIndex = index;
+            _playlistDragStartPos = evt.position;
+            _playlistDraggedItem = itemRoot;
+            itemRoot.CaptureMouse();
+            evt.StopPropagation();
+        }
+    }
+
+    private void OnPlaylistItemPointerMove(PointerMoveEvent evt)
+    {
+        if (_playlistDraggedItem == null) return;
+        if (!_isPlaylistReorderDragging && Vector2.Distance(_playlistDragStartPos, evt.position) > 10f)
+            StartPlaylistReorderDrag(_playlistDraggedItem);
+        if (_isPlaylistReorderDragging)
+            UpdateDragGhostPosition(evt.position);
+    }
+
+    private void OnPlaylistItemPointerUp(PointerUpEvent evt)
+    {
+        if (_playlistDraggedItem == null) return;
+        if (_isPlaylistReorderDragging)
+            CompletePlaylistReorderDrag(evt);
+        ResetPlaylistReorderDrag();
+        evt.StopPropagation();
+    }
+
+    /* ДЕЙСТВИЯ С ТРЕКАМИ */
+
+    private bool IsWebPath(string path) => IsExportWebPath(path);
+
+    /// <summary>
+    /// Имя коллекции из globalKaraokeLists, в которой есть этот путь, иначе "".
+    /// </summary>
+    private string TeamName(string path)
+    {
+        foreach (var playlist in ApplicationData.globalKaraokeLists)
+            if (playlist?.list != null && playlist.list.Any(t => string.Equals(t.path, path, StringComparison.OrdinalIgnoreCase)))
+                return playlist.playlistInfo.Name;
+        return "";
+    }
+
+    private Dialog InitDialog(string kind, string title, string message)
+    {
+        var dialogObject = Instantiate(dialogPrefab, dialogTransform);
+        var dialog = dialogObject.GetComponent<Dialog>();
+        dialog.Setup(title, message);
+        ApplicationData.currentDialog = dialogObject;
+        return dialog;
+    }
+
+    /// <summary>
+    /// Добавляет трек в избранное или убирает его оттуда: таблица, список, звёздочка строки.
+    /// </summary>
+    private async void AddTrackToFavourite(string name, string path, VisualElement item)
+    {
+        bool remove = _allTracksFavourite.list.Any(t => string.Equals(t.path, path, StringComparison.OrdinalIgnoreCase));
+        if (remove)
+            _allTracksFavourite.list.RemoveAll(t => string.Equals(t.path, path, StringComparison.OrdinalIgnoreCase));
+        else
+            _allTracksFavourite.list.Add((name, path, null));
+        _favouriteLookupDirty = true;
+
+        if (IsItemStillBoundToPath(item, path))
+        {
+            var star = item.Q<Label>("favourite-label");
+            if (star != null) star.text = remove ? "☆" : "★";
+        }
+
+        await WaitForDatabase();
+        if (remove)
+            await SQL.PlaylistStatic.DeleteTrack(FavouritesTableName, path);
+        else
+            await SQL.PlaylistStatic.AddTracks(FavouritesTableName, name, path);
+
+        if (_currentCollection == _allTracksFavourite)
+            InitializeListViewCollection();
+    }
+
+    private void ShowWindow(string path)
+    {
+        OpenFolderAndSelectFile(path);
+    }
+
+    private void SendTeamTrackToStudio(string name)
+    {
+    }
+
+    private void DeleteTrack(string name, string path)
+    {
+    }
+
+    private UniTask<string> TrackCoverAsync(string path)
+    {
+        return UniTask.RunOnThreadPool(() => (string)null);
+    }
+
+    private void DownloadTrack(string path, UniTask<string> coverTask)
+    {
+    }
+
+    private async UniTask DownloadFileAsync(string url, string folder = null, bool overwrite = false, Action<float> progress = null)
+    {
+    }
+
+    public void OnDragDrop(List<string> files, Vector3 screenPosition)
+    {
     }
 }

@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// Holds a Text reference and performs no behaviour of its own.
+/// Hands its Text on as the status line, ApplicationData.StringInfo, when the scene starts.
 /// </summary>
 public class StringInfo : MonoBehaviour
 {
@@ -10,6 +10,6 @@ public class StringInfo : MonoBehaviour
 
     private void Start()
     {
-
+        ApplicationData.StringInfo = text;
     }
 }

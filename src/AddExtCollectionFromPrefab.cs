@@ -1,0 +1,12 @@
+using UnityEngine;
+
+public class AddExtCollectionFromPrefab : MonoBehaviour
+{
+    public void SetupForFTP()
+    {
+    }
+
+    public void SetupForHTTP()
+    {
+    }
+}

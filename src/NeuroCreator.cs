@@ -1,0 +1,15 @@
+using Cysharp.Threading.Tasks;
+
+public class NeuroCreator
+{
+    public string errorMessage;
+
+    public async UniTask SendFile(string path)
+    {
+    }
+
+    public string GetUserErrorMessage()
+    {
+        return errorMessage;
+    }
+}

@@ -1,0 +1,10 @@
+using UnityEngine;
+
+public class PlayLogManager
+{
+    public static PlayLogManager Instance { get; } = new PlayLogManager();
+
+    public void SendAllStatisticToServer()
+    {
+    }
+}

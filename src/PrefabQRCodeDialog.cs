@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public class PrefabQRCodeDialog : MonoBehaviour
+{
+    public void Initialize(string url)
+    {
+    }
+}

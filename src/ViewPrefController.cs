@@ -1,0 +1,12 @@
+using UnityEngine;
+
+public class ViewPrefController : MonoBehaviour
+{
+    public void ApplyGlowToAllTexts()
+    {
+    }
+
+    public void DisableGlowOnAllTexts()
+    {
+    }
+}
