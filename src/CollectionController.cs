@@ -844,7 +844,7 @@ public partial class CollectionController : MonoBehaviour
         menuRect.position = position;
 
         // Находим кнопки меню
-        Button[] buttons = menu.GetComponentsInChildren<Button>();
+        buttons = menu.GetComponentsInChildren<Button>();
         
         // The favourite state is matched by path only, so tracks with different names but the same
         // path count as one.
@@ -1499,18 +1499,24 @@ public partial class CollectionController : MonoBehaviour
         if (_mp3VocalizeLyricsCacheByPath.TryGetValue(path, out bool cached) &&
             _mp3VocalizeLyricsCacheStampByPath.TryGetValue(path, out string cachedStamp) && cachedStamp == stamp)
             return cached;
-        bool has = false;
+        bool has = ReadMp3LyricsHeader(path);
+        SetMp3VocalizeLyricsCache(path, has);
+        return has;
+    }
+
+    private static bool ReadMp3LyricsHeader(string path)
+    {
+        if (!path.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase) || !System.IO.File.Exists(path)) return false;
         try
         {
             var file = TagLib.File.Create(path);
-            has = file.Tag != null && HasVocalizeLyricsHeader(file.Tag.Lyrics);
+            return file.Tag != null && LrcLyrics.HasHeader(file.Tag.Lyrics);
         }
         catch (Exception ex)
         {
             Debug.LogWarning($"Failed to read MP3 lyrics state from {path}: {ex.Message}");
+            return false;
         }
-        SetMp3VocalizeLyricsCache(path, has);
-        return has;
     }
 
     private bool HasVocalizeLyricsHeader(string lyrics) => LrcLyrics.HasHeader(lyrics);
@@ -1532,11 +1538,7 @@ public partial class CollectionController : MonoBehaviour
     /// </summary>
     private async UniTask<bool> RefreshMp3VocalizeLyricsStateAfterWrite(string path)
     {
-        bool has = await UniTask.RunOnThreadPool(() =>
-        {
-            var file = TagLib.File.Create(path);
-            return file.Tag != null && LrcLyrics.HasHeader(file.Tag.Lyrics);
-        });
+        bool has = await UniTask.RunOnThreadPool(() => ReadMp3LyricsHeader(path));
         SetMp3VocalizeLyricsCache(path, has);
         return has;
     }
@@ -1602,7 +1604,10 @@ public partial class CollectionController : MonoBehaviour
                 case CollectionSortColumn.Online:
                     return context.DownloadedOnlineCollectionNameSnapshot != null && context.DownloadedOnlineCollectionNameSnapshot.TryGetValue(path, out var online) ? online : "";
                 case CollectionSortColumn.Content:
-                    return context.Mp3VocalizeLyricsCacheSnapshot != null && context.Mp3VocalizeLyricsCacheSnapshot.TryGetValue(path, out var lrc) && lrc ? "LRC" : "";
+                    // Треки, которых ещё не было на экране, читаются из тега здесь же
+                    if (context.Mp3VocalizeLyricsCacheSnapshot == null || !context.Mp3VocalizeLyricsCacheSnapshot.TryGetValue(path, out var lrc))
+                        lrc = ReadMp3LyricsHeader(path);
+                    return lrc ? "LRC" : "";
                 case CollectionSortColumn.Favourite:
                     return favourites.Contains(path) ? "★" : "";
                 default:
@@ -1741,7 +1746,7 @@ public partial class CollectionController : MonoBehaviour
         return "";
     }
 
-    private Dialog InitDialog(string kind, string title, string message)
+    public Dialog InitDialog(string kind, string title, string message)
     {
         var dialogObject = Instantiate(dialogPrefab, dialogTransform);
         var dialog = dialogObject.GetComponent<Dialog>();
@@ -1783,28 +1788,191 @@ public partial class CollectionController : MonoBehaviour
         OpenFolderAndSelectFile(path);
     }
 
+    /// <summary>
+    /// Заказ трека из контекстного меню: путь ищется по названию в текущей коллекции.
+    /// </summary>
     private void SendTeamTrackToStudio(string name)
     {
+        var track = _currentCollection.list.FirstOrDefault(t => t.name == name);
+        if (track.path == null) return;
+        AddToOrder(name, track.path, TeamName(track.path));
     }
 
-    private void DeleteTrack(string name, string path)
+    /// <summary>
+    /// Удаляет трек из таблицы текущей коллекции и из списка.
+    /// </summary>
+    private async void DeleteTrack(string name, string path)
     {
+        string tableName = _currentCollection.playlistInfo.Name;
+        RemoveTrack(name, path);
+        MarkCollectionLookupDirty();
+        await WaitForDatabase();
+        await SQL.PlaylistStatic.DeleteTrack(tableName, path);
     }
 
-    private UniTask<string> TrackCoverAsync(string path)
+    /// <summary>
+    /// Обложка трека: картинка из тега, иначе изображение с тем же именем рядом с файлом.
+    /// </summary>
+    private UniTask<(byte[] data, string extension)> TrackCoverAsync(string path)
     {
-        return UniTask.RunOnThreadPool(() => (string)null);
+        return UniTask.RunOnThreadPool(() =>
+        {
+            try
+            {
+                var picture = TagLib.File.Create(path).Tag.Pictures.FirstOrDefault();
+                if (picture != null)
+                    return (picture.Data.Data, picture.MimeType == "image/png" ? ".png" : ".jpg");
+            }
+            catch (Exception)
+            {
+                // Не медиафайл или файл без тега — ищем картинку рядом
+            }
+            foreach (var extension in new[] { ".jpg", ".jpeg", ".png" })
+            {
+                string image = Path.ChangeExtension(path, extension);
+                if (System.IO.File.Exists(image)) return (System.IO.File.ReadAllBytes(image), extension);
+            }
+            return ((byte[])null, (string)null);
+        });
     }
 
-    private void DownloadTrack(string path, UniTask<string> coverTask)
+    /// <summary>
+    /// Копирует трек с обложкой в выбранную папку; строка показывает вращение, пока идёт работа.
+    /// </summary>
+    private async void DownloadTrack(string path, UniTask<(byte[] data, string extension)> coverTask)
     {
+        _downloadProcessingPaths.Add(path);
+        RefreshVisibleCollectionItemsForPath(path);
+        try
+        {
+            string folder = await FilePickerQuAn.OpenFolderDialogAsync();
+            await UniTask.SwitchToMainThread();
+            if (string.IsNullOrWhiteSpace(folder))
+            {
+                SetStatus("Copy canceled", "Копирование отменено");
+                return;
+            }
+
+            var cover = await coverTask;
+            await UniTask.SwitchToThreadPool();
+            System.IO.File.Copy(path, Path.Combine(folder, Path.GetFileName(path)), true);
+            if (cover.data != null)
+                System.IO.File.WriteAllBytes(Path.Combine(folder, Path.GetFileNameWithoutExtension(path) + cover.extension), cover.data);
+            await UniTask.SwitchToMainThread();
+            SetStatus("Track copied to " + folder, "Трек скопирован в " + folder);
+        }
+        catch (Exception ex)
+        {
+            await UniTask.SwitchToMainThread();
+            SetStatus("Copy failed: " + ex.Message, "Ошибка копирования: " + ex.Message);
+        }
+        finally
+        {
+            _downloadProcessingPaths.Remove(path);
+            RefreshVisibleCollectionItemsForPath(path);
+        }
     }
 
+    /// <summary>
+    /// Скачивает файл в папку загрузок (или folder) через _activeRequest; уже скачанный файл берётся как есть,
+    /// если не overwrite. Итог — downloadedFilePath ("" при ошибке) или errorMessage.
+    /// </summary>
     private async UniTask DownloadFileAsync(string url, string folder = null, bool overwrite = false, Action<float> progress = null)
     {
+        downloadedFilePath = "";
+        errorMessage = "";
+        try
+        {
+            folder ??= Path.Combine(Application.persistentDataPath, "Downloads");
+            string filePath = Path.Combine(folder, Path.GetFileName(Uri.UnescapeDataString(new Uri(url).AbsolutePath)));
+            if (!overwrite && System.IO.File.Exists(filePath))
+            {
+                downloadedFilePath = filePath;
+                return;
+            }
+
+            _activeRequest = UnityEngine.Networking.UnityWebRequest.Get(url);
+            var operation = _activeRequest.SendWebRequest();
+            while (!operation.isDone)
+            {
+                progress?.Invoke(_activeRequest.downloadProgress);
+                await UniTask.Yield();
+            }
+
+            if (_activeRequest.result == UnityEngine.Networking.UnityWebRequest.Result.Success)
+            {
+                Directory.CreateDirectory(folder);
+                System.IO.File.WriteAllBytes(filePath, _activeRequest.downloadHandler.data);
+                downloadedFilePath = filePath;
+                progress?.Invoke(1f);
+            }
+            else
+            {
+                // Сервер сообщает причину в {"error": "..."}; без неё остаётся ошибка запроса
+                errorMessage = _activeRequest.error;
+                try
+                {
+                    var response = JsonUtility.FromJson<ErrorResponse>(_activeRequest.downloadHandler.text);
+                    if (!string.IsNullOrEmpty(response?.error)) errorMessage = response.error;
+                }
+                catch (ArgumentException) { }
+            }
+        }
+        catch (Exception ex)
+        {
+            errorMessage = ex.Message;
+        }
+        finally
+        {
+            _activeRequest?.Dispose();
+            _activeRequest = null;
+        }
     }
 
-    public void OnDragDrop(List<string> files, Vector3 screenPosition)
+    /// <summary>
+    /// Файлы и папки, брошенные на окно (точка от DragDropReceiver, начало сверху слева): над очередью
+    /// поддерживаемые треки идут в очередь, иначе — в текущую коллекцию и её таблицу.
+    /// </summary>
+    public async void OnDragDrop(List<string> files, Vector3 screenPosition)
     {
+        var paths = new List<string>();
+        foreach (var file in files)
+        {
+            if (Directory.Exists(file))
+                paths.AddRange(FindAllKfnFiles(file));
+            else if (System.IO.File.Exists(file) && DroppableExtensions.Contains(Path.GetExtension(file).ToLowerInvariant()) && !Path.GetFileName(file).StartsWith("._"))
+                paths.Add(Path.GetFullPath(file));
+        }
+        if (paths.Count == 0) return;
+
+        if (_listViewPlaylist.worldBound.Contains(ScreenToPanel(screenPosition)))
+        {
+            foreach (var path in paths)
+                AddToPlaylist(Path.GetFileNameWithoutExtension(path), path, null);
+            return;
+        }
+
+        var collection = _currentCollection;
+        string tableName = collection.playlistInfo.Name;
+        collection.AddTracks(paths);
+        await WaitForDatabase();
+        await SQL.PlaylistStatic.AddTracks(tableName, paths);
+        if (tableName == AllTracksTableName)
+        {
+            await RemoveDuplicatePathsAsync(tableName);
+            await UniTask.SwitchToMainThread();
+            await WaitForDatabase();
+            var stored = await SQL.PlaylistStatic.GetTracksAsync(tableName);
+            if (stored != null)
+            {
+                collection.list.Clear();
+                collection.list.AddRange(stored);
+            }
+        }
+        MarkCollectionLookupDirty();
+        if (_currentCollection == collection)
+            InitializeListViewCollection();
     }
+
+    private static readonly string[] DroppableExtensions = { ".kfn", ".vkz", ".cdg", ".mp4", ".lrc", ".mp3" };
 }

@@ -166,7 +166,7 @@ public class PlaylistTests : TestBase
         await playlist.InitializePlaylistAsync();
 
         Assert.Single(await PS.GetTracksAsync("Mine"));
-        Assert.Single((await SQL.PlaylistsInfo.GetAllPlaylistsInfo()).Where(p => p.Name == "Mine"));
+        Assert.Single(await SQL.PlaylistsInfo.GetAllPlaylistsInfo(), p => p.Name == "Mine");
     }
 
     [Fact]

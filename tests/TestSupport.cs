@@ -52,6 +52,41 @@ public abstract class TestBase : IDisposable
         return path;
     }
 
+    /// <summary>A short silent MPEG-1 Layer III file, with a lyrics tag when given.</summary>
+    protected string NewMp3(string relativePath, string lyrics = null)
+    {
+        string path = Path.Combine(DataDir, relativePath);
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        var frame = new byte[417];
+        frame[0] = 0xFF; frame[1] = 0xFB; frame[2] = 0x90; frame[3] = 0x00;
+        using (var stream = File.Create(path))
+            for (int i = 0; i < 20; i++) stream.Write(frame, 0, frame.Length);
+        if (lyrics != null)
+        {
+            var file = TagLib.File.Create(path);
+            file.Tag.Lyrics = lyrics;
+            file.Save();
+        }
+        return path;
+    }
+
+    /// <summary>The paths stored in a table of the track database, read directly.</summary>
+    protected string[] StoredPaths(string table)
+    {
+        using var connection = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + DataDir + "/Database.db");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = $"SELECT path FROM [{table}] ORDER BY name";
+        var paths = new System.Collections.Generic.List<string>();
+        try
+        {
+            using var reader = command.ExecuteReader();
+            while (reader.Read()) paths.Add(reader.GetString(0));
+        }
+        catch (Microsoft.Data.Sqlite.SqliteException) { }
+        return paths.ToArray();
+    }
+
     /// <summary>Runs frames until the task ends and returns its result.</summary>
     protected static T Await<T>(UniTask<T> task)
     {

@@ -147,6 +147,8 @@ namespace UnityEngine.EventSystems
         public Vector2 scrollDelta;
         public float clickTime;
         public int clickCount;
+        /// <summary>The display the pointer is on; the host's pointer is on the main one.</summary>
+        public int displayIndex { get; set; }
         public bool useDragThreshold = true;
         public bool dragging;
         public InputButton button;

@@ -242,6 +242,8 @@ namespace UnityEngine.UI
             var canvas = Canvas;
             if (canvas == null || !canvas.isActiveAndEnabled) return;
             var root = canvas.rootCanvas;
+            // As Unity: an overlay canvas takes only events on the display it is shown on
+            if (root.targetDisplay != eventData.displayIndex) return;
             var all = root.GetComponentsInChildren<Graphic>(false);
             var hits = new List<(Graphic g, int depth)>();
             for (int depth = 0; depth < all.Length; depth++)

@@ -1,0 +1,223 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using StandIn;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+
+public class TrackActionsTests : CollectionTestBase
+{
+    /// <summary>Standard input that answers the file dialog only when the test says so.</summary>
+    private sealed class DialogAnswers : TextReader
+    {
+        public readonly BlockingCollection<string> Lines = new BlockingCollection<string>();
+        public override string ReadLine() => Lines.Take();
+    }
+
+    private readonly TextReader originalInput = Console.In;
+
+    public override void Dispose()
+    {
+        Console.SetIn(originalInput);
+        base.Dispose();
+    }
+
+    private void OpenMenu(int row) => Host.PointerDown(Center(Row(CollectionList, row)), 1);
+
+    private static Dialog OpenDialog => Scene.DialogLayer.GetComponentsInChildren<Dialog>().LastOrDefault();
+    private static string DialogText => OpenDialog?.GetComponentsInChildren<TMP_Text>().Skip(1).First().text;
+
+    [Fact]
+    public void ShowInFolder_RunsTheFileManager_OrSaysTheFileIsMissing()
+    {
+        string song = NewFile("m/song.kfn");
+        string bin = NewFolder("bin");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$@\" > {DataDir}/opened.txt\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        string path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            LoadScene(("song", song, null), ("gone", DataDir + "/m/gone.kfn", null));
+            OpenMenu(1);
+            ClickMenuButton(0);
+            Until(() => File.Exists(DataDir + "/opened.txt"), "the file manager runs");
+            Assert.Equal(Path.GetDirectoryName(song), File.ReadAllText(DataDir + "/opened.txt").Trim());
+
+            OpenMenu(0);
+            ClickMenuButton(0);
+            Assert.Equal("File not found", DialogText);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
+
+    [Fact]
+    public void Order_AsksThenOrdersLocalTracks_WithTheirCollectionAsTeam()
+    {
+        Await(SQL.PlaylistsInfo.AddPlaylistInfo("Team", 2, null, DataDir, null, null));
+        Await(SQL.PlaylistStatic.CreateTable("Team", new List<(string, string, string)> { ("local", "/m/local.kfn", null) }));
+        LoadScene(("local", "/m/local.kfn", null), ("web", "http://h/web.kfn", null));
+
+        OpenMenu(0);
+        ClickMenuButton(1);
+        Click(OpenDialog.okButton.gameObject);
+        Assert.Equal(new[] { ("local", "/m/local.kfn", "Team") }, Controller._allTracksOrder.Select(t => (t.name, t.path, t.teamName)));
+
+        OpenMenu(1);
+        ClickMenuButton(1);
+        Assert.Equal("This is a queue function only for track tracks.", DialogText);
+        Click(OpenDialog.okButton.gameObject);
+        Assert.Single(Controller._allTracksOrder);
+    }
+
+    [Fact]
+    public void Favourite_FromTheMenu_PersistsAcrossARestart()
+    {
+        LoadScene(("song", "/m/song.kfn", null));
+        OpenMenu(0);
+        Assert.Equal("Add to favourites", MenuButtons[2].GetComponentInChildren<TMP_Text>().text);
+        ClickMenuButton(2);
+        Assert.Equal("★", Row(CollectionList, 0).Q<Label>("favourite-label").text);
+        Until(() => StoredPaths("Favourites").Length == 1, "the favourite is stored");
+
+        Restart(1);
+        Assert.Equal("★", Row(CollectionList, 0).Q<Label>("favourite-label").text);
+        OpenMenu(0);
+        Assert.Equal("Remove from favourites", MenuButtons[2].GetComponentInChildren<TMP_Text>().text);
+    }
+
+    [Fact]
+    public void Delete_AfterConfirmation_RemovesFromTableAndList()
+    {
+        LoadScene(("a", "/m/a.kfn", null), ("b", "/m/b.kfn", null));
+        OpenMenu(1);
+        ClickMenuButton(3);
+        Click(OpenDialog.cancelButton.gameObject);
+        Assert.Equal(2, CollectionList.itemsSource.Count);
+
+        OpenMenu(1);
+        ClickMenuButton(3);
+        Assert.Equal("Confirm deletion b?", DialogText);
+        Click(OpenDialog.okButton.gameObject);
+        Assert.Equal(new[] { "a" }, Shown(CollectionList));
+        Assert.Equal(0, CollectionList.selectedIndex);
+        Until(() => StoredPaths("Tracks").SequenceEqual(new[] { "/m/a.kfn" }), "the track leaves its table");
+    }
+
+    [Fact]
+    public void TrackInfo_ShowsCollectionDateSizeDurationAndTags()
+    {
+        string song = NewMp3("m/song.mp3");
+        var file = TagLib.File.Create(song);
+        file.Tag.Title = "A Title";
+        file.Tag.Performers = new[] { "Singer" };
+        file.Save();
+        LoadScene(("song", song, "2024-05-01 10:00:00"), ("web", "http://h/web.kfn", null));
+
+        OpenMenu(0);
+        ClickMenuButton(4);
+        Until(() => DialogText?.Contains("Duration") == true, "the info dialog opens");
+        Assert.Equal(new[] { "Collection: All tracks", "Date: 2024-05-01 10:00:00", $"Size: {new FileInfo(song).Length / 1024.0:0.#} KB", "Duration: 00:00", "Title: A Title", "Artist: Singer" },
+            DialogText.Split('\n'));
+
+        OpenMenu(1);
+        ClickMenuButton(4);
+        Assert.Equal("This is a track metadata panel only for track tracks.", DialogText);
+    }
+
+    [Fact]
+    public void CopyWithCover_PutsTrackAndCoverInThePickedFolder_WithTheBusyRotatorMeanwhile()
+    {
+        string song = NewFile("m/song.kfn", "karaoke");
+        NewFile("m/song.jpg", "cover");
+        string target = NewFolder("copy");
+        var answers = new DialogAnswers();
+        Console.SetIn(answers);
+        LoadScene(("song", song, null));
+
+        OpenMenu(0);
+        ClickMenuButton(5);
+        Assert.NotNull(Row(CollectionList, 0).Q<Label>("busy-rotator"));
+        answers.Lines.Add(target);
+        Until(() => Scene.StatusText.text.StartsWith("Track copied"), "the copy ends");
+        Assert.Equal("karaoke", File.ReadAllText(Path.Combine(target, "song.kfn")));
+        Assert.Equal("cover", File.ReadAllText(Path.Combine(target, "song.jpg")));
+        Assert.Null(Row(CollectionList, 0).Q<Label>("busy-rotator"));
+
+        OpenMenu(0);
+        ClickMenuButton(5);
+        answers.Lines.Add("");
+        Until(() => Scene.StatusText.text == "Copy canceled", "the copy is canceled");
+        Assert.Equal(2, Directory.GetFiles(target).Length);
+    }
+
+    [Fact]
+    public void QrCode_OfAWebTrack_HoldsItsUrl()
+    {
+        LoadScene(("web", "http://h/web.kfn", null));
+        OpenMenu(0);
+        ClickMenuButton(6);
+        var texture = (Texture2D)Scene.DialogLayer.GetComponentInChildren<PrefabQRCodeDialog>().GetComponentInChildren<UnityEngine.UI.RawImage>().texture;
+
+        var modules = new QRCoder.QRCodeGenerator().CreateQrCode("http://h/web.kfn", QRCoder.QRCodeGenerator.ECCLevel.Q).ModuleMatrix;
+        int scale = texture.width / modules.Count;
+        for (int y = 0; y < modules.Count; y++)
+            for (int x = 0; x < modules.Count; x++)
+                Assert.Equal(modules[y][x], texture.GetPixel(x * scale + scale / 2, texture.height - 1 - (y * scale + scale / 2)) == Color.black);
+    }
+
+    [Fact]
+    public void LyricsButton_ShowsTheLrcState_AndOpensTheEditor()
+    {
+        string song = NewMp3("m/song.mp3", LrcLyrics.Header + "\n[00:01.00]<00:01.00>la<00:02.00>");
+        LoadScene(("song", song, null), ("plain", "/m/plain.kfn", null));
+        Assert.Equal("LRC", Row(CollectionList, Shown(CollectionList).IndexOf("song")).Q<Label>("content-label").text);
+
+        OpenMenu(Shown(CollectionList).IndexOf("plain"));
+        Assert.False(MenuButtons[8].gameObject.activeSelf);
+        UnityEngine.Object.Destroy(MenuButtons[0].transform.parent.gameObject);
+        Host.Frame();
+
+        OpenMenu(Shown(CollectionList).IndexOf("song"));
+        Assert.Equal("Clear LRC", MenuButtons[8].GetComponentInChildren<TextMeshProUGUI>().text);
+        ClickMenuButton(8);
+        Assert.NotNull(UnityEngine.Object.FindObjectOfType<Vocalize.PackageEditor.VocalizePackageEditor>(false));
+    }
+
+    [Fact]
+    public void DroppedFilesAndFolders_GoToTheCollectionOrTheQueue()
+    {
+        string existing = NewFile("m/a.kfn");
+        NewFile("drop/b.mp3");
+        NewFile("drop/sub/c.lrc");
+        string note = NewFile("notes.txt");
+        LoadScene(("a", existing, null));
+        Host.RunFrames(15);
+
+        Host.DropFiles(new List<string> { existing, DataDir + "/drop", note }, new Vector2(300, 500));
+        Until(() => CollectionList.itemsSource.Count == 3, "the dropped tracks are added");
+        Assert.Equal(new[] { "a", "b.mp3", "c.lrc" }, Shown(CollectionList).OrderBy(n => n));
+        Until(() => StoredPaths("Tracks").Length == 3, "the table holds each path once");
+
+        Host.DropFiles(new List<string> { existing, note }, new Vector2(1500, 1080 - 500));
+        Host.Frame();
+        Assert.Equal(new[] { "a" }, Queue);
+    }
+
+    [Fact]
+    public void UiElementsUnderAPoint_AreFrontMostFirst()
+    {
+        LoadScene();
+        var dialog = Controller.InitDialog("information", "title", "text");
+        var ok = dialog.okButton.gameObject;
+        var hits = CollectionController.GetUIElementsUnderPosition(ok.transform.position);
+        Assert.Equal(new[] { ok, dialog.gameObject }, hits.Take(2));
+    }
+}
