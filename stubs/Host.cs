@@ -48,6 +48,7 @@ namespace StandIn
             OpenedUrls.Clear();
             LoopRunning = false;
             MainThreadId = -1;
+            if (SynchronizationContext.Current == context) SynchronizationContext.SetSynchronizationContext(null);
             Time.Reset();
             Input.Reset();
             Screen.Reset();
@@ -61,48 +62,42 @@ namespace StandIn
         /// <summary>One pass of the player loop: Start, Update, continuations, coroutines, then the end-of-frame destroys.</summary>
         public static void Frame()
         {
-            var previous = SynchronizationContext.Current;
+            // The thread that runs frames is the main thread: script code called on it (input, tests)
+            // continues there, as under Unity's synchronization context.
             SynchronizationContext.SetSynchronizationContext(context);
             MainThreadId = Thread.CurrentThread.ManagedThreadId;
             LoopRunning = true;
-            try
+            Time.Advance();
+            Input.BeginFrame();
+            foreach (var b in behaviours.ToList())
             {
-                Time.Advance();
-                Input.BeginFrame();
-                foreach (var b in behaviours.ToList())
+                if (b.destroyed || b.started || !b.awoken || !b.isActiveAndEnabled) continue;
+                b.started = true;
+                var start = FindMessage(b.GetType(), "Start");
+                if (start == null) continue;
+                try
                 {
-                    if (b.destroyed || b.started || !b.awoken || !b.isActiveAndEnabled) continue;
-                    b.started = true;
-                    var start = FindMessage(b.GetType(), "Start");
-                    if (start == null) continue;
-                    try
-                    {
-                        var result = start.Invoke(b, null);
-                        if (result is System.Collections.IEnumerator routine) ((MonoBehaviour)b).StartCoroutine(routine);
-                    }
-                    catch (TargetInvocationException ex) { ReportException(ex.InnerException); }
+                    var result = start.Invoke(b, null);
+                    if (result is System.Collections.IEnumerator routine) ((MonoBehaviour)b).StartCoroutine(routine);
                 }
-                foreach (var b in behaviours.ToList())
-                    if (!b.destroyed && b.started && b.isActiveAndEnabled) SendMessage(b, "Update");
-                RunMainThreadQueue();
-                foreach (var check in everyFrame.ToList())
-                {
-                    bool done;
-                    try { done = check(); }
-                    catch (Exception ex) { ReportException(ex); done = true; }
-                    if (done) everyFrame.Remove(check);
-                }
-                foreach (var mb in behaviours.OfType<MonoBehaviour>().ToList())
-                    if (!mb.destroyed && mb.isActiveAndEnabled)
-                        foreach (var co in mb.coroutines.ToList()) co.Step();
-                foreach (var obj in pendingDestroy.ToList()) DestroyNow(obj);
-                pendingDestroy.Clear();
-                Input.EndFrame();
+                catch (TargetInvocationException ex) { ReportException(ex.InnerException); }
             }
-            finally
+            foreach (var b in behaviours.ToList())
+                if (!b.destroyed && b.started && b.isActiveAndEnabled) SendMessage(b, "Update");
+            RunMainThreadQueue();
+            foreach (var check in everyFrame.ToList())
             {
-                SynchronizationContext.SetSynchronizationContext(previous);
+                bool done;
+                try { done = check(); }
+                catch (Exception ex) { ReportException(ex); done = true; }
+                if (done) everyFrame.Remove(check);
             }
+            foreach (var mb in behaviours.OfType<MonoBehaviour>().ToList())
+                if (!mb.destroyed && mb.isActiveAndEnabled)
+                    foreach (var co in mb.coroutines.ToList()) co.Step();
+            foreach (var obj in pendingDestroy.ToList()) DestroyNow(obj);
+            pendingDestroy.Clear();
+            Input.EndFrame();
         }
 
         public static void RunFrames(int count)
