@@ -9,8 +9,8 @@ using KaraokeSyllable = KARAOKECONTROLLER.KaraokeSyllable;
 
 /// <summary>
 /// Enhanced LRC: "[mm:ss.xx]" before each line, "&lt;mm:ss.xx&gt;" before each syllable and once more after
-/// the last one for its end. Times are kept in centiseconds. One parser and one writer serve the karaoke
-/// controller and the editor. In an mp3 the lyrics tag holds the same text after the program's header line.
+/// the last one (and after one followed by a pause) for its end. Times are kept in centiseconds. One parser
+/// and one writer serve the karaoke controller and the editor. In an mp3 the lyrics tag holds the same text after the program's header line.
 /// </summary>
 public static class LrcLyrics
 {
@@ -110,10 +110,14 @@ public static class LrcLyrics
         foreach (var line in lines)
         {
             sb.Append('[').Append(FormatCs(line.StartCs)).Append(']');
-            foreach (var syllable in line.Syllables)
+            for (int i = 0; i < line.Syllables.Count; i++)
+            {
+                var syllable = line.Syllables[i];
                 sb.Append('<').Append(FormatCs(syllable.StartCs)).Append('>').Append(syllable.Text);
-            if (line.Syllables.Count > 0)
-                sb.Append('<').Append(FormatCs(line.Syllables[line.Syllables.Count - 1].EndCs)).Append('>');
+                // Пустая метка закрывает последний слог и слог перед паузой
+                if (i + 1 == line.Syllables.Count || syllable.EndCs < line.Syllables[i + 1].StartCs)
+                    sb.Append('<').Append(FormatCs(syllable.EndCs)).Append('>');
+            }
             sb.Append('\n');
         }
         return sb.ToString();

@@ -80,7 +80,7 @@ namespace StandIn
         private static System.Collections.Concurrent.BlockingCollection<string> inputLines;
 
         /// <summary>True once standard input has ended (after StartInputPump).</summary>
-        public static bool InputEnded => inputLines != null && inputLines.IsCompleted;
+        public static bool InputEnded => inputLines != null && inputLines.IsAddingCompleted;
 
         /// <summary>Reads standard input on a thread of its own, so the player loop goes on while dialogs wait for a line.</summary>
         public static void StartInputPump()

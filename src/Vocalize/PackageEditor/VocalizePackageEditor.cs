@@ -143,7 +143,7 @@ public partial class VocalizePackageEditor : MonoBehaviour
                 Camera cam = eventData.pressEventCamera != null
                     ? eventData.pressEventCamera
                     : eventData.enterEventCamera;
-                if (RectTransformUtility.ScreenPointToLocalPointInRectangle(rect, eventData.position, cam, out localPointer))
+                if (RectTransformUtility.ScreenPointToLocalPointInRectangle(rect, eventData.pressPosition, cam, out localPointer))
                 {
                     // Local x is measured from the pivot and clamped to 0..width. With a left
                     // pivot, grabbing 30 px into a 100 px block gives 30.
