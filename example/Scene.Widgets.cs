@@ -67,6 +67,22 @@ public static partial class Scene
         LanguageLabel.text = "Язык интерфейса: русский";
         Localize(language, "Interface language: English");
 
+        // Кнопки вкладки коллекций, как их связывает инспектор
+        var collections = Tabs[1].gameObject;
+        (string ru, string en, UnityEngine.Events.UnityAction action)[] actions =
+        {
+            ("Добавить web-коллекцию", "Add web collection", Collection.AddExtHttp),
+            ("Добавить SFTP-коллекцию", "Add SFTP collection", Collection.AddExtFtp),
+            ("Обновить коллекции", "Update collections", Collection.RefreshAllExternalPlaylists),
+            ("Экспорт базы в CSV", "Export base to CSV", Collection.ExportAllMusicBaseToCsv)
+        };
+        for (int i = 0; i < actions.Length; i++)
+        {
+            var button = UiButton(collections, "CollectionAction" + i, actions[i].ru, new Vector2(0f, 300f - i * 60f));
+            Localize(button.gameObject, actions[i].en);
+            button.onClick.AddListener(actions[i].action);
+        }
+
         var about = Tabs[2].gameObject;
         SiteUrl = Tmp(about, "SiteUrl", "https://example.com/karaoke", new Vector2(0f, 300f), new Vector2(600f, 40f));
         SiteUrl.gameObject.AddComponent<ClickTMPToOpenURL>();

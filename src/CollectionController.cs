@@ -1132,6 +1132,7 @@ public partial class CollectionController : MonoBehaviour
     private const string BusyRotatorLabelName = "busy-rotator";
     private const float DoubleClickTime = 0.3f;
     private const float CollectionItemHeight = 28f;
+    public static readonly string[] SupportedTrackExtensions = { ".kfn", ".vkz", ".cdg", ".mp4", ".lrc", ".mp3" };
 
     [SerializeField] private GameObject dialogPrefab;
     [SerializeField] private GameObject contextMenuPrefab;
@@ -1940,7 +1941,7 @@ public partial class CollectionController : MonoBehaviour
         {
             if (Directory.Exists(file))
                 paths.AddRange(FindAllKfnFiles(file));
-            else if (System.IO.File.Exists(file) && DroppableExtensions.Contains(Path.GetExtension(file).ToLowerInvariant()) && !Path.GetFileName(file).StartsWith("._"))
+            else if (System.IO.File.Exists(file) && SupportedTrackExtensions.Contains(Path.GetExtension(file).ToLowerInvariant()) && !Path.GetFileName(file).StartsWith("._"))
                 paths.Add(Path.GetFullPath(file));
         }
         if (paths.Count == 0) return;
@@ -1973,6 +1974,4 @@ public partial class CollectionController : MonoBehaviour
         if (_currentCollection == collection)
             InitializeListViewCollection();
     }
-
-    private static readonly string[] DroppableExtensions = { ".kfn", ".vkz", ".cdg", ".mp4", ".lrc", ".mp3" };
 }
