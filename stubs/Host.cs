@@ -117,13 +117,6 @@ namespace StandIn
             return false;
         }
 
-        /// <summary>Runs frames until the task ends, then returns its result.</summary>
-        public static void RunUntilDone(System.Threading.Tasks.Task task, int maxFrames = 3000)
-        {
-            RunUntil(() => task.IsCompleted, maxFrames);
-            task.GetAwaiter().GetResult();
-        }
-
         /// <summary>Queues work for the main thread; it runs in the next frame.</summary>
         public static void Post(Action action) => mainThreadQueue.Enqueue(action);
 
@@ -220,7 +213,6 @@ namespace StandIn
         // ---- input of the next frame ----
         public static void KeyDown(KeyCode key) => Input.pendingKeys.Add(key);
         public static void MouseButtonUp(int button) => Input.pendingButtonsUp.Add(button);
-        public static void MouseButtonDown(int button) => Input.pendingButtonsDown.Add(button);
         public static void MousePosition(Vector2 position) => Input.mousePosition = position;
         public static void SetDisplayCount(int count) => Display.SetCount(count);
         public static void SetScreenSize(int width, int height) => Screen.SetResolution(width, height, Screen.fullScreenMode);

@@ -1,8 +1,8 @@
 // Replacement for the Mono.Data.Sqlite plug-in: its classes hand on to Microsoft.Data.Sqlite, mapping "URI=file:PATH", "Timeout=N", Add(name, DbType) and null values.
 using System;
-using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Linq;
 using System.Threading.Tasks;
 using Ms = Microsoft.Data.Sqlite;
 
@@ -18,35 +18,22 @@ namespace Mono.Data.Sqlite
         }
 
         /// <summary>"URI=file:/a/b.db;Timeout=300" becomes "Data Source=/a/b.db;Default Timeout=300".</summary>
-        internal static string MapConnectionString(string connectionString)
+        private static string MapConnectionString(string connectionString) => string.Join(";", connectionString.Split(';', StringSplitOptions.RemoveEmptyEntries).Select(raw =>
         {
-            var parts = new List<string>();
-            foreach (var raw in connectionString.Split(';', StringSplitOptions.RemoveEmptyEntries))
+            int eq = raw.IndexOf('=');
+            string key = eq < 0 ? raw.Trim() : raw[..eq].Trim(), value = eq < 0 ? "" : raw[(eq + 1)..].Trim();
+            return key.ToLowerInvariant() switch
             {
-                int eq = raw.IndexOf('=');
-                string key = eq < 0 ? raw.Trim() : raw.Substring(0, eq).Trim();
-                string value = eq < 0 ? "" : raw.Substring(eq + 1).Trim();
-                switch (key.ToLowerInvariant())
-                {
-                    case "uri":
-                        parts.Add("Data Source=" + (value.StartsWith("file:", StringComparison.OrdinalIgnoreCase) ? value.Substring(5) : value));
-                        break;
-                    case "timeout":
-                        parts.Add("Default Timeout=" + value);
-                        break;
-                    default:
-                        parts.Add(raw);
-                        break;
-                }
-            }
-            return string.Join(";", parts);
-        }
+                "uri" => "Data Source=" + (value.StartsWith("file:", StringComparison.OrdinalIgnoreCase) ? value[5..] : value),
+                "timeout" => "Default Timeout=" + value,
+                _ => raw,
+            };
+        }));
 
         public void Open() => inner.Open();
         public Task OpenAsync() => inner.OpenAsync();
         public SqliteCommand CreateCommand() => new SqliteCommand(inner.CreateCommand());
         public SqliteTransaction BeginTransaction() => new SqliteTransaction(inner.BeginTransaction());
-        public void Close() => inner.Close();
         public void Dispose() => inner.Dispose();
     }
 
@@ -62,7 +49,6 @@ namespace Mono.Data.Sqlite
     public class SqliteCommand : IDisposable
     {
         private readonly Ms.SqliteCommand inner;
-        private SqliteTransaction transaction;
 
         internal SqliteCommand(Ms.SqliteCommand inner)
         {
@@ -73,11 +59,7 @@ namespace Mono.Data.Sqlite
         public string CommandText { get => inner.CommandText; set => inner.CommandText = value; }
         public SqliteParameterCollection Parameters { get; }
 
-        public SqliteTransaction Transaction
-        {
-            get => transaction;
-            set { transaction = value; inner.Transaction = value?.inner; }
-        }
+        public SqliteTransaction Transaction { set => inner.Transaction = value?.inner; }
 
         /// <summary>Mono's provider binds a null value as NULL; Microsoft's needs DBNull.</summary>
         private Ms.SqliteCommand Prepared()
@@ -91,7 +73,6 @@ namespace Mono.Data.Sqlite
         public Task<int> ExecuteNonQueryAsync() => Prepared().ExecuteNonQueryAsync();
         public Task<object> ExecuteScalarAsync() => Prepared().ExecuteScalarAsync();
         public async Task<DbDataReader> ExecuteReaderAsync() => await Prepared().ExecuteReaderAsync();
-        public DbDataReader ExecuteReader() => Prepared().ExecuteReader();
         public void Dispose() => inner.Dispose();
     }
 
@@ -105,22 +86,13 @@ namespace Mono.Data.Sqlite
         public Ms.SqliteParameter Add(string parameterName, DbType type) => inner.Add(parameterName, ToSqliteType(type));
 
         public void Clear() => inner.Clear();
-        public int Count => inner.Count;
 
-        private static Ms.SqliteType ToSqliteType(DbType type)
+        private static Ms.SqliteType ToSqliteType(DbType type) => type switch
         {
-            switch (type)
-            {
-                case DbType.Boolean: case DbType.Byte: case DbType.SByte: case DbType.Int16: case DbType.Int32:
-                case DbType.Int64: case DbType.UInt16: case DbType.UInt32: case DbType.UInt64:
-                    return Ms.SqliteType.Integer;
-                case DbType.Single: case DbType.Double: case DbType.Decimal: case DbType.Currency:
-                    return Ms.SqliteType.Real;
-                case DbType.Binary:
-                    return Ms.SqliteType.Blob;
-                default:
-                    return Ms.SqliteType.Text;
-            }
-        }
+            DbType.Boolean or DbType.Byte or DbType.SByte or DbType.Int16 or DbType.Int32 or DbType.Int64 or DbType.UInt16 or DbType.UInt32 or DbType.UInt64 => Ms.SqliteType.Integer,
+            DbType.Single or DbType.Double or DbType.Decimal or DbType.Currency => Ms.SqliteType.Real,
+            DbType.Binary => Ms.SqliteType.Blob,
+            _ => Ms.SqliteType.Text,
+        };
     }
 }

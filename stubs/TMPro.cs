@@ -33,76 +33,46 @@ namespace TMPro
         /// <summary>The default font asset new text components get, as TMP Settings give LiberationSans SDF.</summary>
         internal static TMP_FontAsset Default => defaultFont ??= new TMP_FontAsset { name = "LiberationSans SDF", material = new Material { name = "LiberationSans SDF Material" } };
 
-        public Font sourceFontFile { get; private set; }
         public Material material { get; set; }
 
         /// <summary>A dynamic font asset of the font; null for a null font or one without data, as TMP fails to load it.</summary>
         public static TMP_FontAsset CreateFontAsset(Font font)
         {
             if (font is null || font.destroyed || !font.HasData) return null;
-            return new TMP_FontAsset { name = font.name + " SDF", sourceFontFile = font, material = new Material { name = font.name + " SDF Material" } };
+            return new TMP_FontAsset { name = font.name + " SDF", material = new Material { name = font.name + " SDF Material" } };
         }
     }
 
     public struct TMP_CharacterInfo
     {
-        public char character;
         public int index;
-        public int stringLength;
         public bool isVisible;
-        public int lineNumber;
-        public float pointSize;
-        public Vector3 bottomLeft, topLeft, topRight, bottomRight;
-        public float origin, xAdvance, ascender, baseLine, descender;
-    }
-
-    public struct TMP_LineInfo
-    {
-        public int characterCount, visibleCharacterCount, firstCharacterIndex, lastCharacterIndex, lastVisibleCharacterIndex;
-        public float width, lineHeight, ascender, baseline, descender;
+        public Vector3 bottomLeft, topRight;
     }
 
     public struct TMP_LinkInfo
     {
-        public TMP_Text textComponent;
-        public int hashCode;
-        public int linkIdFirstCharacterIndex, linkIdLength;
         public int linkTextfirstCharacterIndex, linkTextLength;
         internal string linkId;
 
         public string GetLinkID() => linkId ?? "";
-
-        public string GetLinkText()
-        {
-            if (textComponent == null) return "";
-            var info = textComponent.textInfo;
-            var chars = new char[linkTextLength];
-            for (int i = 0; i < linkTextLength; i++) chars[i] = info.characterInfo[linkTextfirstCharacterIndex + i].character;
-            return new string(chars);
-        }
     }
 
     public class TMP_TextInfo
     {
-        public TMP_Text textComponent;
-        public int characterCount, spaceCount, wordCount, linkCount, lineCount;
+        public int characterCount, linkCount;
         public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[8];
         public TMP_LinkInfo[] linkInfo = new TMP_LinkInfo[0];
-        public TMP_LineInfo[] lineInfo = new TMP_LineInfo[2];
-        public TMP_TextInfo() { }
-        public TMP_TextInfo(TMP_Text textComponent) { this.textComponent = textComponent; }
     }
 
-    public abstract class TMP_Text : MaskableGraphic
+    public abstract class TMP_Text : Graphic
     {
         private string textValue = "";
         private TMP_FontAsset fontAsset = TMP_FontAsset.Default;
         private Material sharedMaterial, instanceMaterial;
-        private float fontSizeValue = 36f, characterSpacingValue, wordSpacingValue, lineSpacingValue, paragraphSpacingValue;
-        private FontStyles fontStyleValue;
+        private float fontSizeValue = 36f;
         private TextAlignmentOptions alignmentValue = TextAlignmentOptions.TopLeft;
         private bool wrapValue = true, richTextValue = true;
-        private TextOverflowModes overflowValue;
         private readonly TMP_TextInfo info = new TMP_TextInfo();
         private Bounds boundsValue;
         private Rect laidOutRect;
@@ -113,8 +83,13 @@ namespace TMPro
         public float fontSizeMax { get; set; } = 72f;
         public bool extraPadding { get; set; }
         public bool enableKerning { get; set; } = true;
-        public bool isRightToLeftText { get; set; }
-        public int maxVisibleCharacters { get; set; } = 99999;
+        // Kept, not laid out: no style, spacing or overflow here.
+        public FontStyles fontStyle { get; set; }
+        public float characterSpacing { get; set; }
+        public float wordSpacing { get; set; }
+        public float lineSpacing { get; set; }
+        public float paragraphSpacing { get; set; }
+        public TextOverflowModes overflowMode { get; set; }
 
         private void Set<T>(ref T field, T value)
         {
@@ -124,16 +99,9 @@ namespace TMPro
         }
 
         public virtual string text { get => textValue; set => Set(ref textValue, value); }
-        public void SetText(string sourceText) => text = sourceText;
         public float fontSize { get => fontSizeValue; set => Set(ref fontSizeValue, value); }
-        public FontStyles fontStyle { get => fontStyleValue; set => Set(ref fontStyleValue, value); }
         public TextAlignmentOptions alignment { get => alignmentValue; set => Set(ref alignmentValue, value); }
-        public float characterSpacing { get => characterSpacingValue; set => Set(ref characterSpacingValue, value); }
-        public float wordSpacing { get => wordSpacingValue; set => Set(ref wordSpacingValue, value); }
-        public float lineSpacing { get => lineSpacingValue; set => Set(ref lineSpacingValue, value); }
-        public float paragraphSpacing { get => paragraphSpacingValue; set => Set(ref paragraphSpacingValue, value); }
         public bool enableWordWrapping { get => wrapValue; set => Set(ref wrapValue, value); }
-        public TextOverflowModes overflowMode { get => overflowValue; set => Set(ref overflowValue, value); }
         public bool richText { get => richTextValue; set => Set(ref richTextValue, value); }
 
         /// <summary>Changing the font drops an assigned material: the shared material is then the font's.</summary>
@@ -146,7 +114,7 @@ namespace TMPro
         public Material fontSharedMaterial
         {
             get => sharedMaterial != null ? sharedMaterial : fontAsset?.material;
-            set { sharedMaterial = value; havePropertiesChanged = true; }
+            set => sharedMaterial = value;
         }
 
         /// <summary>An instance copy of the shared material, made on first get; from then on it is also the shared material, as in TMP.</summary>
@@ -162,14 +130,11 @@ namespace TMPro
                 }
                 return instanceMaterial;
             }
-            set { instanceMaterial = value; sharedMaterial = value; havePropertiesChanged = true; }
         }
 
         /// <summary>The layout of the last mesh update; like TMP's end-of-frame rebuild, it is redone on access when properties or the rect changed (active text only).</summary>
         public TMP_TextInfo textInfo { get { EnsureLayout(); return info; } }
         public Bounds textBounds { get { EnsureLayout(); return boundsValue; } }
-        public float preferredWidth => GetPreferredValues(text, float.PositiveInfinity, float.PositiveInfinity).x;
-        public float preferredHeight => GetPreferredValues(text, rectTransform.rect.width, float.PositiveInfinity).y;
 
         private void EnsureLayout()
         {
@@ -184,9 +149,6 @@ namespace TMPro
             if (!IsActive() && !ignoreActiveState) return;
             Layout();
         }
-
-        public Vector2 GetPreferredValues() => GetPreferredValues(text, float.PositiveInfinity, float.PositiveInfinity);
-        public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues(text, width, height);
 
         /// <summary>Width of the longest line (trailing spaces left out), height of the lines at one font size each.</summary>
         public Vector2 GetPreferredValues(string text, float width, float height)
@@ -203,58 +165,36 @@ namespace TMPro
 
         private struct Glyph { public char c; public int src; }
 
-        private static readonly HashSet<string> tagNames = new HashSet<string>
-        {
-            "b", "i", "u", "s", "color", "size", "link", "font", "mark", "sup", "sub", "alpha", "align", "cspace", "indent", "line-height",
-            "line-indent", "lowercase", "uppercase", "smallcaps", "allcaps", "nobr", "noparse", "pos", "rotate", "space", "style", "voffset",
-            "width", "margin", "mspace", "br", "material", "gradient", "page", "strikethrough", "underline", "font-weight"
-        };
-
-        /// <summary>The characters left once rich-text tags are stripped, each with its index in the source; links are recorded as (id, id index, first character, count).</summary>
+        /// <summary>The characters left once link tags (the one rich-text tag the scripts write) are stripped, each with its index in the source; links are recorded as (id, first character, count).</summary>
         private List<Glyph> Parse(string source, List<TMP_LinkInfo> links)
         {
             var glyphs = new List<Glyph>();
             if (string.IsNullOrEmpty(source)) return glyphs;
             int openLink = -1;
-            bool noparse = false, upper = (fontStyleValue & FontStyles.UpperCase) != 0, lower = (fontStyleValue & FontStyles.LowerCase) != 0;
             for (int i = 0; i < source.Length; i++)
             {
-                char ch = source[i];
-                int close = ch == '<' && richTextValue ? source.IndexOf('>', i + 1) : -1;
-                if (close > i && close - i <= 128)
+                int close = source[i] == '<' && richTextValue ? source.IndexOf('>', i + 1) : -1;
+                string tag = close > i && close - i <= 128 ? source.Substring(i + 1, close - i - 1) : "";
+                bool closing = tag.StartsWith("/");
+                string body = closing ? tag.Substring(1) : tag;
+                if (body.StartsWith("link", StringComparison.OrdinalIgnoreCase) && (body.Length == 4 || body[4] == '=' || body[4] == ' '))
                 {
-                    string tag = source.Substring(i + 1, close - i - 1);
-                    bool closing = tag.StartsWith("/");
-                    string body = closing ? tag.Substring(1) : tag;
-                    int nameEnd = 0;
-                    while (nameEnd < body.Length && (char.IsLetter(body[nameEnd]) || body[nameEnd] == '-')) nameEnd++;
-                    string name = body.Substring(0, nameEnd).ToLowerInvariant();
-                    bool known = (tagNames.Contains(name) && (nameEnd == body.Length || body[nameEnd] == '=' || body[nameEnd] == ' '))
-                        || (!closing && body.StartsWith("#") && body.Length > 1);
-                    if (noparse && !(closing && name == "noparse")) known = false;
-                    if (known)
+                    if (links != null)
                     {
-                        if (name == "noparse") noparse = !closing;
-                        else if (name == "br" && !closing) glyphs.Add(new Glyph { c = '\n', src = i });
-                        else if (name == "link" && links != null)
+                        if (openLink >= 0) { var prev = links[openLink]; prev.linkTextLength = glyphs.Count - prev.linkTextfirstCharacterIndex; links[openLink] = prev; openLink = -1; }
+                        if (!closing)
                         {
-                            if (openLink >= 0) { var prev = links[openLink]; prev.linkTextLength = glyphs.Count - prev.linkTextfirstCharacterIndex; links[openLink] = prev; openLink = -1; }
-                            if (!closing)
-                            {
-                                int idStart = i + 1 + nameEnd + 1, idEnd = close;
-                                if (idStart < idEnd && (source[idStart] == '"' || source[idStart] == '\'')) { idStart++; if (idEnd - 1 >= idStart && (source[idEnd - 1] == '"' || source[idEnd - 1] == '\'')) idEnd--; }
-                                idStart = Math.Min(idStart, idEnd);
-                                string id = source.Substring(idStart, idEnd - idStart);
-                                links.Add(new TMP_LinkInfo { textComponent = this, hashCode = id.GetHashCode(), linkId = id, linkIdFirstCharacterIndex = idStart, linkIdLength = id.Length, linkTextfirstCharacterIndex = glyphs.Count });
-                                openLink = links.Count - 1;
-                            }
+                            int idStart = i + 6, idEnd = close;
+                            if (idStart < idEnd && (source[idStart] == '"' || source[idStart] == '\'')) { idStart++; if (idEnd - 1 >= idStart && (source[idEnd - 1] == '"' || source[idEnd - 1] == '\'')) idEnd--; }
+                            idStart = Math.Min(idStart, idEnd);
+                            links.Add(new TMP_LinkInfo { linkId = source.Substring(idStart, idEnd - idStart), linkTextfirstCharacterIndex = glyphs.Count });
+                            openLink = links.Count - 1;
                         }
-                        i = close;
-                        continue;
                     }
+                    i = close;
+                    continue;
                 }
-                if (ch == '\r') continue;
-                glyphs.Add(new Glyph { c = upper ? char.ToUpperInvariant(ch) : lower ? char.ToLowerInvariant(ch) : ch, src = i });
+                if (source[i] != '\r') glyphs.Add(new Glyph { c = source[i], src = i });
             }
             if (openLink >= 0) { var last = links[openLink]; last.linkTextLength = glyphs.Count - last.linkTextfirstCharacterIndex; links[openLink] = last; }
             return glyphs;
@@ -302,42 +242,27 @@ namespace TMPro
             int h = (int)alignmentValue & 0xFF, v = (int)alignmentValue & 0xFF00;
             float top = v == 256 ? rect.yMax : v == 1024 ? rect.yMin + blockHeight : rect.center.y + blockHeight / 2f;
 
-            info.textComponent = this;
             info.characterCount = glyphs.Count;
             if (info.characterInfo.Length < glyphs.Count) info.characterInfo = new TMP_CharacterInfo[Math.Max(glyphs.Count, info.characterInfo.Length * 2)];
-            if (info.lineInfo.Length < lines.Count) info.lineInfo = new TMP_LineInfo[lines.Count];
-            info.lineCount = lines.Count;
             info.linkCount = links.Count;
             info.linkInfo = links.ToArray();
-            info.spaceCount = glyphs.Count(gl => gl.c == ' ');
-            info.wordCount = 0;
             float minX = float.PositiveInfinity, minY = float.PositiveInfinity, maxX = float.NegativeInfinity, maxY = float.NegativeInfinity;
             for (int l = 0; l < lines.Count; l++)
             {
                 var (start, end) = lines[l];
                 float width = LineWidth(glyphs, start, end);
                 float x0 = h == 2 || h == 32 ? rect.xMin + (rect.width - width) / 2f : h == 4 ? rect.xMax - width : rect.xMin;
-                float lineTop = top - l * lh, lineBottom = lineTop - lh, baseline = lineBottom + 0.25f * lh;
-                var line = new TMP_LineInfo { characterCount = end - start, firstCharacterIndex = start, lastCharacterIndex = end - 1, lastVisibleCharacterIndex = -1, width = width, lineHeight = lh, ascender = lineTop, baseline = baseline, descender = lineBottom };
+                float lineTop = top - l * lh, lineBottom = lineTop - lh;
                 for (int g = start; g < end; g++)
                 {
                     var gl = glyphs[g];
                     float x = x0 + (g - start) * adv;
                     bool visible = !char.IsWhiteSpace(gl.c) && !char.IsControl(gl.c);
-                    if (visible && (g == start || char.IsWhiteSpace(glyphs[g - 1].c))) info.wordCount++;
-                    info.characterInfo[g] = new TMP_CharacterInfo
-                    {
-                        character = gl.c, index = gl.src, stringLength = 1, isVisible = visible, lineNumber = l, pointSize = fontSizeValue,
-                        bottomLeft = new Vector3(x, lineBottom), topLeft = new Vector3(x, lineTop), topRight = new Vector3(x + adv, lineTop), bottomRight = new Vector3(x + adv, lineBottom),
-                        origin = x, xAdvance = x + adv, ascender = lineTop, baseLine = baseline, descender = lineBottom
-                    };
+                    info.characterInfo[g] = new TMP_CharacterInfo { index = gl.src, isVisible = visible, bottomLeft = new Vector3(x, lineBottom), topRight = new Vector3(x + adv, lineTop) };
                     if (!visible) continue;
-                    line.visibleCharacterCount++;
-                    line.lastVisibleCharacterIndex = g;
                     minX = Mathf.Min(minX, x); maxX = Mathf.Max(maxX, x + adv);
                     minY = Mathf.Min(minY, lineBottom); maxY = Mathf.Max(maxY, lineTop);
                 }
-                info.lineInfo[l] = line;
             }
             boundsValue = float.IsInfinity(minX) ? new Bounds(Vector3.zero, Vector3.zero)
                 : new Bounds(new Vector3((minX + maxX) / 2f, (minY + maxY) / 2f), new Vector3(maxX - minX, maxY - minY));
@@ -364,19 +289,6 @@ namespace TMPro
             }
             return -1;
         }
-
-        /// <summary>The index of the character whose box holds the screen point, else -1.</summary>
-        public static int FindIntersectingCharacter(TMP_Text text, Vector3 position, Camera camera, bool visibleOnly)
-        {
-            var info = text.textInfo;
-            RectTransformUtility.ScreenPointToLocalPointInRectangle(text.rectTransform, position, camera, out Vector2 p);
-            for (int i = 0; i < info.characterCount; i++)
-            {
-                var c = info.characterInfo[i];
-                if ((!visibleOnly || c.isVisible) && p.x >= c.bottomLeft.x && p.x <= c.topRight.x && p.y >= c.bottomLeft.y && p.y <= c.topRight.y) return i;
-            }
-            return -1;
-        }
     }
 
     public class TMP_Dropdown : Selectable, IPointerClickHandler
@@ -384,8 +296,6 @@ namespace TMPro
         public class OptionData
         {
             public string text;
-            public Sprite image;
-            public OptionData() { }
             public OptionData(string text) { this.text = text; }
         }
 
@@ -414,37 +324,25 @@ namespace TMPro
         }
 
         public void AddOptions(List<string> optionList) { options.AddRange(optionList.Select(s => new OptionData(s))); RefreshShownValue(); }
-        public void AddOptions(List<OptionData> optionList) { options.AddRange(optionList); RefreshShownValue(); }
         public void ClearOptions() { options.Clear(); valueField = 0; RefreshShownValue(); }
         public virtual void OnPointerClick(PointerEventData eventData) { }
-        public void Show() { }
-        public void Hide() { }
     }
 
     public class TMP_InputField : Selectable, IPointerClickHandler
     {
-        public class OnChangeEvent : UnityEvent<string> { }
         public class SubmitEvent : UnityEvent<string> { }
-        public class SelectionEvent : UnityEvent<string> { }
 
         private string textValue = "";
         private int anchor, focus;
         public TMP_Text textComponent { get; set; }
-        public Graphic placeholder { get; set; }
         public bool readOnly { get; set; }
-        public bool onFocusSelectAll { get; set; } = true;
         public bool isFocused { get; private set; }
-        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-        public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
-        public SelectionEvent onSelect { get; set; } = new SelectionEvent();
-        public SelectionEvent onDeselect { get; set; } = new SelectionEvent();
 
-        /// <summary>Setting a different text fires onValueChanged and shows it in textComponent.</summary>
-        public string text { get => textValue; set => SetText(value, true); }
-        public void SetTextWithoutNotify(string input) => SetText(input, false);
+        /// <summary>A different text is shown in textComponent.</summary>
+        public string text { get => textValue; set => SetTextWithoutNotify(value); }
 
-        private void SetText(string input, bool notify)
+        public void SetTextWithoutNotify(string input)
         {
             input ??= "";
             if (textValue == input) return;
@@ -452,23 +350,18 @@ namespace TMPro
             anchor = Mathf.Clamp(anchor, 0, textValue.Length);
             focus = Mathf.Clamp(focus, 0, textValue.Length);
             if (textComponent != null) textComponent.text = textValue;
-            if (placeholder != null) placeholder.enabled = textValue.Length == 0;
-            if (notify) onValueChanged.Invoke(textValue);
         }
 
         public int selectionAnchorPosition { get => anchor; set => anchor = Mathf.Clamp(value, 0, textValue.Length); }
         public int selectionFocusPosition { get => focus; set => focus = Mathf.Clamp(value, 0, textValue.Length); }
-        public int selectionStringAnchorPosition { get => anchor; set => selectionAnchorPosition = value; }
-        public int selectionStringFocusPosition { get => focus; set => selectionFocusPosition = value; }
-        public int caretPosition { get => focus; set { selectionAnchorPosition = value; selectionFocusPosition = value; } }
-        public int stringPosition { get => focus; set => caretPosition = value; }
+        public int stringPosition { get => focus; set { selectionAnchorPosition = value; selectionFocusPosition = value; } }
 
-        /// <summary>Focuses the field at once (TMP waits for its next update); with onFocusSelectAll the whole text is selected.</summary>
+        /// <summary>Focuses the field at once (TMP waits for its next update), the whole text selected (onFocusSelectAll).</summary>
         public void ActivateInputField()
         {
             if (isFocused || !IsActive() || !IsInteractable()) return;
             isFocused = true;
-            anchor = onFocusSelectAll ? 0 : textValue.Length;
+            anchor = 0;
             focus = textValue.Length;
         }
 
@@ -481,10 +374,9 @@ namespace TMPro
             onEndEdit.Invoke(textValue);
         }
 
-        /// <summary>A press selects the field (onSelect) and focuses it, as the event system's selection does.</summary>
+        /// <summary>A press focuses the field, as the event system's selection does.</summary>
         public override void OnPointerDown(PointerEventData eventData)
         {
-            base.OnPointerDown(eventData);
             if (eventData.button == PointerEventData.InputButton.Left) FocusAsUser();
         }
 
@@ -496,7 +388,6 @@ namespace TMPro
         {
             if (!IsActive() || !IsInteractable()) return false;
             if (isFocused) return true;
-            onSelect.Invoke(textValue);
             ActivateInputField();
             return true;
         }
@@ -509,12 +400,11 @@ namespace StandIn
 
     public static partial class Host
     {
-        /// <summary>As a user clicking into the field, typing the text over it and pressing Enter: onSelect, one onValueChanged (if the text differs), onSubmit, onEndEdit. A field that is inactive or not interactable takes nothing; a read-only one keeps its text.</summary>
+        /// <summary>As a user clicking into the field, typing the text over it and pressing Enter: onEndEdit. A field that is inactive or not interactable takes nothing; a read-only one keeps its text.</summary>
         public static void TypeText(TMP_InputField field, string text)
         {
             if (!field.FocusAsUser()) return;
-            if (!field.readOnly) { field.text = text; field.caretPosition = field.text.Length; }
-            field.onSubmit.Invoke(field.text);
+            if (!field.readOnly) { field.text = text; field.stringPosition = field.text.Length; }
             field.DeactivateInputField();
         }
 

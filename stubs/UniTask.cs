@@ -44,8 +44,6 @@ namespace Cysharp.Threading.Tasks
             }
             return new UniTask(Task.Run(async () => { while (!predicate()) await Task.Delay(1); }));
         }
-
-        public static UniTask Delay(int millisecondsDelay) => new UniTask(Task.Delay(millisecondsDelay));
     }
 
     [AsyncMethodBuilder(typeof(AsyncUniTaskMethodBuilder<>))]
@@ -55,7 +53,6 @@ namespace Cysharp.Threading.Tasks
         public UniTask(Task<T> task) { this.task = task; }
         public Task<T> AsTask() => task;
         public TaskAwaiter<T> GetAwaiter() => task.GetAwaiter();
-        public static implicit operator UniTask(UniTask<T> t) => new UniTask(t.task);
     }
 
     [AsyncMethodBuilder(typeof(AsyncUniTaskVoidMethodBuilder))]

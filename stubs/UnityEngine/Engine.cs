@@ -82,8 +82,6 @@ namespace UnityEngine
         public static bool HasKey(string key) => Values.ContainsKey(key);
         public static void SetInt(string key, int value) => Set(key, value);
         public static int GetInt(string key, int defaultValue = 0) => Values.TryGetValue(key, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt32() : defaultValue;
-        public static void SetString(string key, string value) => Set(key, value);
-        public static string GetString(string key, string defaultValue = "") => Values.TryGetValue(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : defaultValue;
     }
 
     public static class Debug
@@ -98,7 +96,6 @@ namespace UnityEngine
         public static void Log(object message) => Write("", message);
         public static void LogWarning(object message) => Write("Warning: ", message);
         public static void LogError(object message) => Write("Error: ", message);
-        public static void LogException(Exception exception) => Write("Exception: ", exception);
     }
 
     public static class JsonUtility
@@ -111,8 +108,6 @@ namespace UnityEngine
             try { return JsonSerializer.Deserialize<T>(json, options); }
             catch (JsonException ex) { throw new ArgumentException("JSON parse error: " + ex.Message, ex); }
         }
-
-        public static string ToJson(object obj) => JsonSerializer.Serialize(obj, obj.GetType(), options);
     }
 
     public static class Time
@@ -132,27 +127,20 @@ namespace UnityEngine
     {
         internal static readonly HashSet<KeyCode> pendingKeys = new HashSet<KeyCode>(), keys = new HashSet<KeyCode>();
         internal static readonly HashSet<int> pendingButtonsUp = new HashSet<int>(), buttonsUp = new HashSet<int>();
-        internal static readonly HashSet<int> pendingButtonsDown = new HashSet<int>(), buttonsDown = new HashSet<int>();
         public static Vector3 mousePosition { get; internal set; }
 
         public static bool GetKeyDown(KeyCode key) => keys.Contains(key);
         public static bool GetMouseButtonUp(int button) => buttonsUp.Contains(button);
-        public static bool GetMouseButtonDown(int button) => buttonsDown.Contains(button);
 
-        internal static void Reset()
-        {
-            pendingKeys.Clear(); keys.Clear(); pendingButtonsUp.Clear(); buttonsUp.Clear();
-            pendingButtonsDown.Clear(); buttonsDown.Clear(); mousePosition = Vector3.zero;
-        }
+        internal static void Reset() { pendingKeys.Clear(); keys.Clear(); pendingButtonsUp.Clear(); buttonsUp.Clear(); mousePosition = Vector3.zero; }
 
         internal static void BeginFrame()
         {
             keys.UnionWith(pendingKeys); pendingKeys.Clear();
             buttonsUp.UnionWith(pendingButtonsUp); pendingButtonsUp.Clear();
-            buttonsDown.UnionWith(pendingButtonsDown); pendingButtonsDown.Clear();
         }
 
-        internal static void EndFrame() { keys.Clear(); buttonsUp.Clear(); buttonsDown.Clear(); }
+        internal static void EndFrame() { keys.Clear(); buttonsUp.Clear(); }
     }
 
     public static class Screen
@@ -175,28 +163,20 @@ namespace UnityEngine
             Screen.height = height;
             fullScreenMode = fullscreenMode;
         }
-
-        public static void SetResolution(int width, int height, bool fullscreen) =>
-            SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
     }
 
     public class Display
     {
         public static Display[] displays { get; private set; } = { new Display(0) };
-        public static Display main => displays[0];
-        public readonly int index;
         public int systemWidth { get; } = 1920;
         public int systemHeight { get; } = 1080;
         public bool active { get; private set; }
         public int renderingWidth { get; private set; }
-        public int renderingHeight { get; private set; }
 
         private Display(int index)
         {
-            this.index = index;
             active = index == 0;
             renderingWidth = systemWidth;
-            renderingHeight = systemHeight;
         }
 
         internal static void SetCount(int count)
@@ -208,34 +188,20 @@ namespace UnityEngine
 
         public void Activate() => active = true;
 
-        public void SetParams(int width, int height, int x, int y)
-        {
-            renderingWidth = width;
-            renderingHeight = height;
-        }
+        public void SetParams(int width, int height, int x, int y) => renderingWidth = width;
     }
 
     public static class Cursor
     {
         /// <summary>The last cursor set, as the host shows it.</summary>
         public static Texture2D texture { get; private set; }
-        public static Vector2 hotspot { get; private set; }
 
-        internal static void Reset() { texture = null; hotspot = Vector2.zero; }
+        internal static void Reset() => texture = null;
 
-        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode)
-        {
-            Cursor.texture = texture;
-            Cursor.hotspot = hotspot;
-        }
+        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) => Cursor.texture = texture;
     }
 
-    public static class Random
-    {
-        private static readonly System.Random random = new System.Random();
-        public static float value => (float)random.NextDouble();
-        public static int Range(int min, int max) => random.Next(min, max);
-    }
+    public static class Random { }
 
     public static class SystemInfo
     {
@@ -249,10 +215,8 @@ namespace UnityEngine
             }
         }
 
-        public static string deviceName => Environment.MachineName;
         public static string operatingSystem => System.Runtime.InteropServices.RuntimeInformation.OSDescription;
         public static string processorType => System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture + " x" + Environment.ProcessorCount;
-        public static int processorCount => Environment.ProcessorCount;
         public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
     }
 
@@ -287,8 +251,6 @@ namespace UnityEngine
 
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
         public Color GetPixel(int x, int y) => pixels[y * width + x];
-        public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, pixels.Length);
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         public void Apply() { }
     }
 
@@ -300,8 +262,6 @@ namespace UnityEngine
             this.height = height;
         }
     }
-
-    public class Sprite : Object { }
 
     /// <summary>A font by name or file path; nothing is rasterised here.</summary>
     public class Font : Object
@@ -323,7 +283,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => frequency == 0 ? 0 : (float)samples / frequency;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -353,7 +312,6 @@ namespace UnityEngine
         public int targetDisplay { get; set; }
         public int sortingOrder { get; set; }
         public float scaleFactor { get; set; } = 1f;
-        public bool isRootCanvas => !(transform.parent?.GetComponentInParent<Canvas>());
 
         public Canvas rootCanvas
         {

@@ -9,32 +9,18 @@ namespace UnityEngine.EventSystems
 {
     public abstract class UIBehaviour : MonoBehaviour
     {
-        protected virtual void Awake() { }
         protected virtual void OnEnable() { }
-        protected virtual void Start() { }
         protected virtual void OnDisable() { }
-        protected virtual void OnDestroy() { }
         public virtual bool IsActive() => isActiveAndEnabled;
-        public bool IsDestroyed() => destroyed;
     }
 
     public class EventSystem : UIBehaviour
     {
         internal static readonly List<EventSystem> all = new List<EventSystem>();
-        public static EventSystem current
-        {
-            get => all.Count > 0 ? all[0] : null;
-            set { if (value == null) return; all.Remove(value); all.Insert(0, value); }
-        }
-
-        public int pixelDragThreshold { get; set; } = 10;
-        public GameObject currentSelectedGameObject { get; private set; }
+        public static EventSystem current => all.Count > 0 ? all[0] : null;
 
         protected override void OnEnable() { if (!all.Contains(this)) all.Add(this); }
         protected override void OnDisable() => all.Remove(this);
-
-        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
-        public void SetSelectedGameObject(GameObject selected, BaseEventData pointer) => currentSelectedGameObject = selected;
 
         /// <summary>Asks every active, enabled raycaster in the scene, then sorts the hits front-most first, as Unity's RaycastComparer does.</summary>
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
@@ -57,16 +43,7 @@ namespace UnityEngine.EventSystems
             }
             if (lhs.sortingOrder != rhs.sortingOrder) return rhs.sortingOrder.CompareTo(lhs.sortingOrder);
             if (lhs.depth != rhs.depth && lhs.module?.rootRaycaster == rhs.module?.rootRaycaster) return rhs.depth.CompareTo(lhs.depth);
-            if (lhs.distance != rhs.distance) return lhs.distance.CompareTo(rhs.distance);
             return lhs.index.CompareTo(rhs.index);
-        }
-
-        /// <summary>True when a raycast at the mouse position hits something.</summary>
-        public bool IsPointerOverGameObject()
-        {
-            var hits = new List<RaycastResult>();
-            RaycastAll(new PointerEventData(this) { position = Input.mousePosition }, hits);
-            return hits.Count > 0;
         }
     }
 
@@ -92,30 +69,14 @@ namespace UnityEngine.EventSystems
     {
         public GameObject gameObject;
         public BaseRaycaster module;
-        public float distance;
         public float index;
         public int depth;
-        public int sortingLayer;
         public int sortingOrder;
-        public Vector2 screenPosition;
-        public int displayIndex;
-        public bool isValid => module != null && gameObject != null;
-        public void Clear() => this = default;
-        public override string ToString() => "Name: " + (gameObject != null ? gameObject.name : "null") + ", depth " + depth + ", sortingOrder " + sortingOrder;
     }
 
     public class BaseEventData
     {
-        private readonly EventSystem eventSystem;
-        public BaseEventData(EventSystem eventSystem) { this.eventSystem = eventSystem; }
-        public bool used { get; private set; }
-        public void Use() => used = true;
-        public void Reset() => used = false;
-        public GameObject selectedObject
-        {
-            get => eventSystem?.currentSelectedGameObject;
-            set => eventSystem?.SetSelectedGameObject(value, this);
-        }
+        public BaseEventData(EventSystem eventSystem) { }
     }
 
     public class PointerEventData : BaseEventData
@@ -133,30 +94,23 @@ namespace UnityEngine.EventSystems
             get => pointerPressValue;
             set { if (pointerPressValue == value) return; lastPress = pointerPressValue; pointerPressValue = value; }
         }
-        public GameObject rawPointerPress;
         public GameObject pointerDrag;
         public GameObject pointerClick;
         public RaycastResult pointerCurrentRaycast;
         public RaycastResult pointerPressRaycast;
         public List<GameObject> hovered = new List<GameObject>();
         public bool eligibleForClick;
-        public int pointerId = -1;
         public Vector2 position;
         public Vector2 delta;
         public Vector2 pressPosition;
-        public Vector2 scrollDelta;
         public float clickTime;
         public int clickCount;
-        /// <summary>The display the pointer is on; the host's pointer is on the main one.</summary>
-        public int displayIndex { get; set; }
         public bool useDragThreshold = true;
         public bool dragging;
         public InputButton button;
         public Camera enterEventCamera => pointerCurrentRaycast.module?.eventCamera;
         public Camera pressEventCamera => pointerPressRaycast.module?.eventCamera;
         public bool IsPointerMoving() => delta.x * delta.x + delta.y * delta.y > 0f;
-        public bool IsScrolling() => scrollDelta.x * scrollDelta.x + scrollDelta.y * scrollDelta.y > 0f;
-        public override string ToString() => $"<b>Position</b>: {position}\n<b>delta</b>: {delta}\n<b>eligibleForClick</b>: {eligibleForClick}\n<b>pointerEnter</b>: {pointerEnter}\n<b>pointerPress</b>: {pointerPress}\n<b>pointerDrag</b>: {pointerDrag}\n<b>clickCount</b>: {clickCount}";
     }
 
     public interface IEventSystemHandler { }
@@ -169,8 +123,6 @@ namespace UnityEngine.EventSystems
     public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
     public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
     public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
-    public interface IDropHandler : IEventSystemHandler { void OnDrop(PointerEventData eventData); }
-    public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
 
     public static class ExecuteEvents
     {
@@ -185,8 +137,6 @@ namespace UnityEngine.EventSystems
         public static EventFunction<IBeginDragHandler> beginDragHandler { get; } = (h, d) => h.OnBeginDrag((PointerEventData)d);
         public static EventFunction<IDragHandler> dragHandler { get; } = (h, d) => h.OnDrag((PointerEventData)d);
         public static EventFunction<IEndDragHandler> endDragHandler { get; } = (h, d) => h.OnEndDrag((PointerEventData)d);
-        public static EventFunction<IDropHandler> dropHandler { get; } = (h, d) => h.OnDrop((PointerEventData)d);
-        public static EventFunction<IScrollHandler> scrollHandler { get; } = (h, d) => h.OnScroll((PointerEventData)d);
 
         private static List<T> Handlers<T>(GameObject go) where T : IEventSystemHandler
         {
@@ -235,7 +185,7 @@ namespace UnityEngine.EventSystems
     }
 
     public class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler,
-        IPointerClickHandler, IInitializePotentialDragHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IDropHandler, IScrollHandler
+        IPointerClickHandler, IInitializePotentialDragHandler, IBeginDragHandler, IDragHandler, IEndDragHandler
     {
         public class TriggerEvent : UnityEvent<BaseEventData> { }
 
@@ -262,8 +212,6 @@ namespace UnityEngine.EventSystems
         public virtual void OnBeginDrag(PointerEventData eventData) => Execute(EventTriggerType.BeginDrag, eventData);
         public virtual void OnDrag(PointerEventData eventData) => Execute(EventTriggerType.Drag, eventData);
         public virtual void OnEndDrag(PointerEventData eventData) => Execute(EventTriggerType.EndDrag, eventData);
-        public virtual void OnDrop(PointerEventData eventData) => Execute(EventTriggerType.Drop, eventData);
-        public virtual void OnScroll(PointerEventData eventData) => Execute(EventTriggerType.Scroll, eventData);
     }
 }
 
@@ -286,50 +234,25 @@ namespace StandIn
         private static PointerEventData Pointer(int button)
         {
             if (!pointers.TryGetValue(button, out var data))
-                pointers[button] = data = new PointerEventData(EventSystem.current) { button = (PointerEventData.InputButton)button, pointerId = -1 - button };
+                pointers[button] = data = new PointerEventData(EventSystem.current) { button = (PointerEventData.InputButton)button };
             return data;
         }
 
-        private static RaycastResult HitOn(GameObject target, Vector2 screenPosition) => new RaycastResult { gameObject = target, screenPosition = screenPosition };
+        private static RaycastResult HitOn(GameObject target) => new RaycastResult { gameObject = target };
 
-        /// <summary>Presses a mouse button over the object (screen position, bottom-left origin), as Unity's input module does.</summary>
-        public static void UiPointerDown(GameObject target, Vector2 screenPosition, int button = 0) => Press(target, screenPosition, button, HitOn(target, screenPosition));
-
-        /// <summary>Releases the button with the pointer over the object: pointer up to the pressed object, click when the release is over the press's click handler.</summary>
-        public static void UiPointerUp(GameObject target, Vector2 screenPosition, int button = 0)
-        {
-            var data = Pointer(button);
-            data.delta = screenPosition - data.position;
-            data.position = screenPosition;
-            data.pointerCurrentRaycast = HitOn(target, screenPosition);
-            Release(data, target, button);
-        }
-
-        /// <summary>Pointer down, up and click on the object; a second click on the same object within 0.3 s counts 2, and so on.</summary>
+        /// <summary>Presses and releases a mouse button over the object (screen position, bottom-left origin), as Unity's input module does: pointer down,
+        /// pointer up to the pressed object, click to the press's click handler; a second click on the same object within 0.3 s counts 2, and so on.</summary>
         public static void UiClick(GameObject target, Vector2 screenPosition, int button = 0)
         {
-            UiPointerDown(target, screenPosition, button);
-            UiPointerUp(target, screenPosition, button);
-        }
-
-        /// <summary>Raycasts through EventSystem.current and clicks the front-most hit; returns it, or null when nothing is hit.</summary>
-        public static GameObject UiClickAt(Vector2 screenPosition, int button = 0)
-        {
-            MousePosition(screenPosition);
-            var hit = FrontHit(screenPosition);
-            if (hit.gameObject == null) return null;
-            Press(hit.gameObject, screenPosition, button, hit);
-            var data = Pointer(button);
-            data.pointerCurrentRaycast = hit;
-            Release(data, hit.gameObject, button);
-            return hit.gameObject;
+            Press(target, screenPosition, button);
+            Release(Pointer(button), target, button);
         }
 
         /// <summary>Presses at from, moves in steps to to (begin drag once past the drag threshold, drag events with delta), then releases:
-        /// pointer up, click only when the press receiver also took the drag and the release is over it, drop, end drag.</summary>
+        /// pointer up, click only when the press receiver also took the drag and the release is over it, end drag.</summary>
         public static void UiDrag(GameObject target, Vector2 from, Vector2 to, int steps = 4, int button = 0)
         {
-            Press(target, from, button, HitOn(target, from));
+            Press(target, from, button);
             var data = Pointer(button);
             steps = Math.Max(1, steps);
             for (int i = 1; i <= steps; i++)
@@ -350,12 +273,11 @@ namespace StandIn
                     ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerUpHandler);
                     data.eligibleForClick = false;
                     data.pointerPress = null;
-                    data.rawPointerPress = null;
                 }
                 ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.dragHandler);
             }
             var over = OverAt(to, target);
-            data.pointerCurrentRaycast = over.gameObject != null ? over : default;
+            data.pointerCurrentRaycast = over;
             Release(data, over.gameObject, button);
         }
 
@@ -364,7 +286,7 @@ namespace StandIn
         {
             var data = Pointer(0);
             data.position = screenPosition;
-            data.pointerCurrentRaycast = HitOn(target, screenPosition);
+            data.pointerCurrentRaycast = HitOn(target);
             MousePosition(screenPosition);
             HoverTo(data, target);
         }
@@ -408,38 +330,30 @@ namespace StandIn
             }
         }
 
+        /// <summary>Past the event system's default pixelDragThreshold of 10, unless the handler turned the threshold off.</summary>
         private static bool ShouldStartDrag(PointerEventData data)
         {
-            if (!data.useDragThreshold) return true;
-            float threshold = EventSystem.current != null ? EventSystem.current.pixelDragThreshold : 10f;
             var d = data.pressPosition - data.position;
-            return d.x * d.x + d.y * d.y >= threshold * threshold;
+            return !data.useDragThreshold || d.x * d.x + d.y * d.y >= 100f;
         }
 
-        private static void Press(GameObject target, Vector2 screenPosition, int button, RaycastResult hit)
+        private static void Press(GameObject target, Vector2 screenPosition, int button)
         {
             var data = Pointer(button);
             MousePosition(screenPosition);
-            MouseButtonDown(button);
             data.position = screenPosition;
             data.delta = Vector2.zero;
             data.eligibleForClick = true;
             data.dragging = false;
             data.useDragThreshold = true;
             data.pressPosition = screenPosition;
-            data.pointerCurrentRaycast = hit;
-            data.pointerPressRaycast = hit;
+            data.pointerCurrentRaycast = data.pointerPressRaycast = HitOn(target);
             var newPressed = ExecuteEvents.ExecuteHierarchy(target, data, ExecuteEvents.pointerDownHandler);
             var newClick = ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
             if (newPressed == null) newPressed = newClick;
             float time = Time.realtimeSinceStartup;
-            if (newPressed == data.lastPress)
-            {
-                data.clickCount = time - data.clickTime < 0.3f ? data.clickCount + 1 : 1;
-            }
-            else data.clickCount = 1;
+            data.clickCount = newPressed == data.lastPress && time - data.clickTime < 0.3f ? data.clickCount + 1 : 1;
             data.pointerPress = newPressed;
-            data.rawPointerPress = target;
             data.pointerClick = newClick;
             data.clickTime = time;
             data.pointerDrag = ExecuteEvents.GetEventHandler<IDragHandler>(target);
@@ -451,38 +365,30 @@ namespace StandIn
             MousePosition(data.position);
             MouseButtonUp(button);
             if (data.pointerPress != null) ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerUpHandler);
-            else if (!data.eligibleForClick && !data.dragging) ExecuteEvents.ExecuteHierarchy(currentOver, data, ExecuteEvents.pointerUpHandler);
             var clickHandler = ExecuteEvents.GetEventHandler<IPointerClickHandler>(currentOver);
             if (data.pointerClick != null && data.pointerClick == clickHandler && data.eligibleForClick)
                 ExecuteEvents.Execute(data.pointerClick, data, ExecuteEvents.pointerClickHandler);
-            else if (data.pointerDrag != null && data.dragging)
-                ExecuteEvents.ExecuteHierarchy(currentOver, data, ExecuteEvents.dropHandler);
             data.eligibleForClick = false;
             data.pointerPress = null;
-            data.rawPointerPress = null;
             data.pointerClick = null;
             if (data.pointerDrag != null && data.dragging) ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.endDragHandler);
             data.dragging = false;
             data.pointerDrag = null;
         }
 
-        private static RaycastResult FrontHit(Vector2 screenPosition)
-        {
-            var es = EventSystem.current;
-            if (es == null) return default;
-            var hits = new List<RaycastResult>();
-            es.RaycastAll(new PointerEventData(es) { position = screenPosition }, hits);
-            return hits.Count > 0 ? hits[0] : default;
-        }
-
         /// <summary>What the pointer is over at a point: the front-most raycast hit when raycasters exist, else the fallback if its rect holds the point.</summary>
         private static RaycastResult OverAt(Vector2 screenPosition, GameObject fallback)
         {
-            bool anyRaycaster = EventSystem.current != null && Roots.Any(r => r.GetComponentsInChildren<BaseRaycaster>(false).Any(m => m.IsActive()));
-            if (anyRaycaster) return FrontHit(screenPosition);
+            var es = EventSystem.current;
+            if (es != null && Roots.Any(r => r.GetComponentsInChildren<BaseRaycaster>(false).Any(m => m.IsActive())))
+            {
+                var hits = new List<RaycastResult>();
+                es.RaycastAll(new PointerEventData(es) { position = screenPosition }, hits);
+                return hits.Count > 0 ? hits[0] : default;
+            }
             if (fallback == null) return default;
             bool inside = !(fallback.transform is RectTransform rt) || rt.WorldRect.Contains(screenPosition);
-            return inside ? HitOn(fallback, screenPosition) : default;
+            return inside ? HitOn(fallback) : default;
         }
     }
 }

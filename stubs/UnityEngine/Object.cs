@@ -43,8 +43,6 @@ namespace UnityEngine
             return (T)map[original];
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
-
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object
         {
             foreach (var root in Host.Roots)
@@ -52,8 +50,6 @@ namespace UnityEngine
                     return c;
             return null;
         }
-
-        public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
     }
 
     public sealed class GameObject : Object
@@ -62,8 +58,6 @@ namespace UnityEngine
         internal bool activeSelfValue = true;
         internal bool isAsset;
         public Transform transform { get; private set; }
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name, params Type[] components)
         {
@@ -87,7 +81,6 @@ namespace UnityEngine
 
         public bool activeSelf => activeSelfValue;
         public bool activeInHierarchy => activeSelfValue && !destroyed && (transform.parent == null ? !isAsset : transform.parent.gameObject.activeInHierarchy);
-        internal bool IsAsset => transform.parent == null ? isAsset : transform.parent.gameObject.IsAsset;
 
         public void SetActive(bool value)
         {
@@ -122,7 +115,7 @@ namespace UnityEngine
         {
             if (type == typeof(Transform)) return transform;
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var needed in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
+                foreach (var needed in new[] { req.m_Type0, req.m_Type1 })
                     if (needed != null && GetComponent(needed) == null) AddComponent(needed);
             if (type == typeof(RectTransform))
             {
@@ -147,7 +140,6 @@ namespace UnityEngine
         public T GetComponent<T>() => transform.GetComponent<T>();
         public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
         public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>();
-        public T GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => transform.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);
 
@@ -395,7 +387,7 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0, m_Type1, m_Type2;
+        public Type m_Type0, m_Type1;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
         public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
     }

@@ -237,7 +237,5 @@ namespace UnityEngine
             localPoint = new Vector2(s.x == 0 ? 0 : (screenPoint.x - p.x) / s.x, s.y == 0 ? 0 : (screenPoint.y - p.y) / s.y);
             return true;
         }
-
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => rect.WorldRect.Contains(screenPoint);
     }
 }

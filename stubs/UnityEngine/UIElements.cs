@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UIElements (UI Toolkit): not Unity; an element tree with names, classes and inline styles, a simple flex layout for worldBound, picking, event dispatch (trickle-down, target, bubble-up), mouse capture, Label/Button/TextField, a virtualised ListView and UIDocument; the host's pointer for it is StandIn.Host at the bottom.
+// Stand-in for UnityEngine.UIElements (UI Toolkit): not Unity; an element tree with names, classes and inline styles, a simple flex layout for worldBound, picking, event dispatch (target, bubble-up), mouse capture, Label/Button/TextField, a virtualised ListView and UIDocument; the host's pointer for it is StandIn.Host at the bottom.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,80 +12,51 @@ namespace UnityEngine.UIElements
     public enum Position { Relative, Absolute }
     public enum Overflow { Visible, Hidden }
     public enum WhiteSpace { Normal, NoWrap }
-    public enum FlexDirection { Column, ColumnReverse, Row, RowReverse }
-    public enum DisplayStyle { Flex, None }
+    public enum FlexDirection { Column, Row }
     public enum Direction { Horizontal, Vertical }
     public enum SortDirection { Ascending, Descending }
     public enum SelectionType { None, Single, Multiple }
     public enum StyleKeyword { Undefined, Null, Auto, None, Initial }
-    public enum LengthUnit { Pixel, Percent }
-    public enum TrickleDown { NoTrickleDown, TrickleDown }
 
-    // ---- style values: keyword Undefined means "the value is set"; any other keyword leaves the property unset ----
+    // ---- style values (pixels only): keyword Undefined means "the value is set"; any other keyword leaves the property unset ----
     public struct Length
     {
         public float value { get; set; }
-        public LengthUnit unit { get; set; }
-        public Length(float value) : this(value, LengthUnit.Pixel) { }
-        public Length(float value, LengthUnit unit) { this.value = value; this.unit = unit; }
-        public static Length Percent(float value) => new Length(value, LengthUnit.Percent);
-        public static implicit operator Length(float value) => new Length(value);
-        internal float Resolve(float parentSize) => unit == LengthUnit.Percent ? parentSize * value / 100f : value;
-        public override string ToString() => unit == LengthUnit.Percent ? value + "%" : value + "px";
+        public Length(float value) { this.value = value; }
     }
 
     internal interface IStyleKeyword { StyleKeyword keyword { get; set; } }
 
-    public interface IStyleValue<T>
-    {
-        T value { get; set; }
-        StyleKeyword keyword { get; set; }
-    }
-
-    public struct StyleLength : IStyleValue<Length>, IStyleKeyword
+    public struct StyleLength : IStyleKeyword
     {
         public Length value { get; set; }
         public StyleKeyword keyword { get; set; }
-        public StyleLength(float v) : this(new Length(v)) { }
-        public StyleLength(Length v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleLength(StyleKeyword k) { value = default; keyword = k; }
+        public StyleLength(float v) { value = new Length(v); keyword = StyleKeyword.Undefined; }
         public static implicit operator StyleLength(float v) => new StyleLength(v);
-        public static implicit operator StyleLength(Length v) => new StyleLength(v);
-        public static implicit operator StyleLength(StyleKeyword k) => new StyleLength(k);
-        public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
     }
 
-    public struct StyleFloat : IStyleValue<float>, IStyleKeyword
+    public struct StyleFloat : IStyleKeyword
     {
         public float value { get; set; }
         public StyleKeyword keyword { get; set; }
         public StyleFloat(float v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleFloat(StyleKeyword k) { value = 0; keyword = k; }
         public static implicit operator StyleFloat(float v) => new StyleFloat(v);
-        public static implicit operator StyleFloat(StyleKeyword k) => new StyleFloat(k);
-        public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
     }
 
-    public struct StyleEnum<T> : IStyleValue<T>, IStyleKeyword where T : struct, IConvertible
+    public struct StyleEnum<T> : IStyleKeyword where T : struct, IConvertible
     {
         public T value { get; set; }
         public StyleKeyword keyword { get; set; }
         public StyleEnum(T v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleEnum(StyleKeyword k) { value = default; keyword = k; }
         public static implicit operator StyleEnum<T>(T v) => new StyleEnum<T>(v);
-        public static implicit operator StyleEnum<T>(StyleKeyword k) => new StyleEnum<T>(k);
-        public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
     }
 
-    public struct StyleColor : IStyleValue<Color>, IStyleKeyword
+    public struct StyleColor : IStyleKeyword
     {
         public Color value { get; set; }
         public StyleKeyword keyword { get; set; }
         public StyleColor(Color v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleColor(StyleKeyword k) { value = Color.clear; keyword = k; }
         public static implicit operator StyleColor(Color v) => new StyleColor(v);
-        public static implicit operator StyleColor(StyleKeyword k) => new StyleColor(k);
-        public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
     }
 
     public interface IStyle
@@ -99,8 +70,6 @@ namespace UnityEngine.UIElements
         StyleLength height { get; set; }
         StyleEnum<FlexDirection> flexDirection { get; set; }
         StyleFloat flexGrow { get; set; }
-        StyleFloat flexShrink { get; set; }
-        StyleEnum<DisplayStyle> display { get; set; }
         StyleEnum<TextAnchor> unityTextAlign { get; set; }
         StyleEnum<Overflow> overflow { get; set; }
         StyleEnum<WhiteSpace> whiteSpace { get; set; }
@@ -113,18 +82,10 @@ namespace UnityEngine.UIElements
         StyleLength paddingTop { get; set; }
         StyleLength paddingBottom { get; set; }
         StyleFloat opacity { get; set; }
-        StyleColor backgroundColor { get; set; }
-        StyleColor color { get; set; }
-        StyleFloat borderLeftWidth { get; set; }
         StyleFloat borderRightWidth { get; set; }
-        StyleFloat borderTopWidth { get; set; }
         StyleFloat borderBottomWidth { get; set; }
-        StyleColor borderLeftColor { get; set; }
         StyleColor borderRightColor { get; set; }
-        StyleColor borderTopColor { get; set; }
         StyleColor borderBottomColor { get; set; }
-        StyleLength fontSize { get; set; }
-        StyleEnum<FontStyle> unityFontStyleAndWeight { get; set; }
     }
 
     /// <summary>The inline style: what was set reads back; what was not reads with keyword Null, as in Unity.</summary>
@@ -151,8 +112,6 @@ namespace UnityEngine.UIElements
         public StyleLength height { get => Get<StyleLength>(); set => Set(value); }
         public StyleEnum<FlexDirection> flexDirection { get => Get<StyleEnum<FlexDirection>>(); set => Set(value); }
         public StyleFloat flexGrow { get => Get<StyleFloat>(); set => Set(value); }
-        public StyleFloat flexShrink { get => Get<StyleFloat>(); set => Set(value); }
-        public StyleEnum<DisplayStyle> display { get => Get<StyleEnum<DisplayStyle>>(); set => Set(value); }
         public StyleEnum<TextAnchor> unityTextAlign { get => Get<StyleEnum<TextAnchor>>(); set => Set(value); }
         public StyleEnum<Overflow> overflow { get => Get<StyleEnum<Overflow>>(); set => Set(value); }
         public StyleEnum<WhiteSpace> whiteSpace { get => Get<StyleEnum<WhiteSpace>>(); set => Set(value); }
@@ -165,182 +124,105 @@ namespace UnityEngine.UIElements
         public StyleLength paddingTop { get => Get<StyleLength>(); set => Set(value); }
         public StyleLength paddingBottom { get => Get<StyleLength>(); set => Set(value); }
         public StyleFloat opacity { get => Get<StyleFloat>(); set => Set(value); }
-        public StyleColor backgroundColor { get => Get<StyleColor>(); set => Set(value); }
-        public StyleColor color { get => Get<StyleColor>(); set => Set(value); }
-        public StyleFloat borderLeftWidth { get => Get<StyleFloat>(); set => Set(value); }
         public StyleFloat borderRightWidth { get => Get<StyleFloat>(); set => Set(value); }
-        public StyleFloat borderTopWidth { get => Get<StyleFloat>(); set => Set(value); }
         public StyleFloat borderBottomWidth { get => Get<StyleFloat>(); set => Set(value); }
-        public StyleColor borderLeftColor { get => Get<StyleColor>(); set => Set(value); }
         public StyleColor borderRightColor { get => Get<StyleColor>(); set => Set(value); }
-        public StyleColor borderTopColor { get => Get<StyleColor>(); set => Set(value); }
         public StyleColor borderBottomColor { get => Get<StyleColor>(); set => Set(value); }
-        public StyleLength fontSize { get => Get<StyleLength>(); set => Set(value); }
-        public StyleEnum<FontStyle> unityFontStyleAndWeight { get => Get<StyleEnum<FontStyle>>(); set => Set(value); }
     }
 
     public interface ITransform
     {
-        Vector3 position { get; set; }
         Quaternion rotation { get; set; }
-        Vector3 scale { get; set; }
     }
 
     internal sealed class ElementTransform : ITransform
     {
-        public Vector3 position { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
-        public Vector3 scale { get; set; } = Vector3.one;
     }
 
     // ---- events ----
-    public interface IEventHandler
-    {
-        void SendEvent(EventBase e);
-    }
+    public interface IEventHandler { }
 
     public delegate void EventCallback<in TEventType>(TEventType evt);
 
-    public abstract class EventBase : IDisposable
+    public abstract class EventBase
     {
         public IEventHandler target { get; set; }
-        public IEventHandler currentTarget { get; private set; }
+        public IEventHandler currentTarget { get; internal set; }
         public bool bubbles { get; protected set; } = true;
-        public bool tricklesDown { get; protected set; } = true;
         public bool isPropagationStopped { get; private set; }
-        public bool isImmediatePropagationStopped { get; private set; }
-        public bool isDefaultPrevented { get; private set; }
-        public long timestamp { get; } = (long)(Time.realtimeSinceStartup * 1000);
         public void StopPropagation() => isPropagationStopped = true;
-        public void StopImmediatePropagation() { isPropagationStopped = true; isImmediatePropagationStopped = true; }
-        public void PreventDefault() => isDefaultPrevented = true;
-        public void Dispose() { }
-        internal virtual void SetCurrentTarget(VisualElement element) => currentTarget = element;
     }
 
-    public abstract class EventBase<T> : EventBase where T : EventBase<T>, new()
-    {
-        public static T GetPooled() => new T();
-    }
+    public abstract class EventBase<T> : EventBase where T : EventBase<T>, new() { }
 
     public abstract class PointerEventBase<T> : EventBase<T> where T : PointerEventBase<T>, new()
     {
-        public int pointerId { get; internal set; }
-        public string pointerType { get; internal set; } = "mouse";
         public Vector3 position { get; internal set; }
-        /// <summary>The position relative to currentTarget's worldBound, updated as the event propagates.</summary>
-        public Vector3 localPosition { get; internal set; }
-        public Vector3 deltaPosition { get; internal set; }
         public int button { get; internal set; } = -1;
-        public int pressedButtons { get; internal set; }
-        public int clickCount { get; internal set; }
-
-        internal override void SetCurrentTarget(VisualElement element)
-        {
-            base.SetCurrentTarget(element);
-            if (element == null) return;
-            var b = element.worldBound;
-            localPosition = new Vector3(position.x - b.x, position.y - b.y, position.z);
-        }
     }
 
     public sealed class PointerDownEvent : PointerEventBase<PointerDownEvent> { }
     public sealed class PointerMoveEvent : PointerEventBase<PointerMoveEvent> { }
     public sealed class PointerUpEvent : PointerEventBase<PointerUpEvent> { }
-    public sealed class ClickEvent : PointerEventBase<ClickEvent> { }
-    public sealed class PointerEnterEvent : PointerEventBase<PointerEnterEvent> { public PointerEnterEvent() { bubbles = false; tricklesDown = false; } }
-    public sealed class PointerLeaveEvent : PointerEventBase<PointerLeaveEvent> { public PointerLeaveEvent() { bubbles = false; tricklesDown = false; } }
+    public sealed class PointerLeaveEvent : PointerEventBase<PointerLeaveEvent> { public PointerLeaveEvent() { bubbles = false; } }
 
     public sealed class ChangeEvent<T> : EventBase<ChangeEvent<T>>
     {
-        public T previousValue { get; private set; }
-        public T newValue { get; private set; }
-        public static ChangeEvent<T> GetPooled(T previousValue, T newValue) => new ChangeEvent<T> { previousValue = previousValue, newValue = newValue };
+        public T newValue { get; internal set; }
     }
 
     public abstract class CallbackEventHandler : IEventHandler
     {
-        private sealed class Registration
-        {
-            public Type type;
-            public Delegate callback;
-            public Action<EventBase> invoke;
-            public bool trickleDown;
-        }
+        private List<(Type type, Delegate callback, Action<EventBase> invoke)> callbacks;
 
-        private List<Registration> callbacks;
-
-        public void RegisterCallback<T>(EventCallback<T> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown) where T : EventBase<T>, new()
+        public void RegisterCallback<T>(EventCallback<T> callback) where T : EventBase<T>, new()
         {
             if (callback == null) return;
-            callbacks ??= new List<Registration>();
-            bool trickle = useTrickleDown == TrickleDown.TrickleDown;
-            if (callbacks.Any(r => r.type == typeof(T) && r.trickleDown == trickle && r.callback.Equals(callback))) return;
-            callbacks.Add(new Registration { type = typeof(T), callback = callback, invoke = e => callback((T)e), trickleDown = trickle });
+            callbacks ??= new List<(Type, Delegate, Action<EventBase>)>();
+            if (callbacks.Any(r => r.type == typeof(T) && r.callback.Equals(callback))) return;
+            callbacks.Add((typeof(T), callback, e => callback((T)e)));
         }
 
-        public void UnregisterCallback<T>(EventCallback<T> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown) where T : EventBase<T>, new()
+        internal void Invoke(EventBase evt)
         {
-            bool trickle = useTrickleDown == TrickleDown.TrickleDown;
-            callbacks?.RemoveAll(r => r.type == typeof(T) && r.trickleDown == trickle && r.callback.Equals(callback));
-        }
-
-        public abstract void SendEvent(EventBase e);
-
-        // phase: 0 trickle-down (ancestors), 1 at target (all), 2 bubble-up (ancestors)
-        internal bool HasCallbacks(Type type, int phase) =>
-            callbacks != null && callbacks.Any(r => r.type == type && (phase == 1 || r.trickleDown == (phase == 0)));
-
-        internal void Invoke(EventBase evt, int phase)
-        {
+            if (callbacks == null) return;
             foreach (var r in callbacks.ToList())
             {
-                if (r.type != evt.GetType() || (phase != 1 && r.trickleDown != (phase == 0)) || !callbacks.Contains(r)) continue;
+                if (r.type != evt.GetType()) continue;
                 // Unity logs an exception thrown by a callback and goes on with the dispatch.
                 try { r.invoke(evt); }
                 catch (Exception ex) { Host.ReportException(ex); }
-                if (evt.isImmediatePropagationStopped) break;
             }
         }
     }
 
     internal static class UIEvents
     {
-        /// <summary>Trickle-down through the ancestors (root first), the target, then bubble-up (parent first); the path is fixed before any callback runs.</summary>
+        /// <summary>The target, then bubble-up through the ancestors (parent first); the path is fixed before any callback runs.</summary>
         internal static void Dispatch(EventBase evt, VisualElement target)
         {
-            evt.target ??= target;
-            var t = evt.target as VisualElement ?? target;
-            var path = new List<VisualElement>();
-            for (var a = t.parent; a != null; a = a.parent) path.Add(a);
-            if (evt.tricklesDown)
-                for (int i = path.Count - 1; i >= 0 && !evt.isPropagationStopped; i--) Call(path[i], evt, 0);
-            if (!evt.isPropagationStopped) Call(t, evt, 1);
+            evt.target = target;
+            var path = new List<VisualElement> { target };
             if (evt.bubbles)
-                foreach (var a in path)
-                {
-                    if (evt.isPropagationStopped) break;
-                    Call(a, evt, 2);
-                }
-            evt.SetCurrentTarget(null);
-        }
-
-        private static void Call(VisualElement e, EventBase evt, int phase)
-        {
-            if (!e.HasCallbacks(evt.GetType(), phase)) return;
-            evt.SetCurrentTarget(e);
-            e.Invoke(evt, phase);
+                for (var a = target.parent; a != null; a = a.parent) path.Add(a);
+            foreach (var e in path)
+            {
+                if (evt.isPropagationStopped) break;
+                evt.currentTarget = e;
+                e.Invoke(evt);
+            }
+            evt.currentTarget = null;
         }
     }
 
     // ---- the element tree ----
     public interface IPanel
     {
-        VisualElement visualTree { get; }
         VisualElement Pick(Vector2 point);
     }
 
-    /// <summary>The one runtime panel (as with one PanelSettings): every enabled UIDocument's root is a child of its visualTree, ordered by sortingOrder.</summary>
+    /// <summary>The one runtime panel (as with one PanelSettings): every enabled UIDocument's root is a child of its visualTree.</summary>
     internal sealed class RuntimePanel : IPanel
     {
         public VisualElement visualTree { get; }
@@ -358,20 +240,16 @@ namespace UnityEngine.UIElements
     {
         internal readonly List<VisualElement> children = new List<VisualElement>();
         private readonly List<string> classes = new List<string>();
-        private readonly InlineStyle inlineStyle = new InlineStyle();
-        private readonly ElementTransform elementTransform = new ElementTransform();
         internal RuntimePanel panelOfRoot;
 
         public string name { get; set; }
         public object userData { get; set; }
         public PickingMode pickingMode { get; set; } = PickingMode.Position;
         public VisualElement parent { get; private set; }
-        public IStyle style => inlineStyle;
-        public ITransform transform => elementTransform;
+        public IStyle style { get; } = new InlineStyle();
+        public ITransform transform { get; } = new ElementTransform();
         /// <summary>In panel space (top-left origin, y down), from the layout in UILayout.</summary>
         public Rect worldBound => UILayout.Bound(this);
-        public int childCount => children.Count;
-        public VisualElement this[int index] => children[index];
 
         public IPanel panel
         {
@@ -383,40 +261,17 @@ namespace UnityEngine.UIElements
             }
         }
 
-        /// <summary>The rect relative to the parent.</summary>
-        public Rect layout
-        {
-            get
-            {
-                var b = worldBound;
-                if (parent == null) return b;
-                var p = parent.worldBound;
-                return new Rect(b.x - p.x, b.y - p.y, b.width, b.height);
-            }
-        }
-
         public IEnumerable<VisualElement> Children() => children;
-        public int IndexOf(VisualElement element) => children.IndexOf(element);
-        public VisualElement ElementAt(int index) => children[index];
-        public void Add(VisualElement child) => Insert(children.Count, child);
 
-        public void Insert(int index, VisualElement child)
+        /// <summary>Adds the child at the end; a child of another parent moves here (a move, not a detach: the capture stays).</summary>
+        public void Add(VisualElement child)
         {
             if (child == null) throw new ArgumentException("Cannot add null child");
             if (child == this || child.Contains(this)) throw new ArgumentException("Cannot insert element as its own descendant");
-            if (child.parent == this && children.IndexOf(child) < index) index--;
-            child.parent?.children.Remove(child); // a move, not a detach: the capture stays
-            children.Insert(Math.Clamp(index, 0, children.Count), child);
+            child.parent?.children.Remove(child);
+            children.Add(child);
             child.parent = this;
         }
-
-        public void Remove(VisualElement element)
-        {
-            if (element?.parent != this) throw new ArgumentException("This VisualElement is not my child");
-            element.RemoveFromHierarchy();
-        }
-
-        public void RemoveAt(int index) => Remove(children[index]);
 
         public void RemoveFromHierarchy()
         {
@@ -429,20 +284,6 @@ namespace UnityEngine.UIElements
         public void Clear()
         {
             foreach (var child in children.ToList()) child.RemoveFromHierarchy();
-        }
-
-        public void BringToFront()
-        {
-            if (parent == null) return;
-            parent.children.Remove(this);
-            parent.children.Add(this);
-        }
-
-        public void SendToBack()
-        {
-            if (parent == null) return;
-            parent.children.Remove(this);
-            parent.children.Insert(0, this);
         }
 
         /// <summary>True when this element is an ancestor of child; false for the element itself and for null (Unity's semantics).</summary>
@@ -460,41 +301,25 @@ namespace UnityEngine.UIElements
 
         public void RemoveFromClassList(string className) => classes.Remove(className);
         public bool ClassListContains(string className) => classes.Contains(className);
-        public IEnumerable<string> GetClasses() => classes.ToList();
-        public void ClearClassList() => classes.Clear();
-        public void ToggleInClassList(string className) => EnableInClassList(className, !ClassListContains(className));
-
-        public void EnableInClassList(string className, bool enable)
-        {
-            if (enable) AddToClassList(className);
-            else RemoveFromClassList(className);
-        }
-
-        public void MarkDirtyRepaint() { }
 
         /// <summary>As in Unity, an element outside a panel drops the event.</summary>
-        public sealed override void SendEvent(EventBase e)
+        public void SendEvent(EventBase e)
         {
-            if (e == null || panel == null) return;
-            UIEvents.Dispatch(e, this);
+            if (e != null && panel != null) UIEvents.Dispatch(e, this);
         }
-
-        public override string ToString() => GetType().Name + " " + name;
     }
 
     public static class UQueryExtensions
     {
         /// <summary>The first match, depth-first, among the element itself and its descendants.</summary>
-        public static T Q<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement
+        public static T Q<T>(this VisualElement e, string name = null) where T : VisualElement
         {
             if (e == null) return null;
-            if (e is T t && (name == null || e.name == name) && (className == null || e.ClassListContains(className))) return t;
+            if (e is T t && (name == null || e.name == name)) return t;
             foreach (var child in e.children)
-                if (Q<T>(child, name, className) is T found) return found;
+                if (Q<T>(child, name) is T found) return found;
             return null;
         }
-
-        public static VisualElement Q(this VisualElement e, string name = null, string className = null) => Q<VisualElement>(e, name, className);
     }
 
     /// <summary>One mouse, one capture; capturing needs the element to be in a panel; detaching it releases the capture.</summary>
@@ -502,7 +327,6 @@ namespace UnityEngine.UIElements
     {
         public static bool IsMouseCaptured() => Host.uiCapture != null;
         public static bool HasMouseCapture(this IEventHandler handler) => handler != null && Host.uiCapture == handler;
-        public static void ReleaseMouse() => Host.uiCapture = null;
 
         public static void CaptureMouse(this IEventHandler handler)
         {
@@ -515,19 +339,8 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public static class PointerCaptureHelper
-    {
-        public static bool HasPointerCapture(this IEventHandler handler, int pointerId) => pointerId == 0 && handler.HasMouseCapture();
-        public static void CapturePointer(this IEventHandler handler, int pointerId) { if (pointerId == 0) handler.CaptureMouse(); }
-        public static void ReleasePointer(this IEventHandler handler, int pointerId) { if (pointerId == 0) handler.ReleaseMouse(); }
-    }
-
     // ---- controls ----
-    public interface INotifyValueChanged<T>
-    {
-        T value { get; set; }
-        void SetValueWithoutNotify(T newValue);
-    }
+    public interface INotifyValueChanged<T> { }
 
     public static class INotifyValueChangedExtensions
     {
@@ -537,26 +350,14 @@ namespace UnityEngine.UIElements
             handler.RegisterCallback(callback);
             return true;
         }
-
-        public static bool UnregisterValueChangedCallback<T>(this INotifyValueChanged<T> control, EventCallback<ChangeEvent<T>> callback)
-        {
-            if (!(control is CallbackEventHandler handler)) return false;
-            handler.UnregisterCallback(callback);
-            return true;
-        }
     }
 
     public class TextElement : VisualElement
     {
         public virtual string text { get; set; } = string.Empty;
-        public TextElement() { AddToClassList("unity-text-element"); }
     }
 
-    public class Label : TextElement
-    {
-        public Label() : this(string.Empty) { }
-        public Label(string text) { this.text = text; AddToClassList("unity-label"); }
-    }
+    public class Label : TextElement { }
 
     /// <summary>Unity's Clickable: a left press captures the mouse; the release fires clicked when it is over the button.</summary>
     public class Button : TextElement
@@ -564,12 +365,8 @@ namespace UnityEngine.UIElements
         private bool pressed;
         public event Action clicked;
 
-        public Button() : this(null) { }
-
-        public Button(Action clickEvent)
+        public Button()
         {
-            if (clickEvent != null) clicked += clickEvent;
-            AddToClassList("unity-button");
             RegisterCallback<PointerDownEvent>(e =>
             {
                 if (e.button != 0) return;
@@ -592,12 +389,6 @@ namespace UnityEngine.UIElements
     public class TextField : VisualElement, INotifyValueChanged<string>
     {
         private string current = string.Empty;
-        public string label { get; set; }
-        public bool isReadOnly { get; set; }
-        public string text => current;
-
-        public TextField() : this(null) { }
-        public TextField(string label) { this.label = label; AddToClassList("unity-text-field"); }
 
         /// <summary>A change sends ChangeEvent&lt;string&gt; (bubbling); outside a panel it is set silently, as in Unity.</summary>
         public string value
@@ -606,14 +397,10 @@ namespace UnityEngine.UIElements
             set
             {
                 if (current == value) return;
-                var evt = ChangeEvent<string>.GetPooled(current, value);
-                evt.target = this;
-                SetValueWithoutNotify(value);
-                SendEvent(evt);
+                current = value;
+                SendEvent(new ChangeEvent<string> { newValue = value });
             }
         }
-
-        public void SetValueWithoutNotify(string newValue) => current = newValue;
     }
 
     public class Toggle : VisualElement { }
@@ -625,7 +412,6 @@ namespace UnityEngine.UIElements
     /// </summary>
     public class ListView : VisualElement
     {
-        internal const string SelectedClass = "unity-collection-view__item--selected";
         private readonly List<VisualElement> rows = new List<VisualElement>();
         private readonly List<int> rowItems = new List<int>();
         private IList source;
@@ -634,26 +420,9 @@ namespace UnityEngine.UIElements
         private int first, selected = -1;
         private float itemHeight = 22;
 
-        public Action<VisualElement, int> unbindItem { get; set; }
-        public Action<VisualElement> destroyItem { get; set; }
         public SelectionType selectionType { get; set; } = SelectionType.Single;
-        public event Action<IEnumerable<object>> selectionChanged;
-        public event Action<IEnumerable<int>> selectedIndicesChanged;
 
-        public ListView()
-        {
-            AddToClassList("unity-collection-view");
-            AddToClassList("unity-list-view");
-            RegisterCallback<PointerDownEvent>(OnPointerDown);
-        }
-
-        public ListView(IList itemsSource, float itemHeight = -1, Func<VisualElement> makeItem = null, Action<VisualElement, int> bindItem = null) : this()
-        {
-            if (itemHeight > 0) this.itemHeight = itemHeight;
-            make = makeItem;
-            bind = bindItem;
-            this.itemsSource = itemsSource;
-        }
+        public ListView() => RegisterCallback<PointerDownEvent>(OnPointerDown);
 
         public Func<VisualElement> makeItem
         {
@@ -664,7 +433,7 @@ namespace UnityEngine.UIElements
         public Action<VisualElement, int> bindItem
         {
             get => bind;
-            set { if (value != bind) { bind = value; RefreshItems(); } }
+            set { if (value != bind) { bind = value; Sync(true); } }
         }
 
         /// <summary>Assigning the same list does nothing; another list (or null) rebuilds the rows and drops a selection beyond its end.</summary>
@@ -675,7 +444,7 @@ namespace UnityEngine.UIElements
             {
                 if (ReferenceEquals(source, value)) return;
                 source = value;
-                if (selected >= Count) SetSelection(-1);
+                if (selected >= Count) selectedIndex = -1;
                 Rebuild();
             }
         }
@@ -683,50 +452,23 @@ namespace UnityEngine.UIElements
         public float fixedItemHeight
         {
             get => itemHeight;
-            set { if (value > 0 && value != itemHeight) { itemHeight = value; RefreshItems(); } }
+            set { if (value > 0 && value != itemHeight) { itemHeight = value; Sync(true); } }
         }
 
-        public int selectedIndex { get => selected; set => SetSelection(value); }
-        public IEnumerable<int> selectedIndices => selected >= 0 ? new[] { selected } : Array.Empty<int>();
-        public object selectedItem => selected >= 0 && selected < Count ? source[selected] : null;
-        public IEnumerable<object> selectedItems => selected >= 0 ? new[] { selectedItem } : Array.Empty<object>();
-
-        /// <summary>The item shown by the first row (the scroll position, in whole items; not Unity API).</summary>
-        public int firstVisibleIndex
+        /// <summary>Clamps to -1..Count-1 (always -1 with SelectionType.None).</summary>
+        public int selectedIndex
         {
-            get => first;
-            set { first = value; Sync(false); }
+            get => selected;
+            set => selected = selectionType == SelectionType.None || Count == 0 ? -1 : Mathf.Clamp(value, -1, Count - 1);
         }
 
         private int Count => source?.Count ?? 0;
-
-        /// <summary>Clamps to -1..Count-1; a change re-marks the rows and raises selectedIndicesChanged and selectionChanged.</summary>
-        public void SetSelection(int index)
-        {
-            int v = selectionType == SelectionType.None || Count == 0 ? -1 : Mathf.Clamp(index, -1, Count - 1);
-            if (v == selected) return;
-            selected = v;
-            MarkSelected();
-            selectedIndicesChanged?.Invoke(selectedIndices);
-            selectionChanged?.Invoke(selectedItems);
-        }
-
-        public void ClearSelection() => SetSelection(-1);
 
         /// <summary>Destroys the rows and makes them again with makeItem, then binds them.</summary>
         public void Rebuild()
         {
             while (rows.Count > 0) DropRow(rows.Count - 1);
             Sync(true);
-        }
-
-        /// <summary>Binds every row again.</summary>
-        public void RefreshItems() => Sync(true);
-
-        public void RefreshItem(int index)
-        {
-            int k = index - first;
-            if (k >= 0 && k < rows.Count) Bind(k, index);
         }
 
         /// <summary>Scrolls the least so that the item is fully visible; -1 means the last item.</summary>
@@ -759,20 +501,16 @@ namespace UnityEngine.UIElements
             while (rows.Count < needed)
             {
                 var row = (make ?? (() => new Label()))();
-                row.AddToClassList("unity-collection-view__item");
-                row.AddToClassList("unity-list-view__item");
                 rows.Add(row);
                 rowItems.Add(-1);
                 Add(row);
             }
             for (int k = 0; k < rows.Count; k++)
                 if (rebind || rowItems[k] != first + k) Bind(k, first + k);
-            MarkSelected();
         }
 
         private void Bind(int k, int index)
         {
-            if (rowItems[k] >= 0) unbindItem?.Invoke(rows[k], rowItems[k]);
             rowItems[k] = index;
             if (bind != null) bind(rows[k], index);
             else if (rows[k] is Label label) label.text = source[index]?.ToString();
@@ -781,16 +519,9 @@ namespace UnityEngine.UIElements
         private void DropRow(int k)
         {
             var row = rows[k];
-            if (rowItems[k] >= 0) unbindItem?.Invoke(row, rowItems[k]);
-            destroyItem?.Invoke(row);
             rows.RemoveAt(k);
             rowItems.RemoveAt(k);
             row.RemoveFromHierarchy();
-        }
-
-        private void MarkSelected()
-        {
-            for (int k = 0; k < rows.Count; k++) rows[k].EnableInClassList(SelectedClass, rowItems[k] == selected && selected >= 0);
         }
 
         internal bool TryRowRect(VisualElement child, Rect listRect, out Rect rect)
@@ -807,7 +538,7 @@ namespace UnityEngine.UIElements
             for (var t = e.target as VisualElement; t != null && t != this; t = t.parent)
             {
                 int k = rows.IndexOf(t);
-                if (k >= 0) { SetSelection(rowItems[k]); return; }
+                if (k >= 0) { selectedIndex = rowItems[k]; return; }
             }
         }
     }
@@ -816,14 +547,6 @@ namespace UnityEngine.UIElements
     public class UIDocument : MonoBehaviour
     {
         private VisualElement root;
-        private float order;
-        internal bool attached;
-
-        public float sortingOrder
-        {
-            get => order;
-            set { order = value; if (attached) Host.AttachDocument(this); }
-        }
 
         public VisualElement rootVisualElement
         {
@@ -841,7 +564,7 @@ namespace UnityEngine.UIElements
         }
 
         private void OnEnable() => Host.AttachDocument(this);
-        private void OnDisable() => Host.DetachDocument(this);
+        private void OnDisable() => rootVisualElement.RemoveFromHierarchy();
     }
 
     /// <summary>
@@ -849,46 +572,36 @@ namespace UnityEngine.UIElements
     /// flexDirection: explicit size, else content size (text: 8 px a character wide, 20 high; containers: their children), plus a
     /// flexGrow share of the free space; the cross size stretches unless set; left/top (or right/bottom) then offset them.
     /// Absolute children sit at left/top (or right/bottom) of the parent, sized by width/height or by left and right.
-    /// Percentages resolve against the parent. transform.position moves an element and its subtree. No shrinking, wrapping or scaling.
+    /// No shrinking, wrapping or scaling.
     /// </summary>
     internal static class UILayout
     {
         private const float CharWidth = 8f, TextHeight = 20f;
 
         private static bool Has(StyleLength s) => s.keyword == StyleKeyword.Undefined;
-        private static float Px(StyleLength s, float basis) => Has(s) ? s.value.Resolve(basis) : 0f;
-        private static float F(StyleFloat s, float dflt = 0f) => s.keyword == StyleKeyword.Undefined ? s.value : dflt;
+        private static float Px(StyleLength s) => Has(s) ? s.value.value : 0f;
+        private static float F(StyleFloat s) => s.keyword == StyleKeyword.Undefined ? s.value : 0f;
         private static T E<T>(StyleEnum<T> s, T dflt) where T : struct, IConvertible => s.keyword == StyleKeyword.Undefined ? s.value : dflt;
-
-        internal static bool Displayed(VisualElement e) => E(e.style.display, DisplayStyle.Flex) != DisplayStyle.None;
         private static bool Absolute(VisualElement e) => E(e.style.position, Position.Relative) == Position.Absolute;
-        private static FlexDirection Dir(VisualElement e) => E(e.style.flexDirection, FlexDirection.Column);
-        private static bool IsRow(VisualElement e) => Dir(e) == FlexDirection.Row || Dir(e) == FlexDirection.RowReverse;
+        private static bool IsRow(VisualElement e) => E(e.style.flexDirection, FlexDirection.Column) == FlexDirection.Row;
 
         internal static Rect Bound(VisualElement e)
         {
-            for (var a = e; a != null; a = a.parent)
-                if (!Displayed(a)) return new Rect(0, 0, 0, 0);
-            return BoundOf(e);
-        }
-
-        private static Rect BoundOf(VisualElement e)
-        {
             if (e.parent == null)
                 return e.panelOfRoot != null ? new Rect(0, 0, Screen.width, Screen.height) : new Rect(0, 0, Intrinsic(e, true), Intrinsic(e, false));
-            return ChildRects(e.parent, BoundOf(e.parent))[e.parent.IndexOf(e)];
+            return ChildRects(e.parent, Bound(e.parent))[e.parent.children.IndexOf(e)];
         }
 
         /// <summary>The rects of all of p's children, p being at pr.</summary>
-        internal static Rect[] ChildRects(VisualElement p, Rect pr)
+        private static Rect[] ChildRects(VisualElement p, Rect pr)
         {
             var kids = p.children;
             var rects = new Rect[kids.Count];
             var ps = p.style;
-            float padL = Px(ps.paddingLeft, pr.width) + F(ps.borderLeftWidth), padR = Px(ps.paddingRight, pr.width) + F(ps.borderRightWidth);
-            float padT = Px(ps.paddingTop, pr.width) + F(ps.borderTopWidth), padB = Px(ps.paddingBottom, pr.width) + F(ps.borderBottomWidth);
+            float padL = Px(ps.paddingLeft), padR = Px(ps.paddingRight) + F(ps.borderRightWidth);
+            float padT = Px(ps.paddingTop), padB = Px(ps.paddingBottom) + F(ps.borderBottomWidth);
             var c = new Rect(pr.x + padL, pr.y + padT, Math.Max(0, pr.width - padL - padR), Math.Max(0, pr.height - padT - padB));
-            bool row = IsRow(p), reverse = Dir(p) == FlexDirection.RowReverse || Dir(p) == FlexDirection.ColumnReverse;
+            bool row = IsRow(p);
             float main = row ? c.width : c.height, cross = row ? c.height : c.width;
             var flow = new List<int>();
             var basis = new float[kids.Count];
@@ -896,60 +609,50 @@ namespace UnityEngine.UIElements
             for (int i = 0; i < kids.Count; i++)
             {
                 var k = kids[i];
-                if (!Displayed(k)) { rects[i] = new Rect(0, 0, 0, 0); continue; }
-                if (p is ListView lv && lv.TryRowRect(k, pr, out var rowRect)) { rects[i] = Moved(rowRect, k); continue; }
-                if (Absolute(k)) { rects[i] = Moved(AbsoluteRect(k, pr, c), k); continue; }
+                if (p is ListView lv && lv.TryRowRect(k, pr, out var rowRect)) { rects[i] = rowRect; continue; }
+                if (Absolute(k)) { rects[i] = AbsoluteRect(k, pr, c); continue; }
                 flow.Add(i);
                 var size = row ? k.style.width : k.style.height;
-                basis[i] = Has(size) ? Px(size, main) : Intrinsic(k, row);
-                used += basis[i] + MarginSum(k, row, c.width);
+                basis[i] = Has(size) ? Px(size) : Intrinsic(k, row);
+                used += basis[i] + MarginSum(k, row);
                 grow += Math.Max(0, F(k.style.flexGrow));
             }
             float free = main - used, at = 0;
             foreach (int i in flow)
             {
-                var k = kids[i];
-                var s = k.style;
+                var s = kids[i].style;
                 float size = Math.Max(0, basis[i] + (free > 0 && grow > 0 ? free * Math.Max(0, F(s.flexGrow)) / grow : 0));
-                float ms = Px(row ? s.marginLeft : s.marginTop, c.width), me = Px(row ? s.marginRight : s.marginBottom, c.width);
-                float cs = Px(row ? s.marginTop : s.marginLeft, c.width), ce = Px(row ? s.marginBottom : s.marginRight, c.width);
+                float ms = Px(row ? s.marginLeft : s.marginTop), me = Px(row ? s.marginRight : s.marginBottom);
+                float cs = Px(row ? s.marginTop : s.marginLeft), ce = Px(row ? s.marginBottom : s.marginRight);
                 var crossStyle = row ? s.height : s.width;
-                float crossSize = Math.Max(0, Has(crossStyle) ? Px(crossStyle, cross) : cross - cs - ce);
+                float crossSize = Math.Max(0, Has(crossStyle) ? Px(crossStyle) : cross - cs - ce);
                 float m0 = at + ms;
                 at += ms + size + me;
-                if (reverse) m0 = main - m0 - size;
                 var r = row ? new Rect(c.x + m0, c.y + cs, size, crossSize) : new Rect(c.x + cs, c.y + m0, crossSize, size);
-                r.x += Has(s.left) ? Px(s.left, c.width) : -Px(s.right, c.width);
-                r.y += Has(s.top) ? Px(s.top, c.height) : -Px(s.bottom, c.height);
-                rects[i] = Moved(r, k);
+                r.x += Has(s.left) ? Px(s.left) : -Px(s.right);
+                r.y += Has(s.top) ? Px(s.top) : -Px(s.bottom);
+                rects[i] = r;
             }
             return rects;
         }
 
-        private static Rect Moved(Rect r, VisualElement e)
-        {
-            var t = e.transform.position;
-            return new Rect(r.x + t.x, r.y + t.y, r.width, r.height);
-        }
-
-        private static float MarginSum(VisualElement e, bool horizontal, float basis) => horizontal
-            ? Px(e.style.marginLeft, basis) + Px(e.style.marginRight, basis)
-            : Px(e.style.marginTop, basis) + Px(e.style.marginBottom, basis);
+        private static float MarginSum(VisualElement e, bool horizontal) => horizontal
+            ? Px(e.style.marginLeft) + Px(e.style.marginRight)
+            : Px(e.style.marginTop) + Px(e.style.marginBottom);
 
         private static Rect AbsoluteRect(VisualElement k, Rect pr, Rect content)
         {
             var s = k.style;
-            var (x, w) = AbsoluteAxis(s.left, s.right, s.width, s.marginLeft, s.marginRight, pr.x, pr.width, content.x, pr.width, () => Intrinsic(k, true));
-            var (y, h) = AbsoluteAxis(s.top, s.bottom, s.height, s.marginTop, s.marginBottom, pr.y, pr.height, content.y, pr.width, () => Intrinsic(k, false));
+            var (x, w) = AbsoluteAxis(s.left, s.right, s.width, s.marginLeft, s.marginRight, pr.x, pr.width, content.x, () => Intrinsic(k, true));
+            var (y, h) = AbsoluteAxis(s.top, s.bottom, s.height, s.marginTop, s.marginBottom, pr.y, pr.height, content.y, () => Intrinsic(k, false));
             return new Rect(x, y, w, h);
         }
 
         private static (float pos, float size) AbsoluteAxis(StyleLength start, StyleLength end, StyleLength size, StyleLength mStart, StyleLength mEnd,
-            float origin, float extent, float contentStart, float marginBasis, Func<float> intrinsic)
+            float origin, float extent, float contentStart, Func<float> intrinsic)
         {
-            float a = Px(start, extent), b = Px(end, extent), ma = Px(mStart, marginBasis), mb = Px(mEnd, marginBasis);
-            float s = Has(size) ? Px(size, extent) : Has(start) && Has(end) ? extent - a - b - ma - mb : intrinsic();
-            s = Math.Max(0, s);
+            float a = Px(start), b = Px(end), ma = Px(mStart), mb = Px(mEnd);
+            float s = Math.Max(0, Has(size) ? Px(size) : Has(start) && Has(end) ? extent - a - b - ma - mb : intrinsic());
             float pos = Has(start) ? origin + a + ma : Has(end) ? origin + extent - b - mb - s : contentStart + ma;
             return (pos, s);
         }
@@ -957,33 +660,31 @@ namespace UnityEngine.UIElements
         /// <summary>The content size of an element along one axis when nothing stretches it.</summary>
         private static float Intrinsic(VisualElement e, bool horizontal)
         {
-            if (!Displayed(e)) return 0;
             var s = e.style;
             var size = horizontal ? s.width : s.height;
-            if (Has(size)) return size.value.unit == LengthUnit.Pixel ? size.value.value : 0;
+            if (Has(size)) return Px(size);
             if (e is ListView) return 0;
             float pad = horizontal
-                ? Px(s.paddingLeft, 0) + Px(s.paddingRight, 0) + F(s.borderLeftWidth) + F(s.borderRightWidth)
-                : Px(s.paddingTop, 0) + Px(s.paddingBottom, 0) + F(s.borderTopWidth) + F(s.borderBottomWidth);
+                ? Px(s.paddingLeft) + Px(s.paddingRight) + F(s.borderRightWidth)
+                : Px(s.paddingTop) + Px(s.paddingBottom) + F(s.borderBottomWidth);
             string text = e is TextElement te ? te.text : e is TextField tf ? tf.value : null;
-            float content = text == null ? 0 : horizontal ? (text.Length) * CharWidth : TextHeight;
+            float content = text == null ? 0 : horizontal ? text.Length * CharWidth : TextHeight;
             bool along = IsRow(e) == horizontal;
             float sum = 0, max = 0;
             foreach (var k in e.children)
             {
-                if (!Displayed(k) || Absolute(k)) continue;
-                float v = Intrinsic(k, horizontal) + MarginSum(k, horizontal, 0);
+                if (Absolute(k)) continue;
+                float v = Intrinsic(k, horizontal) + MarginSum(k, horizontal);
                 sum += v;
                 max = Math.Max(max, v);
             }
             return Math.Max(content, along ? sum : max) + pad;
         }
 
-        /// <summary>The deepest pickable element under the point: later children first, an element after its children; display None skips a
-        /// subtree; overflow Hidden (and a ListView) clips its children.</summary>
+        /// <summary>The deepest pickable element under the point: later children first, an element after its children;
+        /// overflow Hidden (and a ListView) clips its children.</summary>
         internal static VisualElement Pick(VisualElement e, Rect r, Vector2 point)
         {
-            if (!Displayed(e)) return null;
             bool clips = e is ListView || E(e.style.overflow, Overflow.Visible) == Overflow.Hidden;
             if (clips && !r.Contains(point)) return null;
             if (e.children.Count > 0)
@@ -1007,11 +708,6 @@ namespace StandIn
         private static RuntimePanel uiPanel;
         internal static VisualElement uiCapture;
         private static readonly List<VisualElement> uiHovered = new List<VisualElement>();
-        private static readonly List<UIDocument> uiDocuments = new List<UIDocument>();
-        private static VisualElement uiClickTarget;
-        private static int uiPressedButtons, uiClickCount, uiLastButton = -1;
-        private static float uiLastDownTime = float.NegativeInfinity;
-        private static Vector2 uiLastPosition, uiLastDownPosition;
         private static bool uiUpdatesRegistered;
 
         internal static RuntimePanel UIPanel => uiPanel ??= new RuntimePanel();
@@ -1020,15 +716,7 @@ namespace StandIn
         public static void PointerDown(Vector2 panelPosition, int button = 0)
         {
             MousePosition(new Vector2(panelPosition.x, Screen.height - panelPosition.y));
-            MouseButtonDown(button);
             var picked = UpdateHover(panelPosition);
-            bool repeat = button == uiLastButton && Time.realtimeSinceStartup - uiLastDownTime <= 0.5f && Vector2.Distance(panelPosition, uiLastDownPosition) < 5f;
-            uiClickCount = repeat ? uiClickCount + 1 : 1;
-            uiLastButton = button;
-            uiLastDownTime = Time.realtimeSinceStartup;
-            uiLastDownPosition = panelPosition;
-            uiPressedButtons |= 1 << button;
-            uiClickTarget = uiCapture ?? picked;
             SendPointer(new PointerDownEvent(), uiCapture ?? picked, panelPosition, button);
         }
 
@@ -1039,18 +727,13 @@ namespace StandIn
             SendPointer(new PointerMoveEvent(), uiCapture ?? picked, panelPosition, -1);
         }
 
-        /// <summary>PointerUpEvent to the capture or the picked element, then ClickEvent to the pressed element if the pointer is still over it.</summary>
+        /// <summary>PointerUpEvent to the capture or the picked element.</summary>
         public static void PointerUp(Vector2 panelPosition, int button = 0)
         {
             MousePosition(new Vector2(panelPosition.x, Screen.height - panelPosition.y));
             MouseButtonUp(button);
             var picked = UpdateHover(panelPosition);
-            uiPressedButtons &= ~(1 << button);
             SendPointer(new PointerUpEvent(), uiCapture ?? picked, panelPosition, button);
-            var clickTarget = uiClickTarget;
-            uiClickTarget = null;
-            if (clickTarget != null && clickTarget.panel != null && clickTarget.worldBound.Contains(panelPosition))
-                SendPointer(new ClickEvent(), clickTarget, panelPosition, button);
         }
 
         public static void Click(Vector2 panelPosition, int button = 0)
@@ -1061,19 +744,13 @@ namespace StandIn
 
         private static void SendPointer<T>(T evt, VisualElement target, Vector2 position, int button) where T : PointerEventBase<T>, new()
         {
-            var delta = position - uiLastPosition;
-            uiLastPosition = position;
             if (target == null) return;
             evt.position = position;
-            evt.deltaPosition = delta;
             evt.button = button;
-            evt.pressedButtons = uiPressedButtons;
-            evt.clickCount = uiClickCount;
-            evt.target = target;
             UIEvents.Dispatch(evt, target);
         }
 
-        /// <summary>Lays the lists out, picks, and sends PointerLeaveEvent to each element left (deepest first) and PointerEnterEvent to each entered (outermost first).</summary>
+        /// <summary>Lays the lists out, picks, and sends PointerLeaveEvent to each element left (deepest first).</summary>
         private static VisualElement UpdateHover(Vector2 position)
         {
             UpdateUILayout();
@@ -1081,13 +758,10 @@ namespace StandIn
             var chain = new List<VisualElement>();
             for (var a = picked; a != null; a = a.parent) chain.Add(a);
             var left = uiHovered.Where(e => !chain.Contains(e)).ToList();
-            var entered = chain.Where(e => !uiHovered.Contains(e)).Reverse().ToList();
             uiHovered.Clear();
             uiHovered.AddRange(chain);
             foreach (var e in left)
                 if (e.panel != null) SendPointer(new PointerLeaveEvent(), e, position, -1);
-            foreach (var e in entered)
-                if (e.panel != null) SendPointer(new PointerEnterEvent(), e, position, -1);
             return picked;
         }
 
@@ -1109,13 +783,10 @@ namespace StandIn
             }
         }
 
+        /// <summary>The document's root goes in front of those attached before.</summary>
         internal static void AttachDocument(UIDocument document)
         {
-            var tree = UIPanel.visualTree;
-            document.attached = true;
-            if (!uiDocuments.Contains(document)) uiDocuments.Add(document);
-            // Each Add moves the root to the end: a stable order by sortingOrder, the highest last, so in front.
-            foreach (var doc in uiDocuments.OrderBy(d => d.sortingOrder).ToList()) tree.Add(doc.rootVisualElement);
+            UIPanel.visualTree.Add(document.rootVisualElement);
             if (!uiUpdatesRegistered)
             {
                 uiUpdatesRegistered = true;
@@ -1123,34 +794,18 @@ namespace StandIn
             }
         }
 
-        internal static void DetachDocument(UIDocument document)
-        {
-            document.attached = false;
-            uiDocuments.Remove(document);
-            document.rootVisualElement.RemoveFromHierarchy();
-        }
-
         /// <summary>An element left the tree: it loses the mouse capture and the hover state of its subtree.</summary>
         internal static void UIElementDetached(VisualElement element)
         {
             if (uiCapture != null && (uiCapture == element || element.Contains(uiCapture))) uiCapture = null;
             uiHovered.RemoveAll(e => e == element || element.Contains(e));
-            if (uiClickTarget != null && (uiClickTarget == element || element.Contains(uiClickTarget))) uiClickTarget = null;
         }
 
         internal static void ResetUIElements()
         {
-            foreach (var doc in uiDocuments) doc.attached = false;
-            uiDocuments.Clear();
             uiPanel?.visualTree.Clear();
             uiCapture = null;
             uiHovered.Clear();
-            uiClickTarget = null;
-            uiPressedButtons = 0;
-            uiClickCount = 0;
-            uiLastButton = -1;
-            uiLastDownTime = float.NegativeInfinity;
-            uiLastPosition = uiLastDownPosition = Vector2.zero;
             uiUpdatesRegistered = false;
         }
     }
