@@ -1384,8 +1384,10 @@ public partial class CollectionController : MonoBehaviour
                 foreach (var track in playlist.list)
                 {
                     if (string.IsNullOrEmpty(track.path)) continue;
-                    _onlineCollectionNameByPath[track.path] = playlist.playlistInfo.Name;
-                    if (!IsWebPath(track.path))
+                    // Ссылки — треки web-коллекции; локальные пути в ней — уже скачанные
+                    if (IsWebPath(track.path))
+                        _onlineCollectionNameByPath[track.path] = playlist.playlistInfo.Name;
+                    else
                         _downloadedOnlineCollectionNameByPath[track.path] = playlist.playlistInfo.Name;
                 }
             }
@@ -1437,8 +1439,7 @@ public partial class CollectionController : MonoBehaviour
         row.Q<Label>("favourite-label").text = _favouritePathSet.Contains(path ?? "") ? "★" : "☆";
 
         var onlineLabel = row.Q<Label>("online-label");
-        _onlineCollectionNameByPath.TryGetValue(path ?? "", out string onlineName);
-        SetCollectionOnlineLabelStatus(onlineLabel, onlineName ?? "");
+        SetCollectionOnlineLabelStatus(onlineLabel, GetOnlineCollectionName(path ?? "", _downloadedOnlineCollectionNameByPath, _onlineCollectionNameByPath));
         if (path != null && (_downloadProcessingPaths.Contains(path) || _neuroCreatorProcessingPaths.Contains(path)))
             _collectionBusyRotationsByLabel[onlineLabel] = StartCoroutine(SmoothRotate(onlineLabel));
     }
@@ -1456,6 +1457,15 @@ public partial class CollectionController : MonoBehaviour
             SmootRotateStop(label);
         }
         label.text = status;
+    }
+
+    /// <summary>
+    /// Web-коллекция, откуда трек скачан, иначе та, чьей ссылкой он является, иначе "".
+    /// </summary>
+    private static string GetOnlineCollectionName(string path, Dictionary<string, string> downloaded, Dictionary<string, string> web)
+    {
+        if (downloaded != null && downloaded.TryGetValue(path, out var name)) return name;
+        return web != null && web.TryGetValue(path, out name) ? name : "";
     }
 
     private string GetTrackType(string path)
@@ -1579,7 +1589,7 @@ public partial class CollectionController : MonoBehaviour
             FavouriteTracks = _allTracksFavourite?.list?.Select(t => (t.name, t.path, "")).ToList() ?? new List<(string Name, string Path, string Source)>(),
             TrackTypeCacheSnapshot = new Dictionary<string, string>(_trackTypeCacheByPath, StringComparer.OrdinalIgnoreCase),
             Mp3VocalizeLyricsCacheSnapshot = new Dictionary<string, bool>(_mp3VocalizeLyricsCacheByPath, StringComparer.OrdinalIgnoreCase),
-            DownloadedOnlineCollectionNameSnapshot = new Dictionary<string, string>(_onlineCollectionNameByPath, StringComparer.OrdinalIgnoreCase)
+            DownloadedOnlineCollectionNameSnapshot = new Dictionary<string, string>(_downloadedOnlineCollectionNameByPath, StringComparer.OrdinalIgnoreCase)
         };
     }
 
@@ -1591,6 +1601,11 @@ public partial class CollectionController : MonoBehaviour
     {
         if (column == CollectionSortColumn.None || list.Count < 2) return;
         var favourites = new HashSet<string>(context.FavouriteTracks?.Select(t => t.Path) ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
+        var webNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var playlist in context.GlobalCollections ?? new List<SQL.Playlist>())
+            if (playlist?.playlistInfo?.Type == 1 && playlist.list != null)
+                foreach (var track in playlist.list.Where(t => IsExportWebPath(t.path)))
+                    webNames[track.path] = playlist.playlistInfo.Name;
 
         string Key((string, string, string) track)
         {
@@ -1603,7 +1618,7 @@ public partial class CollectionController : MonoBehaviour
                     return context.TrackTypeCacheSnapshot != null && context.TrackTypeCacheSnapshot.TryGetValue(path, out var type)
                         ? type : Path.GetExtension(path).TrimStart('.').ToUpperInvariant();
                 case CollectionSortColumn.Online:
-                    return context.DownloadedOnlineCollectionNameSnapshot != null && context.DownloadedOnlineCollectionNameSnapshot.TryGetValue(path, out var online) ? online : "";
+                    return GetOnlineCollectionName(path, context.DownloadedOnlineCollectionNameSnapshot, webNames);
                 case CollectionSortColumn.Content:
                     // Треки, которых ещё не было на экране, читаются из тега здесь же
                     if (context.Mp3VocalizeLyricsCacheSnapshot == null || !context.Mp3VocalizeLyricsCacheSnapshot.TryGetValue(path, out var lrc))
