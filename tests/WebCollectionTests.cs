@@ -48,17 +48,6 @@ public class WebCollectionTests : TestBase
     private string Downloaded(string name) => Path.Combine(DataDir, "Downloads", name);
     private void ServerFile(string name, string content) => File.WriteAllText(Path.Combine(serverFolder, name), content);
 
-    /// <summary>Runs the action inside a frame, as input and button clicks arrive in Unity.</summary>
-    private static T InFrame<T>(Func<T> action)
-    {
-        T result = default;
-        Host.Post(() => result = action());
-        Host.Frame();
-        return result;
-    }
-
-    private static void InFrame(Action action) => InFrame(() => { action(); return 0; });
-
     private static void LoadScene()
     {
         Scene.Load();
@@ -67,7 +56,7 @@ public class WebCollectionTests : TestBase
 
     private static void AddWebCollection(params string[] nameUrlLoginPassword)
     {
-        InFrame(() => Scene.Collection.AddExtHttp());
+        Scene.Collection.AddExtHttp();
         Fill(nameUrlLoginPassword);
     }
 
@@ -76,7 +65,7 @@ public class WebCollectionTests : TestBase
         var inputs = Form.GetComponentsInChildren<TMP_InputField>();
         for (int i = 0; i < values.Length; i++) Host.TypeText(inputs[i], values[i]);
         var confirm = Form.GetComponentsInChildren<UnityEngine.UI.Button>().First(b => b.name == "Confirm").gameObject;
-        InFrame(() => Host.UiClick(confirm, confirm.transform.position));
+        Host.UiClick(confirm, confirm.transform.position);
     }
 
     private void AddStoredWebCollection(params (string name, string path, string created)[] tracks)
@@ -137,8 +126,8 @@ public class WebCollectionTests : TestBase
         Await(PS.CreateTable("Local", new List<(string, string, string)> { ("old.kfn", "/nowhere/old.kfn", null) }));
         LoadScene();
 
-        var refresh = InFrame(() => Scene.Collection.RefreshAllExternalPlaylistsAsync());
-        InFrame(() => Scene.Collection.RefreshAllExternalPlaylistsAsync());
+        var refresh = Scene.Collection.RefreshAllExternalPlaylistsAsync();
+        Scene.Collection.RefreshAllExternalPlaylistsAsync();
         Assert.Equal("Update is already in progress", Status);
         Await(refresh);
 
@@ -151,7 +140,7 @@ public class WebCollectionTests : TestBase
         Assert.Equal(new[] { x }, StoredPaths("Local"));
 
         foreach (string file in Directory.GetFiles(serverFolder)) File.Delete(file);
-        Await(InFrame(() => Scene.Collection.RefreshAllExternalPlaylistsAsync()));
+        Await(Scene.Collection.RefreshAllExternalPlaylistsAsync());
         Assert.Equal("Update completed. Successful: 1, Errors: 1, Total: 2", Status);
         Assert.Equal(urls, Collection("Web").list.Select(t => t.path));
         Assert.Equal(urls, StoredPaths("Web"));
@@ -172,7 +161,7 @@ public class WebCollectionTests : TestBase
 
         var seen = new HashSet<string>();
         bool midway = false;
-        InFrame(() => Scene.Collection.StartDownloadMissingWebTracks(web));
+        Scene.Collection.StartDownloadMissingWebTracks(web);
         Until(() =>
         {
             float progress = Scene.Collection.GetCurrentDownloadProgress();
@@ -204,7 +193,7 @@ public class WebCollectionTests : TestBase
         string target = NewFolder("export");
 
         Console.SetIn(new StringReader(pick ? target + "\n" : "\n"));
-        InFrame(() => Scene.Collection.ExportAllMusicBaseToCsv());
+        Scene.Collection.ExportAllMusicBaseToCsv();
         Until(() => Status.StartsWith("Экспорт списка треков: ") || Status == "Export canceled", "the export ends");
 
         if (!pick)
@@ -258,7 +247,7 @@ public class WebCollectionTests : TestBase
         try
         {
             LoadScene();
-            InFrame(() => Scene.Collection.AddExtFtp());
+            Scene.Collection.AddExtFtp();
             var seen = new HashSet<string>();
             Fill(new[] { "Ftp", $"sftp://{client.ConnectionInfo.Host}:{client.ConnectionInfo.Port}{remote}",
                 client.ConnectionInfo.Username, Environment.GetEnvironmentVariable("SFTP_PASSWORD") });
