@@ -1294,24 +1294,19 @@ public partial class CollectionController : MonoBehaviour
         SetStatus("Loading collections...", "Загрузка коллекций...");
 
         CreateDatabase(AllTracksTableName);
-        await WaitForDatabase();
-        var allTracks = await SQL.PlaylistStatic.GetTracksAsync(AllTracksTableName);
-        _allTracksCollection = new SQL.Playlist(new SQL.PlaylistInfo(AllTracksTableName, 0), allTracks ?? new List<(string name, string path, string created)>());
+        _allTracksCollection = new SQL.Playlist(new SQL.PlaylistInfo(AllTracksTableName, 0), await ReadTableAsync(AllTracksTableName));
+        _allTracksFavourite = new SQL.Playlist(new SQL.PlaylistInfo(FavouritesTableName, 0), await ReadTableAsync(FavouritesTableName));
 
-        await WaitForDatabase();
-        var favourites = await SQL.PlaylistStatic.GetTracksAsync(FavouritesTableName);
-        _allTracksFavourite = new SQL.Playlist(new SQL.PlaylistInfo(FavouritesTableName, 0), favourites ?? new List<(string name, string path, string created)>());
-
-        await UniTask.WaitUntil(() => !SQL.PlaylistsInfo.isBusy);
-        await SQL.PlaylistsInfo.CreateTable();
-        var infos = await SQL.PlaylistsInfo.GetAllPlaylistsInfo() ?? new List<SQL.PlaylistInfo>();
+        List<SQL.PlaylistInfo> infos;
+        do
+        {
+            await UniTask.WaitUntil(() => !SQL.PlaylistsInfo.isBusy);
+            await SQL.PlaylistsInfo.CreateTable();
+            infos = await SQL.PlaylistsInfo.GetAllPlaylistsInfo();
+        } while (infos == null);
         ApplicationData.globalKaraokeLists.Clear();
         foreach (var info in infos)
-        {
-            await WaitForDatabase();
-            var tracks = await SQL.PlaylistStatic.GetTracksAsync(info.Name);
-            ApplicationData.globalKaraokeLists.Add(new SQL.Playlist(info, tracks ?? new List<(string name, string path, string created)>()));
-        }
+            ApplicationData.globalKaraokeLists.Add(new SQL.Playlist(info, await ReadTableAsync(info.Name)));
 
         MarkCollectionLookupDirty();
         RefreshCollectionTabs();
@@ -1319,6 +1314,19 @@ public partial class CollectionController : MonoBehaviour
     }
 
     private static UniTask WaitForDatabase() => UniTask.WaitUntil(() => !SQL.isBusy);
+
+    /// <summary>
+    /// GetTracksAsync returns null only while the database is busy, so the read is repeated until it is done.
+    /// </summary>
+    private static async UniTask<List<(string name, string path, string created)>> ReadTableAsync(string tableName)
+    {
+        while (true)
+        {
+            await WaitForDatabase();
+            var tracks = await SQL.PlaylistStatic.GetTracksAsync(tableName);
+            if (tracks != null) return tracks;
+        }
+    }
 
     /// <summary>
     /// Вкладки: все треки, избранное и каждая коллекция из PlaylistsInfo.
@@ -1976,14 +1984,9 @@ public partial class CollectionController : MonoBehaviour
         if (tableName == AllTracksTableName)
         {
             await RemoveDuplicatePathsAsync(tableName);
-            await UniTask.SwitchToMainThread();
-            await WaitForDatabase();
-            var stored = await SQL.PlaylistStatic.GetTracksAsync(tableName);
-            if (stored != null)
-            {
-                collection.list.Clear();
-                collection.list.AddRange(stored);
-            }
+            var stored = await ReadTableAsync(tableName);
+            collection.list.Clear();
+            collection.list.AddRange(stored);
         }
         MarkCollectionLookupDirty();
         if (_currentCollection == collection)
