@@ -45,7 +45,7 @@ public class TrackActionsTests : CollectionTestBase
             LoadScene(("song", song, null), ("gone", DataDir + "/m/gone.kfn", null));
             OpenMenu(1);
             ClickMenuButton(0);
-            Until(() => File.Exists(DataDir + "/opened.txt"), "the file manager runs");
+            Until(() => File.Exists(DataDir + "/opened.txt") && File.ReadAllText(DataDir + "/opened.txt").EndsWith("\n"), "the file manager runs");
             Assert.Equal(Path.GetDirectoryName(song), File.ReadAllText(DataDir + "/opened.txt").Trim());
 
             OpenMenu(0);
