@@ -51,11 +51,11 @@ public class AddExtCollectionFromPrefab : MonoBehaviour
         string url = urlInput.text.Trim();
         if (string.IsNullOrEmpty(url))
         {
-            SetStatus("Enter the collection's address", "Введите адрес коллекции");
+            CollectionController.SetStatus("Enter the collection's address", "Введите адрес коллекции");
             return;
         }
 
-        SetStatus("Connecting to the web collection...", "Подключение к web-коллекции...");
+        CollectionController.SetStatus("Connecting to the web collection...", "Подключение к web-коллекции...");
         var playlist = new Playlist(url, loginInput.text, passwordInput.text, nameInput.text.Trim());
         // При ошибке входа LoginAndLoadDataAsync сам пишет причину в строку состояния и оставляет list = null
         await playlist.LoginAndLoadDataAsync();
@@ -65,7 +65,7 @@ public class AddExtCollectionFromPrefab : MonoBehaviour
 
         if (!await RegisterAsync(playlist))
             return;
-        SetStatus($"[{playlist.playlistInfo.Name}] Web collection added: {playlist.list.Count}",
+        CollectionController.SetStatus($"[{playlist.playlistInfo.Name}] Web collection added: {playlist.list.Count}",
             $"[{playlist.playlistInfo.Name}] Web-коллекция добавлена: {playlist.list.Count}");
         ApplicationData.collectionController.StartDownloadMissingWebTracks(playlist);
         Destroy(gameObject);
@@ -78,13 +78,13 @@ public class AddExtCollectionFromPrefab : MonoBehaviour
         if (string.IsNullOrEmpty(name) ||
             !Uri.TryCreate(address.Contains("://") ? address : "sftp://" + address, UriKind.Absolute, out Uri uri))
         {
-            SetStatus("Enter the collection's name and address", "Введите имя и адрес коллекции");
+            CollectionController.SetStatus("Enter the collection's name and address", "Введите имя и адрес коллекции");
             return;
         }
 
         string login = loginInput.text, password = passwordInput.text;
         string localFolder = Path.Combine(Application.persistentDataPath, "SFTP", name);
-        SetStatus($"[{name}] Connecting to {uri.Host}...", $"[{name}] Подключение к {uri.Host}...");
+        CollectionController.SetStatus($"[{name}] Connecting to {uri.Host}...", $"[{name}] Подключение к {uri.Host}...");
         try
         {
             // Сеть и диск — в пуле потоков; строку состояния трогаем только из главного потока
@@ -111,7 +111,7 @@ public class AddExtCollectionFromPrefab : MonoBehaviour
         {
             await UniTask.SwitchToMainThread();
             Debug.LogError($"SFTP collection '{name}': {ex}");
-            SetStatus($"[{name}] SFTP error: {ex.Message}", $"[{name}] Ошибка SFTP: {ex.Message}");
+            CollectionController.SetStatus($"[{name}] SFTP error: {ex.Message}", $"[{name}] Ошибка SFTP: {ex.Message}");
             return;
         }
 
@@ -119,7 +119,7 @@ public class AddExtCollectionFromPrefab : MonoBehaviour
         var playlist = new Playlist(name, localFolder);
         if (!await RegisterAsync(playlist))
             return;
-        SetStatus($"[{name}] SFTP collection added: {playlist.list.Count}", $"[{name}] SFTP-коллекция добавлена: {playlist.list.Count}");
+        CollectionController.SetStatus($"[{name}] SFTP collection added: {playlist.list.Count}", $"[{name}] SFTP-коллекция добавлена: {playlist.list.Count}");
         Destroy(gameObject);
     }
 
@@ -140,7 +140,7 @@ public class AddExtCollectionFromPrefab : MonoBehaviour
         await playlist.InitializePlaylistAsync();
         if (!playlist.complete)
         {
-            SetStatus($"A collection named '{playlist.playlistInfo.Name}' already exists",
+            CollectionController.SetStatus($"A collection named '{playlist.playlistInfo.Name}' already exists",
                 $"Коллекция с именем '{playlist.playlistInfo.Name}' уже есть");
             return false;
         }
@@ -149,11 +149,5 @@ public class AddExtCollectionFromPrefab : MonoBehaviour
         ApplicationData.collectionController.MarkCollectionLookupDirty();
         ApplicationData.collectionController.RefreshCollectionTabs();
         return true;
-    }
-
-    private static void SetStatus(string english, string russian)
-    {
-        if (ApplicationData.StringInfo != null)
-            ApplicationData.StringInfo.text = ApplicationData.ENGLISH ? english : russian;
     }
 }

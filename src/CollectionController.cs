@@ -1356,7 +1356,7 @@ public partial class CollectionController : MonoBehaviour
         InitializeListViewCollection();
     }
 
-    private void SetStatus(string english, string russian)
+    internal static void SetStatus(string english, string russian)
     {
         if (ApplicationData.StringInfo != null)
             ApplicationData.StringInfo.text = ApplicationData.ENGLISH ? english : russian;
