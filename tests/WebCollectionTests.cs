@@ -101,8 +101,12 @@ public class WebCollectionTests : TestBase
     {
         ServerFile("a.kfn", "song a");
         LoadScene();
+        // A port that closes every connection at once: no HTTP answer, so the request fails without waiting
+        var closing = new TcpListener(IPAddress.Loopback, 0);
+        closing.Start();
+        System.Threading.Tasks.Task.Run(async () => { while (true) (await closing.AcceptSocketAsync()).Close(); });
 
-        AddWebCollection("Web", unreachable ? $"http://127.0.0.1:{FreePort()}/collection" : server.Url, "user", unreachable ? "secret" : "wrong");
+        AddWebCollection("Web", unreachable ? $"http://127.0.0.1:{((IPEndPoint)closing.LocalEndpoint).Port}/collection" : server.Url, "user", unreachable ? "secret" : "wrong");
         Until(() => Status.StartsWith("Ошибка авторизации"), "the failure is reported");
         Host.RunFrames(10);
 
@@ -111,6 +115,7 @@ public class WebCollectionTests : TestBase
         Assert.Empty(Await(SQL.PlaylistsInfo.GetAllPlaylistsInfo()));
         Assert.Empty(StoredPaths("Web"));
         Assert.NotNull(Form);
+        closing.Stop();
     }
 
     [Fact]
