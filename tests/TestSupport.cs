@@ -32,6 +32,9 @@ public abstract class TestBase : IDisposable
 
     public virtual void Dispose()
     {
+        // Database work still running on the thread pool would otherwise fail on the deleted folder
+        // and report its error into the next test
+        Host.RunUntil(() => !SQL.isBusy && !SQL.PlaylistsInfo.isBusy, 1000);
         Host.Reset();
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         try { Directory.Delete(DataDir, true); } catch (IOException) { }
