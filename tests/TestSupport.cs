@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using System.Threading.Tasks;
 using Cysharp.Threading.Tasks;
 using StandIn;
@@ -21,7 +20,6 @@ public abstract class TestBase : IDisposable
         Environment.SetEnvironmentVariable(Application.PersistentDataPathVariable, DataDir);
         Host.Reset();
         SQL.connectionString = "URI=file:" + DataDir + "/Database.db";
-        SpinWait.SpinUntil(() => !SQL.PlaylistsInfo.isBusy, 5000);
         SQL.PlaylistsInfo.connectionString = "URI=file:" + DataDir + "/playlists.db";
         SQL.isBusy = false;
         SQL.PlaylistsInfo.isBusy = false;
