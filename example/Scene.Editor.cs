@@ -1,4 +1,4 @@
-// Lyrics timing editor of the main scene: the inactive editor object with its own canvas (timeline, full text, inline edit field, save button); the timeline's elements are made in code when a file opens.
+// Lyrics timing editor of the main scene: the inactive editor object with its own canvas (timeline and full text with a divider between them, inline edit field, save and close buttons); the timeline's elements are made in code when a file opens.
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -9,9 +9,10 @@ using Image = UnityEngine.UI.Image;
 public static partial class Scene
 {
     public static VocalizePackageEditor Editor;
-    public static RectTransform EditorTimeline;
+    public static RectTransform EditorTimeline, EditorTimelinePanel, EditorFullTextPanel;
+    public static CanvasDivider PanelDivider;
     public static TMP_InputField EditorFullText, EditorInlineEdit;
-    public static Button EditorSave;
+    public static Button EditorSave, EditorClose;
     public static Texture2D EditorResizeCursor;
     public static readonly Color EditorSelectedColor = new Color(1f, 0.75f, 0.2f);
 
@@ -29,13 +30,27 @@ public static partial class Scene
         Stretch(background);
         background.GetComponent<Image>().color = new Color(0.08f, 0.08f, 0.1f);
 
-        EditorTimeline = Place(Child(canvas, "Timeline"), new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(40f, -100f), Vector2.zero);
+        // Таймлайн сверху, полный текст снизу, между ними разделитель (верх/низ)
+        EditorTimelinePanel = Place(Child(canvas, "TimelinePanel", typeof(Image)), new Vector2(0f, 0.35f), Vector2.one, Vector2.zero, Vector2.zero);
+        EditorTimelinePanel.GetComponent<Image>().color = new Color(0.12f, 0.12f, 0.15f);
+        EditorTimeline = Place(Child(EditorTimelinePanel.gameObject, "Timeline"), new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(40f, -100f), Vector2.zero);
         EditorTimeline.pivot = new Vector2(0f, 1f);
+        var divider = Child(canvas, "PanelDivider", typeof(Image), typeof(CanvasDivider));
+        Place(divider, new Vector2(0f, 0.35f), new Vector2(1f, 0.35f), Vector2.zero, new Vector2(0f, 10f));
+        EditorFullTextPanel = Place(Child(canvas, "FullTextPanel"), Vector2.zero, new Vector2(1f, 0.35f), Vector2.zero, Vector2.zero);
+        PanelDivider = divider.GetComponent<CanvasDivider>();
+        Set(PanelDivider, "_topOrLeftCanvas", EditorTimelinePanel);
+        Set(PanelDivider, "_bottomOrRightCanvas", EditorFullTextPanel);
+        Set(PanelDivider, "_isVertical", true);
 
-        EditorFullText = EditorInput(canvas, "FullText", new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(0f, 200f), new Vector2(-80f, 300f));
+        EditorFullText = EditorInput(EditorFullTextPanel.gameObject, "FullText", Vector2.zero, Vector2.one, Vector2.zero, new Vector2(-80f, -40f));
         EditorFullText.readOnly = true;
         EditorSave = UiButton(canvas, "Save", "Сохранить", new Vector2(800f, 500f));
         Localize(EditorSave.gameObject, "Save");
+        // Закрыть редактор: OnClick выключает его объект, как его связывает инспектор
+        EditorClose = UiButton(canvas, "Close", "Закрыть", new Vector2(800f, 440f));
+        Localize(EditorClose.gameObject, "Close");
+        EditorClose.onClick.AddListener(() => editor.SetActive(false));
         // Поле правки слога последним, поверх таймлайна
         EditorInlineEdit = EditorInput(canvas, "InlineEdit", new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(120f, 60f));
         EditorInlineEdit.gameObject.SetActive(false);

@@ -1,4 +1,4 @@
-// Second screen of the main scene: the karaoke canvas for the second monitor (a RawImage showing the karaoke RenderTexture), the monitor dropdown in the settings and the SeconddScreen component.
+// Second screen of the main scene: the karaoke canvas for the second monitor (a RawImage showing the karaoke RenderTexture), the monitor dropdown and the mirror button in the settings and the SeconddScreen component.
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -10,6 +10,7 @@ public static partial class Scene
     public static Canvas SecondScreenCanvas;
     public static RawImage KaraokePicture;
     public static TMP_Dropdown ScreenDropdown;
+    public static UnityEngine.UI.Button MirrorButton;
 
     static partial void BuildSecondScreen()
     {
@@ -33,5 +34,10 @@ public static partial class Scene
         Set(SecondScreen, "ddChooseScreen", ScreenDropdown);
         Set(SecondScreen, "mirrorSourceRawImage", KaraokePicture);
         Set(SecondScreen, "mirrorFullscreenOnPrimary", true);
+
+        // Зеркало на главном мониторе: кнопка рядом с выбором монитора
+        MirrorButton = UiButton(Settings, "MirrorButton", "Зеркало", new Vector2(280, -300));
+        Localize(MirrorButton.gameObject, "Mirror");
+        MirrorButton.onClick.AddListener(SecondScreen.ToggleMirrorMode);
     }
 }

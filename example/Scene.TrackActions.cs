@@ -12,7 +12,7 @@ public static partial class Scene
     {
         TrackMenuPrefab = NewMenuPrefab("TrackContextMenu", new Vector2(300, 620));
         var menu = TrackMenuPrefab.GetComponent<PrefabContextMenu>();
-        string[] labels = { "Show in folder", "Order", "Add to favourites", "Delete", "Track info", "Copy with cover", "QR code", "Start", "Edit LRC", "" };
+        string[] labels = { "Show in folder", "Order", "Add to favourites", "Delete", "Track info", "Copy with cover", "QR code", "Start", "Create LRC", "Edit LRC" };
         for (int i = 0; i < labels.Length; i++)
         {
             var button = UiButton(TrackMenuPrefab, "Button" + i, labels[i], new Vector2(0, 250 - i * 55));

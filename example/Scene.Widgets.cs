@@ -1,4 +1,4 @@
-// Interface widgets of the main scene: the settings tabs, the divider between the collection and the queue panels, the marquee line, texts localized by the English flag and clickable links.
+// Interface widgets of the main scene: the settings button and tabs, the marquee line, texts localized by the English flag and clickable links.
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -14,25 +14,11 @@ public static partial class Scene
     public static Text LanguageLabel;
     public static TextMeshProUGUI SiteUrl;
     public static TextMeshProUGUI AboutLinks;
-    public static RectTransform CollectionPanel, QueuePanel;
-    public static CanvasDivider PanelDivider;
+    public static Button SettingsButton;
     public static TextMarquee Marquee;
 
     static partial void BuildWidgets()
     {
-        // Панели коллекции и очереди, между ними разделитель (слева/справа); their canvas sorts behind the main one,
-        // so that the settings, dialogs and overlays there stay in front of the divider.
-        var panels = Root("PanelsCanvas", typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster));
-        panels.GetComponent<Canvas>().sortingOrder = -1;
-        CollectionPanel = Place(Child(panels, "CollectionPanel"), Vector2.zero, new Vector2(0.5f, 1f), Vector2.zero, Vector2.zero);
-        QueuePanel = Place(Child(panels, "QueuePanel"), new Vector2(0.5f, 0f), Vector2.one, Vector2.zero, Vector2.zero);
-        var divider = Child(panels, "PanelDivider", typeof(Image), typeof(CanvasDivider));
-        Place(divider, new Vector2(0.5f, 0f), new Vector2(0.5f, 1f), Vector2.zero, new Vector2(10f, 0f));
-        PanelDivider = divider.GetComponent<CanvasDivider>();
-        Set(PanelDivider, "_topOrLeftCanvas", CollectionPanel);
-        Set(PanelDivider, "_bottomOrRightCanvas", QueuePanel);
-        Set(PanelDivider, "_isVertical", false);
-
         // Бегущая строка вверху экрана
         var bar = Child(MainCanvas.gameObject, "MarqueeBar");
         Place(bar, new Vector2(0f, 1f), Vector2.one, new Vector2(0f, -20f), new Vector2(0f, 40f));
@@ -40,6 +26,13 @@ public static partial class Scene
         line.raycastTarget = false;
         Marquee = line.gameObject.AddComponent<TextMarquee>();
         Set(UnityEngine.Object.FindObjectOfType<CommandLine>(true), "_marqueeText", line.gameObject);
+
+        // Кнопка настроек в верхней панели, правее поиска: открывает панель, как её связывает инспектор
+        SettingsButton = UiButton(MainCanvas.gameObject, "SettingsButton", "Настройки", Vector2.zero);
+        Place(SettingsButton.gameObject, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(720f, -20f), new Vector2(220f, 32f));
+        Localize(SettingsButton.gameObject, "Settings");
+        SettingsButton.onClick.AddListener(() => Settings.SetActive(true));
+        SettingsButton.onClick.AddListener(Collection.FlagOpenSettings);
 
         // Настройки: заголовок, кнопки вкладок и вкладки
         SettingsTitle = Tmp(Settings, "Title", "Настройки", new Vector2(0f, 500f), new Vector2(600f, 50f));

@@ -43,7 +43,7 @@ public static class ApplicationData
     public static bool toggleGlow = false;
     public static bool upperCase = false;
 
-    // Адреса сервисов; пустой адрес — сервис не используется
+    // Адреса сервисов (их читает CommandLine из PlayerPrefs при старте); пустой адрес — сервис не используется
     public static string StatisticsUrl = "";
     public static string NeuroCreatorUrl = "";
     public static NeuroCreator NeuroCreator = new NeuroCreator();

@@ -771,6 +771,8 @@ public partial class CollectionController : MonoBehaviour
                         );
                     }
                 }
+                // The online column finds downloaded tracks by their new local path.
+                MarkCollectionLookupDirty();
 
                 // пачкой обновляем UI, чтобы он не дёргался на каждом файле
                 if ((i + 1) % 10 == 0 && _currentCollection == webPlaylist)

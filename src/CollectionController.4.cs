@@ -76,7 +76,7 @@ public partial class CollectionController : MonoBehaviour
                     // bound to this path.
                     if (IsItemStillBoundToPath(menuItem, menuPath))
                     {
-                        var vocalizedLabel = menuItem.Q<Label>("online-label");
+                        var vocalizedLabel = menuItem.Q<Label>("content-label");
                         if (vocalizedLabel != null)
                             vocalizedLabel.text = "";
                     }
@@ -227,6 +227,9 @@ public class CommandLine : MonoBehaviour
             // Stored only after the dialog has been created.
             PlayerPrefs.SetInt(ApplicationData.CurrrentVersion, 1);
         }
+        // Адреса сервисов — настройки программы (PlayerPrefs); без них сервис не используется
+        ApplicationData.StatisticsUrl = PlayerPrefs.GetString(nameof(ApplicationData.StatisticsUrl), "");
+        ApplicationData.NeuroCreatorUrl = PlayerPrefs.GetString(nameof(ApplicationData.NeuroCreatorUrl), "");
         // Statistics are sent on every start, not only the first.
         PlayLogManager.Instance.SendAllStatisticToServer();
     }

@@ -549,7 +549,7 @@ public partial class CollectionController : MonoBehaviour
         var position = new Vector2(screenPosition.x + menuRect.rect.width / 6, invertedY + menuRect.rect.height / 6)
         ;
         // Устанавливаем позицию меню
-        menuRect.position = position;
+        menuRect.position = PrefabContextMenu.KeepOnScreen(menuRect, position);
 
         // Находим кнопки меню
         Button[] buttons = menu.GetComponentsInChildren<Button>();
@@ -628,7 +628,7 @@ public partial class CollectionController : MonoBehaviour
         float invertedY = Screen.height - screenPosition.y;
         var position = new Vector2(screenPosition.x + menuRect.rect.width / 6, invertedY + menuRect.rect.height / 6);
         // Устанавливаем позицию меню
-        menuRect.position = position;
+        menuRect.position = PrefabContextMenu.KeepOnScreen(menuRect, position);
 
         // Находим кнопки меню
         Button[] buttons = menu.GetComponentsInChildren<Button>();
@@ -841,7 +841,7 @@ public partial class CollectionController : MonoBehaviour
         var position = new Vector2(screenPosition.x + menuRect.rect.width / 6, invertedY + menuRect.rect.height / 6)
         ;
         // Устанавливаем позицию меню
-        menuRect.position = position;
+        menuRect.position = PrefabContextMenu.KeepOnScreen(menuRect, position);
 
         // Находим кнопки меню
         buttons = menu.GetComponentsInChildren<Button>();
@@ -1026,7 +1026,7 @@ public partial class CollectionController : MonoBehaviour
                 if (haveVocalizeLRC)
                 {
                     // When lyrics with the header are present, the same button is relabelled to
-                    // clear them; its click still opens the editor.
+                    // clear them.
                     buttons[8].gameObject.GetComponentInChildren<TextMeshProUGUI>().text = ApplicationData.ENGLISH ? "Clear LRC" : "Очистить LRC";
                 }
             }
@@ -1043,14 +1043,16 @@ public partial class CollectionController : MonoBehaviour
             buttons[8].gameObject.SetActive(false);
         }
 
-        buttons[8].onClick.AddListener(() =>
+        // Кнопка 8: очистить LRC или создать его в NeuroCreator
+        buttons[8].onClick.AddListener(() => UnvokalizeFile(menu, menuItem, menuPath, haveVocalizeLRC));
+
+        // Button 9 opens the editor for timed lyrics: an .lrc file or an mp3 with the header.
+        buttons[9].gameObject.SetActive(haveVocalizeLRC || menuPath.EndsWith(".lrc", StringComparison.OrdinalIgnoreCase));
+        buttons[9].onClick.AddListener(() =>
         {
             OpenKaraokeEditor(menuPath);
             Destroy(menu);
         }); 
-        
-        // Button 9 is always hidden in this menu.
-        buttons[9].gameObject.SetActive(false);
     }
 
     public void OpenKaraokeEditor(string filePath)

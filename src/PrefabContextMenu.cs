@@ -22,6 +22,24 @@ public class PrefabContextMenu : MonoBehaviour
             playButtonText.text = ApplicationData.ENGLISH ? "Play" : "Воспроизвести";
     }
 
+    // Меню целиком на экране: позиция сдвигается внутрь там, где меню вышло бы за край
+    public static Vector2 KeepOnScreen(RectTransform menuRect, Vector2 position)
+    {
+        Vector2 size = Vector2.Scale(menuRect.rect.size, menuRect.lossyScale);
+        position.x = Mathf.Clamp(position.x, size.x * menuRect.pivot.x, Screen.width - size.x * (1f - menuRect.pivot.x));
+        position.y = Mathf.Clamp(position.y, size.y * menuRect.pivot.y, Screen.height - size.y * (1f - menuRect.pivot.y));
+        return position;
+    }
+
+    // Клик мимо меню закрывает его; точка открывшего клика всегда внутри меню
+    private void Update()
+    {
+        if (!Input.GetMouseButtonUp(0) && !Input.GetMouseButtonUp(1)) return;
+        var rect = (RectTransform)transform;
+        if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(rect, Input.mousePosition, null, out Vector2 local) || !rect.rect.Contains(local))
+            Destroy(gameObject);
+    }
+
     public void FavChange(bool haveFavourite)
     {
         if (favouriteButtonText == null) return;

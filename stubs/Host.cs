@@ -54,6 +54,7 @@ namespace StandIn
             Screen.Reset();
             Display.SetCount(1);
             Cursor.Reset();
+            PlayerPrefs.Reset();
             NKStudio.UDragAndDrop.Reset();
             ResetEventSystems();
             ResetUIElements();

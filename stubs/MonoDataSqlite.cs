@@ -1,4 +1,4 @@
-// Replacement for the Mono.Data.Sqlite plug-in: its classes hand on to Microsoft.Data.Sqlite, mapping "URI=file:PATH", "Timeout=N", Add(name, DbType) and null values.
+// Replacement for the Mono.Data.Sqlite plug-in: its classes hand on to Microsoft.Data.Sqlite, mapping "URI=file:PATH", "Timeout=N", Add(name, DbType) and null values; a disposed connection is closed, as Mono's is (no pooling).
 using System;
 using System.Data;
 using System.Data.Common;
@@ -14,7 +14,8 @@ namespace Mono.Data.Sqlite
 
         public SqliteConnection(string connectionString)
         {
-            inner = new Ms.SqliteConnection(MapConnectionString(connectionString));
+            // Mono.Data.Sqlite closes the connection on Dispose, so temporary tables end with it
+            inner = new Ms.SqliteConnection(MapConnectionString(connectionString) + ";Pooling=False");
         }
 
         /// <summary>"URI=file:/a/b.db;Timeout=300" becomes "Data Source=/a/b.db;Default Timeout=300".</summary>

@@ -258,16 +258,19 @@ public class CollectionScreenTests : CollectionTestBase
     }
 
     [Fact]
-    public void EscapeClosesTheSettings()
+    public void SettingsButton_OpensThePanel_EscapeClosesIt()
     {
         LoadScene();
-        Scene.Settings.SetActive(true);
-        Controller.FlagOpenSettings();
-        Assert.True(ApplicationData.nowInSettings);
+        for (int i = 0; i < 2; i++)
+        {
+            ClickAt(Scene.SettingsButton.transform.position);
+            Assert.True(Scene.Settings.activeSelf);
+            Assert.True(ApplicationData.nowInSettings);
 
-        Host.KeyDown(KeyCode.Escape);
-        Host.Frame();
-        Assert.False(Scene.Settings.activeSelf);
-        Assert.False(ApplicationData.nowInSettings);
+            Host.KeyDown(KeyCode.Escape);
+            Host.Frame();
+            Assert.False(Scene.Settings.activeSelf);
+            Assert.False(ApplicationData.nowInSettings);
+        }
     }
 }

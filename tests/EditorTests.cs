@@ -154,4 +154,18 @@ public class EditorTests : TestBase
         Assert.Equal(new[] { ("Hey", 100, 150), ("lo ", 150, 200), ("world", 280, 380), ("Second", 500, 600) }, read);
         Assert.Empty(Host.Exceptions);
     }
+
+    [Fact]
+    public void Save_OnAFileWithoutTimedLyrics_LeavesItAsItWas()
+    {
+        string path = NewMp3("plain.mp3", "plain words\nwithout times");
+        byte[] before = System.IO.File.ReadAllBytes(path);
+        Scene.Load();
+        Host.Frame();
+        Scene.Collection.OpenKaraokeEditor(path);
+
+        Click(Scene.EditorSave.gameObject);
+        Assert.Equal(before, System.IO.File.ReadAllBytes(path));
+        Assert.Equal("The file has no timed lyrics: nothing saved", Scene.StatusText.text);
+    }
 }

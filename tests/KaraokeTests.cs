@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using StandIn;
 using UnityEngine;
@@ -162,25 +160,23 @@ public class KaraokeTests : TestBase
         Assert.DoesNotContain(Host.Logs, l => l.Contains("[Welcome to "));
         Assert.EndsWith("\t" + lrc + "\n", File.ReadAllText(PlayLog)); // no address: kept
 
-        var port = new TcpListener(IPAddress.Loopback, 0);
-        port.Start();
-        ApplicationData.StatisticsUrl = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/stats/";
-        port.Stop();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add(ApplicationData.StatisticsUrl);
-        listener.Start();
-        var posted = listener.GetContextAsync().ContinueWith(t =>
+        // The address is a setting in PlayerPrefs.json; the collection server stand-in takes the post
+        using var server = CollectionServer.Start(FreePort(), NewFolder("server"), "u", "p");
+        var prefs = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(DataDir, "PlayerPrefs.json")));
+        prefs["StatisticsUrl"] = server.StatisticsUrl;
+        File.WriteAllText(Path.Combine(DataDir, "PlayerPrefs.json"), System.Text.Json.JsonSerializer.Serialize(prefs));
+        var output = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(TextWriter.Synchronized(output));
+        try
         {
-            string body = new StreamReader(t.Result.Request.InputStream).ReadToEnd();
-            t.Result.Response.Close();
-            return System.Web.HttpUtility.ParseQueryString(body)["log"];
-        });
-
-        Host.Reset();
-        LoadScene();
-        Until(() => posted.IsCompleted, "the log is posted");
-        Assert.EndsWith("\t" + lrc + "\n", posted.Result);
-        Until(() => File.ReadAllText(PlayLog) == "", "the log is emptied");
+            Host.Reset();
+            LoadScene();
+            Assert.Equal(server.StatisticsUrl, ApplicationData.StatisticsUrl);
+            Until(() => File.ReadAllText(PlayLog) == "", "the log is posted and emptied");
+            Until(() => output.ToString().Contains("Statistics: "), "the server reports the post");
+        }
+        finally { Console.SetOut(console); }
     }
 
     [Fact]

@@ -30,6 +30,15 @@ public class SecondScreenTests : TestBase
         Host.Frame();
     }
 
+    /// <summary>The mirror button beside the monitor choice, in the opened settings.</summary>
+    private static void ClickMirrorButton()
+    {
+        Scene.Settings.SetActive(true);
+        Vector2 at = Scene.MirrorButton.transform.position;
+        Host.UiClick(FrontAt(at), at);
+        Scene.Settings.SetActive(false);
+    }
+
     private static GameObject FrontAt(Vector2 point)
     {
         var hits = new List<RaycastResult>();
@@ -125,7 +134,7 @@ public class SecondScreenTests : TestBase
     public void MirrorMode_ShowsPictureOnMainMonitorUntilEnded(string end)
     {
         Load(2, 1);
-        Scene.SecondScreen.ToggleMirrorMode();
+        ClickMirrorButton();
         Assert.True(ButtonActive);
         var background = FrontAt(Center);
         Assert.Equal(MirrorBackground, background.name);
@@ -148,6 +157,15 @@ public class SecondScreenTests : TestBase
         Assert.False(Scene.SecondScreen.IsMirrorModeActive);
         Assert.Equal((1800, 900, FullScreenMode.Windowed), Window);
         Assert.NotEqual(MirrorBackground, FrontAt(Center)?.name);
+    }
+
+    [Fact]
+    public void MirrorButton_WithMonitorOneChosen_IsRefused()
+    {
+        Load(2, 0);
+        ClickMirrorButton();
+        Assert.False(Scene.SecondScreen.IsMirrorModeActive);
+        Assert.Contains("Warning: Зеркалирование: выберите подключенный второй монитор.", Host.Logs);
     }
 
     [Fact]

@@ -38,6 +38,15 @@ public abstract class TestBase : IDisposable
         try { Directory.Delete(DataDir, true); } catch (IOException) { }
     }
 
+    protected static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
     protected string NewFolder(string name)
     {
         string path = Path.Combine(DataDir, name);
@@ -104,4 +113,14 @@ public abstract class TestBase : IDisposable
     }
 
     protected static void Until(Func<bool> condition, string what) => Assert.True(Host.RunUntil(condition), what);
+
+    /// <summary>A user's click at a screen point: the front-most raycast target there takes it, then a frame runs.</summary>
+    protected static void ClickAt(Vector2 point)
+    {
+        var hits = new System.Collections.Generic.List<UnityEngine.EventSystems.RaycastResult>();
+        UnityEngine.EventSystems.EventSystem.current.RaycastAll(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { position = point }, hits);
+        Assert.NotEmpty(hits);
+        Host.UiClick(hits[0].gameObject, point);
+        Host.Frame();
+    }
 }

@@ -173,22 +173,95 @@ public class TrackActionsTests : CollectionTestBase
                 Assert.Equal(modules[y][x], texture.GetPixel(x * scale + scale / 2, texture.height - 1 - (y * scale + scale / 2)) == Color.black);
     }
 
-    [Fact]
-    public void LyricsButton_ShowsTheLrcState_AndOpensTheEditor()
-    {
-        string song = NewMp3("m/song.mp3", LrcLyrics.Header + "\n[00:01.00]<00:01.00>la<00:02.00>");
-        LoadScene(("song", song, null), ("plain", "/m/plain.kfn", null));
-        Assert.Equal("LRC", Row(CollectionList, Shown(CollectionList).IndexOf("song")).Q<Label>("content-label").text);
+    private static string Lyrics(string mp3) => TagLib.File.Create(mp3).Tag.Lyrics;
+    private static string Content(string name) => Row(CollectionList, Shown(CollectionList).IndexOf(name)).Q<Label>("content-label").text;
 
-        OpenMenu(Shown(CollectionList).IndexOf("plain"));
-        Assert.False(MenuButtons[8].gameObject.activeSelf);
-        UnityEngine.Object.Destroy(MenuButtons[0].transform.parent.gameObject);
+    [Fact]
+    public void LrcButtons_ClearOrCreateMp3Lyrics_EditShowsOnlyForTimedLyrics()
+    {
+        string timed = NewMp3("m/timed.mp3", LrcLyrics.Header + "\n[00:01.00]<00:01.00>la<00:02.00>");
+        string plain = NewMp3("m/my song.mp3");
+        LoadScene(("timed", timed, null), ("plain", plain, null), ("kfn", "/m/k.kfn", null));
+        Assert.Equal("LRC", Content("timed"));
+
+        OpenMenu(Shown(CollectionList).IndexOf("kfn"));
+        Assert.False(MenuButtons[8].gameObject.activeSelf || MenuButtons[9].gameObject.activeSelf);
+        Host.Click(new Vector2(1600, 600));
         Host.Frame();
 
-        OpenMenu(Shown(CollectionList).IndexOf("song"));
+        OpenMenu(Shown(CollectionList).IndexOf("timed"));
+        Assert.True(MenuButtons[9].gameObject.activeSelf);
         Assert.Equal("Clear LRC", MenuButtons[8].GetComponentInChildren<TextMeshProUGUI>().text);
         ClickMenuButton(8);
-        Assert.NotNull(UnityEngine.Object.FindObjectOfType<Vocalize.PackageEditor.VocalizePackageEditor>(false));
+        Assert.True(string.IsNullOrEmpty(Lyrics(timed)));
+        Assert.Equal("", Content("timed"));
+
+        OpenMenu(Shown(CollectionList).IndexOf("plain"));
+        Assert.False(MenuButtons[9].gameObject.activeSelf);
+        Assert.Equal("Create LRC", MenuButtons[8].GetComponentInChildren<TextMeshProUGUI>().text);
+        ClickMenuButton(8);
+        Until(() => DialogText == "NeuroCreator service address is not set in the settings", "the error dialog opens");
+
+        using var server = CollectionServer.Start(FreePort(), NewFolder("server"), "u", "p");
+        ApplicationData.NeuroCreatorUrl = server.NeuroCreatorUrl;
+        OpenMenu(Shown(CollectionList).IndexOf("plain"));
+        ClickMenuButton(8);
+        Until(() => Content("plain") == "LRC", "the created lyrics show in the content column");
+        Assert.Equal(LrcLyrics.Header + "\n[00:00.00]<00:00.00>my <00:01.00>song<00:02.00>\n", Lyrics(plain));
+        OpenMenu(Shown(CollectionList).IndexOf("plain"));
+        ClickMenuButton(9);
+        Assert.Equal("my song", Scene.EditorFullText.text);
+    }
+
+    [Fact]
+    public void EditorCloseButton_GivesTheCollectionBack()
+    {
+        LoadScene(("words", NewFile("m/words.lrc", "[00:01.00]<00:01.00>la<00:02.00>"), null));
+        OpenMenu(0);
+        ClickMenuButton(9);
+        ClickAt(Scene.EditorClose.transform.position);
+        Assert.False(Scene.Editor.isActiveAndEnabled);
+
+        OpenMenu(0);
+        ClickAt(MenuButtons[9].transform.position);
+        Assert.True(Scene.Editor.canvas.isActiveAndEnabled);
+        Assert.Equal("la", Scene.EditorFullText.text);
+    }
+
+    private static (string, string, string)[] Tracks(int count) => Enumerable.Range(0, count).Select(i => ($"t{i:00}", $"/m/{i:00}.kfn", (string)null)).ToArray();
+    private static PrefabContextMenu[] Menus => Scene.DialogLayer.GetComponentsInChildren<PrefabContextMenu>();
+
+    [Fact]
+    public void RowMenu_ClosesOnAClickOutside_SoAnotherRightClickLeavesOneMenu()
+    {
+        LoadScene(Tracks(40));
+        Host.Click(Center(Row(CollectionList, 30)), 1);
+        Host.Frame();
+        var first = Menus.Single();
+        Host.Click(Center(Row(CollectionList, 0)), 1);
+        Host.Frame();
+        Assert.NotSame(first, Menus.Single());
+
+        Host.Click(new Vector2(1600, 600));
+        Host.Frame();
+        Assert.Empty(Menus);
+    }
+
+    [Fact]
+    public void RowMenu_StaysWholeOnScreen_PlacedAsBeforeWhereItFits()
+    {
+        LoadScene(Tracks(40));
+        foreach (int row in new[] { 0, 15, 32 })
+        {
+            var click = Center(Row(CollectionList, row));
+            Host.Click(click, 1);
+            Host.Frame();
+            var menu = (RectTransform)Menus.Single().transform;
+            Assert.InRange(menu.position.y - 310, 0, 1080 - 620);
+            if (row == 15) Assert.Equal(new Vector3(click.x + 50, 1080 - click.y + 620 / 6f), menu.position);
+            Host.Click(new Vector2(1600, 600));
+            Host.Frame();
+        }
     }
 
     [Fact]
@@ -209,6 +282,23 @@ public class TrackActionsTests : CollectionTestBase
         Host.DropFiles(new List<string> { existing, note }, new Vector2(1500, 1080 - 500));
         Host.Frame();
         Assert.Equal(new[] { "a" }, Queue);
+    }
+
+    [Fact]
+    public void DroppingTheSameTracksAgain_KeepsEachOnce()
+    {
+        for (int i = 0; i < 5; i++) NewFile($"drop/{i}.kfn");
+        LoadScene();
+        Host.RunFrames(15);
+        Host.DropFiles(new List<string> { DataDir + "/drop" }, new Vector2(300, 500));
+        Until(() => CollectionList.itemsSource.Count == 5 && StoredPaths("Tracks").Length == 5, "the dropped tracks are added");
+
+        Scene.StatusText.text = "";
+        Host.DropFiles(new List<string> { DataDir + "/drop", DataDir + "/drop/0.kfn" }, new Vector2(300, 500));
+        Until(() => Scene.StatusText.text == "Collection loaded: 5", "the list is reloaded");
+        Assert.Equal(5, CollectionList.itemsSource.Count);
+        Assert.Equal(5, StoredPaths("Tracks").Length);
+        Assert.DoesNotContain(Host.Logs, l => l.StartsWith("Error"));
     }
 
     [Fact]

@@ -33,15 +33,6 @@ public class WebCollectionTests : TestBase
         base.Dispose();
     }
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     private static string Status => Scene.StatusText.text;
     private static SQL.Playlist Collection(string name) => ApplicationData.globalKaraokeLists.FirstOrDefault(p => p.playlistInfo.Name == name);
     private static AddExtCollectionFromPrefab Form => Scene.DialogLayer.GetComponentInChildren<AddExtCollectionFromPrefab>();
@@ -92,6 +83,15 @@ public class WebCollectionTests : TestBase
         Assert.Equal("song a", File.ReadAllText(Downloaded("a.kfn")));
         Assert.NotNull(Scene.Document.rootVisualElement.Q<UnityEngine.UIElements.Button>("tab-Web"));
         Assert.Null(Form);
+
+        // A file added on the server arrives with "Update collections" and shows its collection online
+        ServerFile("c.kfn", "song c");
+        Scene.Collection.RefreshAllExternalPlaylists();
+        Until(() => Status == "[Web] Download completed: 1/1", "the new file is downloaded");
+        Host.Click(Scene.Document.rootVisualElement.Q<UnityEngine.UIElements.Button>("tab-Web").worldBound.center);
+        var list = Scene.Document.rootVisualElement.Q<ListView>("collection-list");
+        Until(() => list.itemsSource.Count == 3 && list.Children().Count() == 3, "the web tab shows the three tracks");
+        Assert.Equal(new[] { "Web", "Web", "Web" }, list.Children().Select(r => r.Q<Label>("online-label").text));
     }
 
     [Theory]

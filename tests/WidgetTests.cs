@@ -75,24 +75,28 @@ public class WidgetTests : TestBase
     public void Divider_DragMovesTheSplitWithin5And95Percent(bool vertical, float to, float split)
     {
         Scene.Load();
-        Scene.Set(Scene.PanelDivider, "_isVertical", vertical);
         Host.Frame();
+        Scene.Collection.OpenKaraokeEditor(NewFile("a.lrc", "[00:01.00]<00:01.00>la<00:02.00>"));
+        Scene.Set(Scene.PanelDivider, "_isVertical", vertical);
         var divider = (RectTransform)Scene.PanelDivider.transform;
         Host.UiDrag(divider.gameObject, new Vector2(960, 540), vertical ? new Vector2(960, to) : new Vector2(to, 540));
 
-        var a = Scene.CollectionPanel;
-        var b = Scene.QueuePanel;
+        var a = Scene.EditorTimelinePanel;
+        var b = Scene.EditorFullTextPanel;
+        var text = (RectTransform)Scene.EditorFullText.transform;
         if (vertical)
         {
             Assert.Equal((new Vector2(0, split), Vector2.one), (a.anchorMin, a.anchorMax));
             Assert.Equal((Vector2.zero, new Vector2(1, split)), (b.anchorMin, b.anchorMax));
             Assert.Equal(1080 * split, divider.position.y, 2);
+            Assert.Equal((1080 * (1 - split), 1080 * split - 40), (a.rect.height, text.rect.height));
         }
         else
         {
             Assert.Equal((Vector2.zero, new Vector2(split, 1)), (a.anchorMin, a.anchorMax));
             Assert.Equal((new Vector2(split, 0), Vector2.one), (b.anchorMin, b.anchorMax));
             Assert.Equal(1920 * split, divider.position.x, 2);
+            Assert.Equal((1920 * split, 1920 * (1 - split) - 80), (a.rect.width, text.rect.width));
         }
     }
 

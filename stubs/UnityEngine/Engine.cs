@@ -79,9 +79,13 @@ namespace UnityEngine
             File.WriteAllText(FilePath, JsonSerializer.Serialize(values));
         }
 
+        /// <summary>A new start of the player reads the file again.</summary>
+        internal static void Reset() => loadedFrom = null;
+
         public static bool HasKey(string key) => Values.ContainsKey(key);
         public static void SetInt(string key, int value) => Set(key, value);
         public static int GetInt(string key, int defaultValue = 0) => Values.TryGetValue(key, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt32() : defaultValue;
+        public static string GetString(string key, string defaultValue = "") => Values.TryGetValue(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : defaultValue;
     }
 
     public static class Debug

@@ -1,4 +1,4 @@
-// Stand-in for the web collection server (not the real service), written from the client code: login form at the collection URL, the folder's files as the track list, file downloads, the statistics post. Loopback only.
+// Stand-in for the web collection server (not the real service), written from the client code: login form at the collection URL, the folder's files as the track list, file downloads, the statistics post; NeuroCreatorStandIn.cs adds the lyrics service's stand-in. Loopback only.
 using System;
 using System.Globalization;
 using System.IO;
@@ -10,7 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 
-public sealed class CollectionServer : IDisposable
+public sealed partial class CollectionServer : IDisposable
 {
     private readonly HttpListener listener = new HttpListener();
     private readonly string root, folder, user, password;
@@ -18,6 +18,7 @@ public sealed class CollectionServer : IDisposable
     /// <summary>The collection's address: the login form is posted here.</summary>
     public string Url => root + "collection";
     public string StatisticsUrl => root + "statistics";
+    public string NeuroCreatorUrl => root + "neurocreator";
     public string FileUrl(string name) => root + "files/" + Uri.EscapeDataString(name);
 
     private CollectionServer(int port, string folder, string user, string password)
@@ -44,6 +45,7 @@ public sealed class CollectionServer : IDisposable
         {
             Console.WriteLine("Collection: " + server.Url);
             Console.WriteLine("Statistics: " + server.StatisticsUrl);
+            Console.WriteLine("NeuroCreator: " + server.NeuroCreatorUrl);
             Thread.Sleep(Timeout.Infinite);
         }
     }
@@ -74,6 +76,7 @@ public sealed class CollectionServer : IDisposable
                 using (var reader = new StreamReader(request.InputStream)) Console.WriteLine("Statistics: " + reader.ReadToEnd().Length + " characters");
                 Json(response, 200, new { status = "ok" });
             }
+            else if (request.HttpMethod == "POST" && path == "/neurocreator") CreateLyrics(request, response);
             else if (request.HttpMethod == "GET" && path.StartsWith("/files/")) SendFile(Uri.UnescapeDataString(path.Substring("/files/".Length)), response);
             else Json(response, 404, new { error = "Not found: " + path });
         }

@@ -318,6 +318,15 @@ public partial class VocalizePackageEditor : MonoBehaviour
     {
         if (string.IsNullOrEmpty(_path))
             return;
+        // A file opened with no timed lyrics keeps what it holds (an mp3 tag's plain text, say).
+        if (_lines.Count == 0)
+        {
+            if (ApplicationData.StringInfo != null)
+                ApplicationData.StringInfo.text = ApplicationData.ENGLISH
+                    ? "The file has no timed lyrics: nothing saved"
+                    : "В файле нет размеченного текста: ничего не сохранено";
+            return;
+        }
 
         LrcLyrics.WriteFile(_path, _lines);
         if (ApplicationData.StringInfo != null)
