@@ -173,6 +173,22 @@ public class TrackActionsTests : CollectionTestBase
                 Assert.Equal(modules[y][x], texture.GetPixel(x * scale + scale / 2, texture.height - 1 - (y * scale + scale / 2)) == Color.black);
     }
 
+    private static (string, string, string)[] Tracks(int count) => Enumerable.Range(0, count).Select(i => ($"t{i:00}", $"/m/{i:00}.kfn", (string)null)).ToArray();
+    private static PrefabContextMenu[] Menus => Scene.DialogLayer.GetComponentsInChildren<PrefabContextMenu>();
+
+    private static void RightClick(Vector2 at)
+    {
+        Host.Click(at, 1);
+        Host.Frame();
+    }
+
+    /// <summary>A left click on the empty part of the queue list, beside any open menu.</summary>
+    private static void ClickOutsideMenus()
+    {
+        Host.Click(new Vector2(1600, 600));
+        Host.Frame();
+    }
+
     private static string Lyrics(string mp3) => TagLib.File.Create(mp3).Tag.Lyrics;
     private static string Content(string name) => Row(CollectionList, Shown(CollectionList).IndexOf(name)).Q<Label>("content-label").text;
 
@@ -186,8 +202,7 @@ public class TrackActionsTests : CollectionTestBase
 
         OpenMenu(Shown(CollectionList).IndexOf("kfn"));
         Assert.False(MenuButtons[8].gameObject.activeSelf || MenuButtons[9].gameObject.activeSelf);
-        Host.Click(new Vector2(1600, 600));
-        Host.Frame();
+        ClickOutsideMenus();
 
         OpenMenu(Shown(CollectionList).IndexOf("timed"));
         Assert.True(MenuButtons[9].gameObject.activeSelf);
@@ -228,22 +243,16 @@ public class TrackActionsTests : CollectionTestBase
         Assert.Equal("la", Scene.EditorFullText.text);
     }
 
-    private static (string, string, string)[] Tracks(int count) => Enumerable.Range(0, count).Select(i => ($"t{i:00}", $"/m/{i:00}.kfn", (string)null)).ToArray();
-    private static PrefabContextMenu[] Menus => Scene.DialogLayer.GetComponentsInChildren<PrefabContextMenu>();
-
     [Fact]
     public void RowMenu_ClosesOnAClickOutside_SoAnotherRightClickLeavesOneMenu()
     {
         LoadScene(Tracks(40));
-        Host.Click(Center(Row(CollectionList, 30)), 1);
-        Host.Frame();
+        RightClick(Center(Row(CollectionList, 30)));
         var first = Menus.Single();
-        Host.Click(Center(Row(CollectionList, 0)), 1);
-        Host.Frame();
+        RightClick(Center(Row(CollectionList, 0)));
         Assert.NotSame(first, Menus.Single());
 
-        Host.Click(new Vector2(1600, 600));
-        Host.Frame();
+        ClickOutsideMenus();
         Assert.Empty(Menus);
     }
 
@@ -254,13 +263,11 @@ public class TrackActionsTests : CollectionTestBase
         foreach (int row in new[] { 0, 15, 32 })
         {
             var click = Center(Row(CollectionList, row));
-            Host.Click(click, 1);
-            Host.Frame();
+            RightClick(click);
             var menu = (RectTransform)Menus.Single().transform;
             Assert.InRange(menu.position.y - 310, 0, 1080 - 620);
             if (row == 15) Assert.Equal(new Vector3(click.x + 50, 1080 - click.y + 620 / 6f), menu.position);
-            Host.Click(new Vector2(1600, 600));
-            Host.Frame();
+            ClickOutsideMenus();
         }
     }
 
