@@ -18,6 +18,7 @@ public static class LrcLyrics
 
     private static readonly Regex LineTime = new Regex(@"^\[(\d+):(\d{1,2})(?:[.:](\d{1,3}))?\]");
     private static readonly Regex SyllableTime = new Regex(@"<(\d+):(\d{1,2})(?:[.:](\d{1,3}))?>");
+    private static readonly Regex TagLine = new Regex(@"^\[[A-Za-z]+:.*\]$");
 
     public static bool HasHeader(string lyrics) =>
         !string.IsNullOrEmpty(lyrics) && lyrics.TrimStart('\uFEFF', ' ', '\r', '\n').StartsWith(Header, StringComparison.Ordinal);
@@ -143,7 +144,7 @@ public static class LrcLyrics
         return lines.Count > 0 ? lines : null;
     }
 
-    /// <summary>Writes the lines back: into an mp3's lyrics tag after the header, or as the .lrc file.</summary>
+    /// <summary>Writes the lines back: into an mp3's lyrics tag after the header, or as the .lrc file below the tag lines it held.</summary>
     public static void WriteFile(string path, List<KaraokeLine> lines)
     {
         if (path.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase))
@@ -154,7 +155,11 @@ public static class LrcLyrics
         }
         else
         {
-            File.WriteAllText(path, Write(lines), new UTF8Encoding(false));
+            var tags = new StringBuilder();
+            if (File.Exists(path))
+                foreach (string raw in File.ReadAllLines(path))
+                    if (TagLine.IsMatch(raw.Trim())) tags.Append(raw.Trim()).Append('\n');
+            File.WriteAllText(path, tags + Write(lines), new UTF8Encoding(false));
         }
     }
 }

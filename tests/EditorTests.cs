@@ -11,7 +11,7 @@ using Image = UnityEngine.UI.Image;
 public class EditorTests : TestBase
 {
     // "lo " ends at 2 s, "world" starts at 3 s: a pause between them.
-    private const string Lyrics = "[00:01.00]<00:01.00>Hel<00:01.50>lo <00:02.00><00:03.00>world<00:04.00>\n[00:05.00]<00:05.00>Second<00:06.00>\n";
+    private const string Lyrics = "[ar:Nobody]\n[00:01.00]<00:01.00>Hel<00:01.50>lo <00:02.00><00:03.00>world<00:04.00>\n[00:05.00]<00:05.00>Second<00:06.00>\n";
     private const float K = VocalizePackageEditor.PixelsPerCs;
 
     private string Open(string ext = "lrc")
@@ -152,6 +152,7 @@ public class EditorTests : TestBase
 
         var read = LrcLyrics.ReadFile(path).SelectMany(l => l.Syllables).Select(s => (s.Text, s.StartCs, s.EndCs));
         Assert.Equal(new[] { ("Hey", 100, 150), ("lo ", 150, 200), ("world", 280, 380), ("Second", 500, 600) }, read);
+        if (ext == "lrc") Assert.StartsWith("[ar:Nobody]\n[00:01.00]", System.IO.File.ReadAllText(path));
         Assert.Empty(Host.Exceptions);
     }
 
