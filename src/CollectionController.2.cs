@@ -294,7 +294,7 @@ public partial class CollectionController : MonoBehaviour
     /// </summary>
     private string EscapeTableName(string tableName)
     {
-        string escapedName = tableName.Replace("'", "''").Replace("]", "]]");
+        string escapedName = tableName.Replace("]", "]]");
         return "[" + escapedName + "]";
     }
 

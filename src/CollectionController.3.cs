@@ -178,6 +178,8 @@ public partial class CollectionController : MonoBehaviour
         {
             Debug.LogError($"Ошибка обновления плейлиста '{tableName}': {ex}");
 
+            // A failed folder scan lands here on the thread pool; the message goes out on the main thread.
+            await UniTask.SwitchToMainThread();
             ApplicationData.StringInfo.text = ApplicationData.ENGLISH
                 ? $"[{tableName}] Error updating"
                 : $"[{tableName}] Ошибка обновления";
@@ -480,7 +482,8 @@ public partial class CollectionController : MonoBehaviour
         {
             if (!string.IsNullOrWhiteSpace(trackName))
             {
-                return Path.GetFileNameWithoutExtension(trackName);
+                // Guarded like the local branch below: a name the runtime rejects as a path stays as is.
+                try { return Path.GetFileNameWithoutExtension(trackName); } catch { }
             }
 
             return trackName;

@@ -239,10 +239,50 @@ public static class SQL
         /// Если входящая дата новее или текущая не определена, обновляет путь и дату. В противном случае пропускает.
         /// Если песни нет, добавляет новую запись. Выполняется асинхронно в ThreadPool с блокировкой для потокобезопасности.
         /// </remarks>
-        public static UniTask UpsertIfNewerByCreated(
+        public static async UniTask UpsertIfNewerByCreated(
             string tableName,
             List<(string name, string path, string created)> incoming)
-            => SynchronizeWebPlaylist(tableName, incoming);
+        {
+            if (isBusy || string.IsNullOrWhiteSpace(tableName) || incoming == null || incoming.Count == 0)
+                return;
+
+            isBusy = true;
+            await UniTask.SwitchToThreadPool();
+            try
+            {
+                using (SqliteConnection conn = new SqliteConnection(connectionString))
+                {
+                    await conn.OpenAsync();
+                    using (SqliteCommand cmd = conn.CreateCommand())
+                    {
+                        foreach (var track in incoming)
+                        {
+                            // No row gives null, a row without a date gives DBNull.
+                            cmd.CommandText = $"SELECT created FROM [{EscapeTableName(tableName)}] WHERE name = @name LIMIT 1";
+                            cmd.Parameters.Clear();
+                            cmd.Parameters.AddWithValue("@name", track.name);
+                            object stored = await cmd.ExecuteScalarAsync();
+
+                            if (stored == null)
+                                cmd.CommandText = $"INSERT INTO [{EscapeTableName(tableName)}] (name, path, created) VALUES (@name, @path, @created)";
+                            else if (IsIncomingCreatedNewer(track.created, stored as string))
+                                cmd.CommandText = $"UPDATE [{EscapeTableName(tableName)}] SET path = @path, created = @created WHERE name = @name";
+                            else
+                                continue;
+
+                            cmd.Parameters.AddWithValue("@path", track.path);
+                            cmd.Parameters.AddWithValue("@created", track.created);
+                            await cmd.ExecuteNonQueryAsync();
+                        }
+                    }
+                }
+            }
+            finally
+            {
+                isBusy = false;
+                await UniTask.SwitchToMainThread();
+            }
+        }
 
         /// <summary>
         /// Синхронизирует локальную коллекцию с серверным списком web-плейлиста.
@@ -1137,13 +1177,14 @@ public static class SQL
                     // Если таблица не существует, создаем её
                     if (tableResult == null)
                     {
-                        // A table created here has no id column and a UNIQUE path, unlike tables
-                        // created by CreateTable.
+                        // The same columns as a table created by CreateTable.
                         cmd.CommandText = $@"
                     CREATE TABLE [{EscapeTableName(tableName)}] (
+                        id INTEGER PRIMARY KEY AUTOINCREMENT,
                         name TEXT NOT NULL,
-                        path TEXT NOT NULL UNIQUE,
-                        created TEXT DEFAULT NULL
+                        path TEXT NOT NULL,
+                        created TEXT DEFAULT NULL,
+                        videopath TEXT DEFAULT ''
                     )";
                         cmd.Parameters.Clear();
                         await cmd.ExecuteNonQueryAsync();
@@ -1227,19 +1268,31 @@ public static class SQL
         public static bool isBusy = false;
 
         /// <summary>
-        /// The static constructor starts table creation without awaiting it; the first caller may
-        /// reach the database before PlaylistsInfo exists, or be skipped while isBusy is held.
+        /// The static constructor creates the table before the first caller goes on, without
+        /// taking isBusy, so that caller finds both the table and the flag free.
         /// </summary>
         static PlaylistsInfo()
         {
             connectionString = "URI=file:" + Application.persistentDataPath + "/playlists.db";
-            InitializeAsync().Forget(); // Асинхронная инициализация
+            using (SqliteConnection conn = new SqliteConnection(connectionString))
+            using (SqliteCommand cmd = conn.CreateCommand())
+            {
+                conn.Open();
+                cmd.CommandText = CreateTableSql;
+                cmd.ExecuteNonQuery();
+            }
         }
 
-        private static async UniTaskVoid InitializeAsync()
-        {
-            await CreateTable();
-        }
+        private const string CreateTableSql = @"
+                            CREATE TABLE IF NOT EXISTS PlaylistsInfo (
+                                id INTEGER PRIMARY KEY AUTOINCREMENT,
+                                NameTable TEXT NOT NULL,
+                                DateOfEnd TEXT,
+                                Type INTEGER NOT NULL,
+                                url TEXT,
+                                login TEXT,
+                                password TEXT
+                            )";
 
         /// <summary>
         /// Создаёт таблицу PlaylistsInfo в базе данных, если она не существует.
@@ -1259,16 +1312,7 @@ public static class SQL
                     await conn.OpenAsync();
                     using (SqliteCommand cmd = conn.CreateCommand())
                     {
-                        cmd.CommandText = @"
-                            CREATE TABLE IF NOT EXISTS PlaylistsInfo (
-                                id INTEGER PRIMARY KEY AUTOINCREMENT,
-                                NameTable TEXT NOT NULL,
-                                DateOfEnd TEXT,
-                                Type INTEGER NOT NULL,
-                                url TEXT,
-                                login TEXT,
-                                password TEXT
-                            )";
+                        cmd.CommandText = CreateTableSql;
                         await cmd.ExecuteNonQueryAsync();
                     }
                 }
@@ -1604,9 +1648,11 @@ public static class SQL
                 }
 
                 // A table with this name is created before the info row is added. CreateTable and
-                // AddPlaylistInfo each return silently when busy, so either step may be skipped
-                // without an error.
+                // AddPlaylistInfo each return silently when busy, so each step waits for its
+                // database first.
+                await UniTask.WaitUntil(() => !SQL.isBusy);
                 await SQL.PlaylistStatic.CreateTable(playlistInfo.Name, list);
+                await UniTask.WaitUntil(() => !PlaylistsInfo.isBusy);
                 await SQL.PlaylistsInfo.AddPlaylistInfo(playlistInfo);
                 complete = true;
             }

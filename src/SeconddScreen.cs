@@ -566,7 +566,7 @@ public class SeconddScreen : MonoBehaviour
         // second monitor and no fullscreen.
         if (Display.displays.Length > 1 || fullscreeen)
         {
-            if (isSecondDisplayActive)
+            if (isSecondDisplayActive || fullscreeen)
             {
                 _button.AddToClassList("active");
             }

@@ -60,6 +60,8 @@ public class PlaylistTableTests : TestBase
         await PS.DeleteTable("T");
         Assert.Empty(await PS.GetTracksAsync("T"));
         Assert.Empty(await PS.GetTracksAsync("NeverCreated"));
+        await PS.UpdateTable("NeverCreated", Tracks(("n", "/n.kfn", null)));
+        Assert.Single(await PS.GetTracksAsync("NeverCreated"));
     }
 
     [Fact]
@@ -94,7 +96,7 @@ public class WebSyncTests : TestBase
         await PS.UpdatePathByOldPath("Web", "http://h/keep.kfn", keepLocal);
         await PS.UpdatePathByOldPath("Web", "http://h/newer.kfn", newerLocal);
 
-        await PS.UpsertIfNewerByCreated("Web", Server(
+        await PS.SynchronizeWebPlaylist("Web", Server(
             ("keep", "http://h/keep.kfn", "2024-01-01 00:00:00"),
             ("newer", "http://h/newer.kfn", "2024-06-01 00:00:00"),
             ("moved", "http://h2/moved.kfn", "2024-01-01 00:00:00"),
@@ -106,6 +108,14 @@ public class WebSyncTests : TestBase
         Assert.Equal(("http://h/newer.kfn", "2024-06-01 00:00:00"), (rows["newer"].path, rows["newer"].created));
         Assert.Equal("http://h2/moved.kfn", rows["moved"].path);
         Assert.Equal("http://h/added.kfn", rows["added"].path);
+    }
+
+    [Fact]
+    public async Task Upsert_OfAPartialList_UpdatesNewerAndInsertsButKeepsTheRest()
+    {
+        await PS.CreateTable("T", Server(("a", "/a.kfn", "2024-01-01 00:00:00"), ("b", "/b.kfn", "2024-01-01 00:00:00"), ("c", "/c.kfn", null)));
+        await PS.UpsertIfNewerByCreated("T", Server(("a", "/new/a.kfn", "2024-06-01 00:00:00"), ("b", "/old/b.kfn", "2023-01-01 00:00:00"), ("d", "/d.kfn", null)));
+        Assert.Equal(new[] { "/new/a.kfn", "/b.kfn", "/c.kfn", "/d.kfn" }, (await PS.GetTracksAsync("T")).Select(t => t.path));
     }
 
     [Fact]
@@ -167,6 +177,15 @@ public class PlaylistTests : TestBase
 
         Assert.Single(await PS.GetTracksAsync("Mine"));
         Assert.Single(await SQL.PlaylistsInfo.GetAllPlaylistsInfo(), p => p.Name == "Mine");
+
+        // Started while the tracks database is busy, it waits and then creates its table
+        var later = new SQL.Playlist(new SQL.PlaylistInfo("Later", 0), new List<(string name, string path, string created)> { ("b", "/b.kfn", null) });
+        SQL.isBusy = true;
+        var init = later.InitializePlaylistAsync().AsTask();
+        await Task.Delay(50);
+        SQL.isBusy = false;
+        await init;
+        Assert.Single(await PS.GetTracksAsync("Later"));
     }
 
     [Fact]
