@@ -1,4 +1,4 @@
-// Second screen of the main scene: the karaoke canvas for the second monitor (a RawImage showing the karaoke RenderTexture), the monitor dropdown and the mirror button in the settings and the SeconddScreen component.
+// Second screen of the main scene: the karaoke canvas for the second monitor (a RawImage showing the karaoke RenderTexture), the monitor dropdown and the mirror button in the settings and the SecondScreen component.
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -6,7 +6,7 @@ using Image = UnityEngine.UI.Image;
 
 public static partial class Scene
 {
-    public static SeconddScreen SecondScreen;
+    public static SecondScreen SecondScreen;
     public static Canvas SecondScreenCanvas;
     public static RawImage KaraokePicture;
     public static TMP_Dropdown ScreenDropdown;
@@ -29,7 +29,7 @@ public static partial class Scene
         ScreenDropdown = dropdown.GetComponent<TMP_Dropdown>();
         ScreenDropdown.captionText = Tmp(dropdown, "Label", "", Vector2.zero, new Vector2(280, 40));
 
-        SecondScreen = Root("SecondScreen", typeof(SeconddScreen)).GetComponent<SeconddScreen>();
+        SecondScreen = Root("SecondScreen", typeof(SecondScreen)).GetComponent<SecondScreen>();
         Set(SecondScreen, "canvasSecScreen", SecondScreenCanvas);
         Set(SecondScreen, "ddChooseScreen", ScreenDropdown);
         Set(SecondScreen, "mirrorSourceRawImage", KaraokePicture);

@@ -23,7 +23,7 @@ public static class ApplicationData
     // Окно без рамки: второй экран переключает полноэкранный режим, а не оконный
     public static bool STANDALONE = false;
 
-    public static SeconddScreen secondScreen;
+    public static SecondScreen secondScreen;
     public static CollectionController collectionController;
     public static KARAOKECONTROLLER KARAOKECONTROLLER;
     public static ViewPrefController viewPrefController;

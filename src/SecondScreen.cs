@@ -16,7 +16,7 @@ using System.Collections.Generic;
 /// chosen index of 0 means "no second screen" and every path falls back to fullscreen on the main
 /// window.
 /// </summary>
-public class SeconddScreen : MonoBehaviour
+public class SecondScreen : MonoBehaviour
 {
     private int savedWidth = 1;
     private int savedHeight = 1;
@@ -50,7 +50,7 @@ public class SeconddScreen : MonoBehaviour
     private int oldScreenHeight;
     private float lastClickTime;
     private const float doubleClickThreshold = 0.3f;
-    private bool fullscreeen;
+    private bool fullscreen;
 
     [DllImport("MacDisplayScale", EntryPoint = "Mac_GetScreenPointSize")]
     private static extern bool Mac_GetScreenPointSize(int index, out int width, out int height);
@@ -110,7 +110,7 @@ public class SeconddScreen : MonoBehaviour
     {
         if (!ddChooseScreen)
         {
-            Debug.LogWarning("SeconddScreen: ddChooseScreen is not assigned.");
+            Debug.LogWarning("SecondScreen: ddChooseScreen is not assigned.");
             return;
         }
 
@@ -198,7 +198,7 @@ public class SeconddScreen : MonoBehaviour
         {
             if (mirrorModeActive)
                 SetMirrorMode(false);
-            else if (fullscreeen)
+            else if (fullscreen)
                 ToggleSecondDisplay(InitUIToolkit.Instance.secscreenBtn);
         }
     }
@@ -243,10 +243,10 @@ public class SeconddScreen : MonoBehaviour
 
         // This branch runs when there is no secondary monitor or the main one is chosen. It
         // toggles fullscreen on the main window instead.
-        if (fullscreeen)
+        if (fullscreen)
         {
             canvasSecScreen.targetDisplay = 1;
-            fullscreeen = false;
+            fullscreen = false;
             if (!ApplicationData.STANDALONE)
             {
                 Screen.fullScreen = false;
@@ -260,7 +260,7 @@ public class SeconddScreen : MonoBehaviour
         else
         {
             canvasSecScreen.targetDisplay = 0;
-            fullscreeen = true;
+            fullscreen = true;
             // The windowed size is saved here so that leaving fullscreen can restore it.
             oldScreenWidth = Screen.width;
             oldScreenHeight = Screen.height;
@@ -486,7 +486,7 @@ public class SeconddScreen : MonoBehaviour
 
     public void ForceSecondDisplayOff()
     {
-        if (isSecondDisplayActive || fullscreeen)
+        if (isSecondDisplayActive || fullscreen)
         {
             ToggleSecondDisplay(InitUIToolkit.Instance.secscreenBtn);
         }
@@ -494,7 +494,7 @@ public class SeconddScreen : MonoBehaviour
     
     public void ForceSecondDisplayOn()
     {
-        if (!isSecondDisplayActive && !fullscreeen)
+        if (!isSecondDisplayActive && !fullscreen)
         {
             ToggleSecondDisplay(InitUIToolkit.Instance.secscreenBtn);
         }
@@ -564,9 +564,9 @@ public class SeconddScreen : MonoBehaviour
 
         // "active" marks a shown screen. "error" marks a screen still flagged active with no
         // second monitor and no fullscreen.
-        if (Display.displays.Length > 1 || fullscreeen)
+        if (Display.displays.Length > 1 || fullscreen)
         {
-            if (isSecondDisplayActive || fullscreeen)
+            if (isSecondDisplayActive || fullscreen)
             {
                 _button.AddToClassList("active");
             }
@@ -629,7 +629,7 @@ public class SeconddScreen : MonoBehaviour
 
             // Uses the native point size when the plugin gives one. Otherwise it falls back to the
             // size captured when this object was built.
-            if (SeconddScreen.TryGetMacScreenPointSize(index, out var nativeW, out var nativeH))
+            if (SecondScreen.TryGetMacScreenPointSize(index, out var nativeW, out var nativeH))
             {
                 display.SetParams(nativeW, nativeH, 0, 0);
                 return;
