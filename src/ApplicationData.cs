@@ -18,7 +18,7 @@ public static class ApplicationData
     public static GameObject currentDialog;
 
     public static string ProductName = Application.productName;
-    public static string CurrrentVersion = Application.version;
+    public static string CurrentVersion = Application.version;
 
     // Окно без рамки: второй экран переключает полноэкранный режим, а не оконный
     public static bool STANDALONE = false;
@@ -38,7 +38,7 @@ public static class ApplicationData
 
     // Настройки караоке-строки
     public static float fontSize = 60f;
-    public static TMP_FontAsset fontFont;
+    public static TMP_FontAsset fontAsset;
     public static TMP_Text tmp1KaraokeLine;
     public static bool toggleGlow = false;
     public static bool upperCase = false;

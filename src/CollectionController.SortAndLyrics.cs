@@ -207,25 +207,25 @@ public class CommandLine : MonoBehaviour
         UDebug.Log("Selected mode: " + mode);
         // The key is the version string, so the welcome dialog appears once per version and again
         // after each new version.
-        if (!PlayerPrefs.HasKey(ApplicationData.CurrrentVersion))
+        if (!PlayerPrefs.HasKey(ApplicationData.CurrentVersion))
         {
             var dialog = Instantiate(dialogPrefab, dialogCanvas);
             if (ApplicationData.ENGLISH)
             {
                 dialog.GetComponent<Dialog>()
-            .Setup("Welcome to " + ApplicationData.ProductName + " " + ApplicationData.CurrrentVersion, "Hi! " +
+            .Setup("Welcome to " + ApplicationData.ProductName + " " + ApplicationData.CurrentVersion, "Hi! " +
             ApplicationData.ProductName + " is ready to use.\n\rEnjoy!",
             2);
             }
             else
             {
                 dialog.GetComponent<Dialog>()
-            .Setup("Добро пожаловать в " + ApplicationData.ProductName + " " + ApplicationData.CurrrentVersion, "Привет! " +
+            .Setup("Добро пожаловать в " + ApplicationData.ProductName + " " + ApplicationData.CurrentVersion, "Привет! " +
              ApplicationData.ProductName + " готов к работе.\n\rПриятного ипользования!",
               2);
             }
             // Stored only after the dialog has been created.
-            PlayerPrefs.SetInt(ApplicationData.CurrrentVersion, 1);
+            PlayerPrefs.SetInt(ApplicationData.CurrentVersion, 1);
         }
         // Адреса сервисов — настройки программы (PlayerPrefs); без них сервис не используется
         ApplicationData.StatisticsUrl = PlayerPrefs.GetString(nameof(ApplicationData.StatisticsUrl), "");

@@ -943,7 +943,7 @@ public partial class CollectionController : MonoBehaviour
                     var teamName = TeamName(menuPath);
                     TrackInfo trackInfo = new TrackInfo(menuCreated, teamName, menuName, menuPath);
                     // The info panel is opened only after TrackInfo reports its setup complete.
-                    await UniTask.WaitUntil(() => trackInfo.awakeComplete);
+                    await UniTask.WaitUntil(() => trackInfo.loadComplete);
                     if (trackInfo != null) trackInfo.StartDialog();
                 }
                 Destroy(menu);

@@ -23,12 +23,12 @@ public class DragDropReceiver : MonoBehaviour
 
 
 
-    private void MacDragger(List<string> path)
+    private void MacDragger(List<string> paths)
     {
         // Unity's mouse y counts from the bottom, and the point is flipped to count from the top:
         // height 1080, mouse y 80 gives 1000.
         B83.Win32.POINT point = new((int)Input.mousePosition.x, Screen.height - (int)Input.mousePosition.y);
-        OnFiles(path, point);
+        OnFiles(paths, point);
     }
 
     private void OnEnable()

@@ -158,7 +158,7 @@ public static class FilePickerQuAn
             POSIX path of chosenFile
         ";
 
-        var process = new ProcessStartInfo
+        var startInfo = new ProcessStartInfo
         {
             FileName = "osascript",
             Arguments = $"-e '{script}'",
@@ -170,8 +170,8 @@ public static class FilePickerQuAn
 
         try
         {
-            using (Process proc = Process.Start(process))
-            using (System.IO.StreamReader reader = proc.StandardOutput)
+            using (Process process = Process.Start(startInfo))
+            using (System.IO.StreamReader reader = process.StandardOutput)
             {
                 return (await reader.ReadToEndAsync()).Trim();
             }

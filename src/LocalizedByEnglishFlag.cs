@@ -17,7 +17,7 @@ public class LocalizedByEnglishFlag : MonoBehaviour
     /// <summary>
     /// Set at construction so Update only calls Apply when the language flag changes.
     /// </summary>
-    private bool hasChngedEnglishFlag = ApplicationData.ENGLISH;
+    private bool lastEnglishFlag = ApplicationData.ENGLISH;
 
     private TMP_Text tmpText;
     private Text uiText;
@@ -39,9 +39,9 @@ public class LocalizedByEnglishFlag : MonoBehaviour
     }
     private void Update()
     {
-        if(ApplicationData.ENGLISH != hasChngedEnglishFlag)
+        if(ApplicationData.ENGLISH != lastEnglishFlag)
         {
-            hasChngedEnglishFlag = ApplicationData.ENGLISH;
+            lastEnglishFlag = ApplicationData.ENGLISH;
             Apply();
         }
     }
@@ -61,8 +61,7 @@ public class LocalizedByEnglishFlag : MonoBehaviour
     {
         CacheTargets();
 
-        string textToApply = ApplicationData.ENGLISH ? englishText : defaultTextCached;
-        SetText(textToApply);
+        SetText(ApplicationData.ENGLISH ? englishText : defaultTextCached);
     }
 
     [ContextMenu("Cache Default Text")]

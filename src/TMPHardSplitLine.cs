@@ -108,8 +108,8 @@ public class TMPHardSplitLine : MonoBehaviour
     {
         futureText.fontSize = ApplicationData.fontSize;
         pastText.fontSize = ApplicationData.fontSize;
-        futureText.font = ApplicationData.fontFont;
-        pastText.font = ApplicationData.fontFont;
+        futureText.font = ApplicationData.fontAsset;
+        pastText.font = ApplicationData.fontAsset;
     }
 
 /// <summary>

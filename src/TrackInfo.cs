@@ -6,11 +6,11 @@ using UnityEngine;
 
 /// <summary>
 /// Сведения о треке (коллекция, дата, размер, длительность, теги). Файл читается в пуле потоков;
-/// awakeComplete становится true, когда всё прочитано, и тогда StartDialog показывает окно.
+/// loadComplete становится true, когда всё прочитано, и тогда StartDialog показывает окно.
 /// </summary>
 public class TrackInfo
 {
-    public bool awakeComplete;
+    public bool loadComplete;
 
     private readonly string created;
     private readonly string teamName;
@@ -30,7 +30,7 @@ public class TrackInfo
     private async UniTaskVoid LoadAsync()
     {
         details = await UniTask.RunOnThreadPool(ReadFile);
-        awakeComplete = true;
+        loadComplete = true;
     }
 
     private string ReadFile()

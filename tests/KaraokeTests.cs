@@ -22,7 +22,7 @@ public class KaraokeTests : TestBase
         ApplicationData.upperCase = ApplicationData.toggleGlow = false;
         ApplicationData.StatisticsUrl = "";
         ApplicationData.fontSize = 60f;
-        ApplicationData.fontFont = null;
+        ApplicationData.fontAsset = null;
         base.Dispose();
     }
 
@@ -138,11 +138,11 @@ public class KaraokeTests : TestBase
 
         Assert.Null(FontLoader.LoadTTF(""));
         Assert.Null(FontLoader.LoadTTF(Path.Combine(DataDir, "missing.ttf")));
-        ApplicationData.fontFont = FontLoader.LoadTTF(NewFile("Font.ttf", "font data"));
+        ApplicationData.fontAsset = FontLoader.LoadTTF(NewFile("Font.ttf", "font data"));
         ApplicationData.fontSize = 40f;
         Line1.ApplyFontSettings();
         Assert.Equal("Font SDF", Line1.futureText.font.name);
-        Assert.Same(ApplicationData.fontFont, Line1.pastText.font);
+        Assert.Same(ApplicationData.fontAsset, Line1.pastText.font);
         Assert.Equal(40f, Line1.pastText.fontSize);
     }
 

@@ -279,11 +279,11 @@ public static class WavAudioClip
 
         // Counts interleaved samples across all channels. For example, 4000 bytes of 16-bit stereo
         // gives 2000 samples, which is 1000 per channel.
-        int sampleFrameCount = dataSize / bytesPerSample;
-        float[] samples = new float[sampleFrameCount];
+        int sampleCount = dataSize / bytesPerSample;
+        float[] samples = new float[sampleCount];
         int pos = dataOffset;
         // Stops at the array end. Samples not read stay 0.
-        for (int i = 0; i < sampleFrameCount && pos + bytesPerSample <= wavBytes.Length; i++, pos += bytesPerSample)
+        for (int i = 0; i < sampleCount && pos + bytesPerSample <= wavBytes.Length; i++, pos += bytesPerSample)
         {
             if (bitsPerSample == 16)
             {
@@ -307,7 +307,7 @@ public static class WavAudioClip
             }
         }
 
-        int perChannelSampleCount = sampleFrameCount / channels;
+        int perChannelSampleCount = sampleCount / channels;
         // The length is per channel, while SetData takes the interleaved buffer.
         clip = AudioClip.Create(string.IsNullOrEmpty(name) ? "wav" : name, perChannelSampleCount, channels, sampleRate, false);
         clip.SetData(samples, 0);
