@@ -32,15 +32,15 @@ public partial class CollectionController : MonoBehaviour
     private static readonly UnityEngine.Color CollectionTableBorderColor = new UnityEngine.Color(1f, 1f, 1f, 0.24f);
     private static readonly UnityEngine.Color CollectionColumnDividerColor = new UnityEngine.Color(1f, 1f, 1f, 0.32f);
     
-    private async UniTask<bool> RefreshSinglePlaylistAsync(Playlist clickedKarList)
+    private async UniTask<bool> RefreshSinglePlaylistAsync(Playlist playlist)
     {
-        if (clickedKarList == null || clickedKarList.playlistInfo == null)
+        if (playlist == null || playlist.playlistInfo == null)
         {
             return false;
         }
 
-        string tableName = clickedKarList.playlistInfo.Name;
-        int playlistType = clickedKarList.playlistInfo.Type;
+        string tableName = playlist.playlistInfo.Name;
+        int playlistType = playlist.playlistInfo.Type;
 
         try
         {
@@ -52,9 +52,9 @@ public partial class CollectionController : MonoBehaviour
                     : $"[{tableName}] Авторизация и загрузка web коллекции...";
 
                 Playlist remotePlaylist = new Playlist(
-                    clickedKarList.playlistInfo.Url,
-                    clickedKarList.playlistInfo.Login,
-                    clickedKarList.playlistInfo.Password,
+                    playlist.playlistInfo.Url,
+                    playlist.playlistInfo.Login,
+                    playlist.playlistInfo.Password,
                     "_playlist");
 
                 await remotePlaylist.LoginAndLoadDataAsync();
@@ -87,12 +87,12 @@ public partial class CollectionController : MonoBehaviour
 
                 // The in-memory list is replaced only after the database read succeeded, so on
                 // failure the UI keeps showing the previous tracks.
-                clickedKarList.list.Clear();
+                playlist.list.Clear();
 
-                clickedKarList.list.AddRange(refreshedTracks);
+                playlist.list.AddRange(refreshedTracks);
                 MarkCollectionLookupDirty();
 
-                if (_currentCollection == clickedKarList)
+                if (_currentCollection == playlist)
                 {
                     InitializeListViewCollection();
                 }
@@ -107,7 +107,7 @@ public partial class CollectionController : MonoBehaviour
             // type 2 = local
             if (playlistType == 2)
             {
-                string localPath = clickedKarList.playlistInfo.Url;
+                string localPath = playlist.playlistInfo.Url;
 
                 if (string.IsNullOrWhiteSpace(localPath) || !Directory.Exists(localPath))
                 {
@@ -144,13 +144,13 @@ public partial class CollectionController : MonoBehaviour
 
                 var refreshedTracks = await PlaylistStatic.GetTracksAsync(tableName);
 
-                clickedKarList.list.Clear();
+                playlist.list.Clear();
 
                 // Unlike the web branch, a null read-back here is not an error: the in-memory list
                 // simply ends up empty.
                 if (refreshedTracks != null)
                 {
-                    clickedKarList.list.AddRange(refreshedTracks);
+                    playlist.list.AddRange(refreshedTracks);
                 }
 
                 ApplicationData.StringInfo.text = ApplicationData.ENGLISH
@@ -587,8 +587,8 @@ public partial class CollectionController : MonoBehaviour
                     StringComparison.OrdinalIgnoreCase));
     }
     
-    public List<(string name, string path, string created, string teamName)> _allTracksPlaylist = new List<(string menuName, string menuPath, string menuCreated, string song)>();
-    public List<(string name, string path, string created, string teamName)> _allTracksOrder = new List<(string menuName, string menuPath, string menuCreated, string song)>();
+    public List<(string name, string path, string created, string teamName)> _allTracksPlaylist = new List<(string name, string path, string created, string teamName)>();
+    public List<(string name, string path, string created, string teamName)> _allTracksOrder = new List<(string name, string path, string created, string teamName)>();
     private bool _collectionSortAscending = true;
     private float _collectionNameColumnWidth = 360f;
     private float _collectionSourceColumnWidth = 360f;

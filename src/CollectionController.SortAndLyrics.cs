@@ -54,7 +54,7 @@ public partial class CollectionController : MonoBehaviour
     /// NeuroCreator. Being async void, every failure is caught here because no caller can observe
     /// it.
     /// </summary>
-    private async void UnvokalizeFile(GameObject menu, VisualElement menuItem, string menuPath, bool haveVocalizeLRC)
+    private async void ClearOrCreateVocalizeLrc(GameObject menu, VisualElement menuItem, string menuPath, bool haveVocalizeLRC)
     {
         if (haveVocalizeLRC)
         {
@@ -156,10 +156,9 @@ public partial class CollectionController : MonoBehaviour
                 SetCollectionOnlineLabelStatus(onlineLabel, "Error");
             }
 
-            string message = ApplicationData.ENGLISH ?
+            ApplicationData.StringInfo.text = ApplicationData.ENGLISH ?
                 $"NeuroCreator error: {ex.Message}" :
                 $"Ошибка NeuroCreator: {ex.Message}";
-            ApplicationData.StringInfo.text = message;
             UnityEngine.Debug.LogError(ex);
         }
         finally

@@ -32,7 +32,7 @@ using SortDirection = UnityEngine.UIElements.SortDirection;
 
 public partial class CollectionController : MonoBehaviour
 {
-    private void SmootRotateStop(Label label)
+    private void SmoothRotateStop(Label label)
     {
         if (label == null) return;
 
@@ -191,12 +191,12 @@ public partial class CollectionController : MonoBehaviour
     {
         // The UTC round-trip "o" format, for example 2024-01-02T03:04:05.0000000Z, sorts correctly
         // as plain text.
-        string localTimestamp = DateTime.UtcNow.ToString("o", System.Globalization.CultureInfo.InvariantCulture);
+        string createdUtc = DateTime.UtcNow.ToString("o", System.Globalization.CultureInfo.InvariantCulture);
         // When orderToPlaylist is set, orders go straight into the queue instead of the order
         // list.
         if (ApplicationData.orderToPlaylist)
-            AddToPlaylist(name, path, localTimestamp, team_name);
-        else AddToOrder_Internal(name, path, localTimestamp, team_name);
+            AddToPlaylist(name, path, createdUtc, team_name);
+        else AddToOrder_Internal(name, path, createdUtc, team_name);
     }
 
     private string GetFfmpegPath()
@@ -257,15 +257,15 @@ public partial class CollectionController : MonoBehaviour
     
     public void RepaintCountOrderBtn()
     {
-        int countPlaylist = _allTracksOrder.Count;
+        int countOrder = _allTracksOrder.Count;
         if (ApplicationData.ENGLISH)
         {
-            if (countPlaylist != 0) InitUIToolkit.Instance.playlistOrderBtn.text = "Orders " + countPlaylist;
+            if (countOrder != 0) InitUIToolkit.Instance.playlistOrderBtn.text = "Orders " + countOrder;
             else InitUIToolkit.Instance.playlistOrderBtn.text = "Orders";
         }
         else
         {
-            if (countPlaylist != 0) InitUIToolkit.Instance.playlistOrderBtn.text = "Заказы " + countPlaylist;
+            if (countOrder != 0) InitUIToolkit.Instance.playlistOrderBtn.text = "Заказы " + countOrder;
             else InitUIToolkit.Instance.playlistOrderBtn.text = "Заказы";
         }
     }
@@ -453,9 +453,9 @@ public partial class CollectionController : MonoBehaviour
     /// async void: callers cannot await it or catch its errors, so the table may not exist yet when
     /// the method returns.
     /// </summary>
-    public async void CreateDatabase(string tableName = "Tracks") 
+    public async void CreateDatabase(string tableName = AllTracksTableName) 
     {
-        using (var connection = new SqliteConnection(connectionPath))
+        using (var connection = new SqliteConnection(connectionString))
         {
             await connection.OpenAsync();
 
@@ -546,13 +546,13 @@ public partial class CollectionController : MonoBehaviour
     }
 
 
-    public async Task RemoveDuplicatePathsAsync(string tableName = "Tracks")
+    public async Task RemoveDuplicatePathsAsync(string tableName = AllTracksTableName)
     {
         await Task.Run(() =>
         {
             // The long Timeout lets the connection wait on a locked database instead of failing at
             // once while other connections write to it.
-            using (var connection = new SqliteConnection(connectionPath + ";Timeout=300"))
+            using (var connection = new SqliteConnection(connectionString + ";Timeout=300"))
             {
                 connection.Open();
 

@@ -19,7 +19,7 @@ using VocalizePackageEditor = Vocalize.PackageEditor.VocalizePackageEditor;
 
 public partial class CollectionController : MonoBehaviour
 {
-    // 2. ДЛЯ ПОРЯДКА ТРЕКОВ В ОЧЕРЕДИ (ПЕРЕТАСКИВАНИЕ)
+    // ДЛЯ ПОРЯДКА ТРЕКОВ В ОЧЕРЕДИ (ПЕРЕТАСКИВАНИЕ)
     // ----------------------------
 
     /// <summary>
@@ -456,13 +456,13 @@ public partial class CollectionController : MonoBehaviour
     /// <summary>
     /// Обновляет позицию призрака
     /// </summary>
-    private void UpdateDragGhostPosition(Vector2 mouseOnScreenPosition)
+    private void UpdateDragGhostPosition(Vector2 panelPosition)
     {
         if (_currentDragGhost == null) return;
 
         // The ghost lives in a screen-space canvas, so panel coordinates are scaled and Y is
         // flipped to screen space.
-        _currentDragGhost.transform.position = PanelToScreen(new Vector2(mouseOnScreenPosition.x, mouseOnScreenPosition.y));
+        _currentDragGhost.transform.position = PanelToScreen(panelPosition);
     }
 
     /// <summary>
@@ -502,8 +502,7 @@ public partial class CollectionController : MonoBehaviour
     {
         // Panel Y grows downward and screen Y upward; e.g. with uiScale 2 and a 1080-pixel screen,
         // panel (100, 50) becomes (200, 980).
-        Vector2 pos = new Vector2(panelPosition.x * uiScale, Screen.height - panelPosition.y * uiScale);
-        return pos;
+        return new Vector2(panelPosition.x * uiScale, Screen.height - panelPosition.y * uiScale);
     }
     
     /// <summary>
@@ -511,17 +510,15 @@ public partial class CollectionController : MonoBehaviour
     /// </summary>
     public Vector2 PanelToScreenWithoutInverse(Vector2 panelPosition)
     {
-        Vector2 pos = new Vector2(panelPosition.x * uiScale, panelPosition.y * uiScale);
-        return pos;
+        return new Vector2(panelPosition.x * uiScale, panelPosition.y * uiScale);
     }
     
     /// <summary>
     /// Inverse of the scaling only, with no Y flip; uiScale must not be zero.
     /// </summary>
-    public Vector2 ScreenToPanel(Vector2 panelPosition)
+    public Vector2 ScreenToPanel(Vector2 screenPosition)
     {
-        Vector2 pos = new Vector2(panelPosition.x / uiScale, panelPosition.y / uiScale);
-        return pos;
+        return new Vector2(screenPosition.x / uiScale, screenPosition.y / uiScale);
     }
 
     /// <summary>
@@ -827,9 +824,9 @@ public partial class CollectionController : MonoBehaviour
         VisualElement item)
     {
         // Создаем контекстное меню
-        string menuName = new string((name ?? "").ToCharArray());
-        string menuPath = new string((path ?? "").ToCharArray());
-        string menuCreated = new string((created ?? "").ToCharArray());
+        string menuName = name ?? "";
+        string menuPath = path ?? "";
+        string menuCreated = created ?? "";
         var menuItem = item;
         
         var menu = Instantiate(contextMenuPrefab, dialogTransform);
@@ -858,7 +855,7 @@ public partial class CollectionController : MonoBehaviour
         // Настраиваем обработчики событий для каждой кнопки
         buttons[0].onClick.AddListener(() =>
         {
-            ShowWindow(menuPath);
+            ShowInFolder(menuPath);
             Destroy(menu);
         });
         
@@ -983,12 +980,8 @@ public partial class CollectionController : MonoBehaviour
             buttons[6].onClick.AddListener(() =>
             {
                 // Показываем окно с QR-кодом
-                string qrCodePath = null;
-
-                qrCodePath = menuPath;
-                
                 var qrCodePopup = Instantiate(qrCodePopupPrefab, dialogTransform);
-                qrCodePopup.GetComponent<PrefabQRCodeDialog>().Initialize(qrCodePath);
+                qrCodePopup.GetComponent<PrefabQRCodeDialog>().Initialize(menuPath);
                 ApplicationData.currentDialog = qrCodePopup;
                 Destroy(menu);
             });
@@ -1044,7 +1037,7 @@ public partial class CollectionController : MonoBehaviour
         }
 
         // Кнопка 8: очистить LRC или создать его в NeuroCreator
-        buttons[8].onClick.AddListener(() => UnvokalizeFile(menu, menuItem, menuPath, haveVocalizeLRC));
+        buttons[8].onClick.AddListener(() => ClearOrCreateVocalizeLrc(menu, menuItem, menuPath, haveVocalizeLRC));
 
         // Button 9 opens the editor for timed lyrics: an .lrc file or an mp3 with the header.
         buttons[9].gameObject.SetActive(haveVocalizeLRC || menuPath.EndsWith(".lrc", StringComparison.OrdinalIgnoreCase));
@@ -1167,7 +1160,7 @@ public partial class CollectionController : MonoBehaviour
     private SQL.Playlist _currentCollection;
     private SQL.Playlist _allTracksCollection;
     private SQL.Playlist _allTracksFavourite;
-    private string connectionPath;
+    private string connectionString;
     private UnityEngine.Networking.UnityWebRequest _activeRequest;
     private Button[] buttons;
 
@@ -1183,7 +1176,7 @@ public partial class CollectionController : MonoBehaviour
     private void Awake()
     {
         ApplicationData.collectionController = this;
-        connectionPath = SQL.connectionString;
+        connectionString = SQL.connectionString;
     }
 
     private void Start()
@@ -1464,7 +1457,7 @@ public partial class CollectionController : MonoBehaviour
         {
             if (rotation != null) StopCoroutine(rotation);
             _collectionBusyRotationsByLabel.Remove(label);
-            SmootRotateStop(label);
+            SmoothRotateStop(label);
         }
         label.text = status;
     }
@@ -1809,7 +1802,7 @@ public partial class CollectionController : MonoBehaviour
             InitializeListViewCollection();
     }
 
-    private void ShowWindow(string path)
+    private void ShowInFolder(string path)
     {
         OpenFolderAndSelectFile(path);
     }
