@@ -126,7 +126,7 @@ public partial class CollectionController : MonoBehaviour
                 await UniTask.SwitchToThreadPool();
 
                 var localFiles = collectionController.FindAllKfnFiles(localPath);
-                var localTracks = PlaylistStatic.AtoListTrack(localFiles);
+                var localTracks = PlaylistStatic.ToTrackList(localFiles);
 
                 // Back on the main thread before writing StringInfo and calling the database
                 // helpers, which the rest of this method uses from the main thread.

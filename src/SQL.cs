@@ -31,12 +31,12 @@ public static class SQL
 
     public static class PlaylistStatic
     {
-        public static List<(string name, string path, string created)> GetNewList(List<(string name, string path)> _list)
+        public static List<(string name, string path, string created)> GetNewList(List<(string name, string path)> tracks)
         {
             List<(string name, string path, string created)> newlist = new List<(string name, string path, string created)>();
 
-            foreach ((string name, string path) _list2 in _list)
-                newlist.Add((_list2.name, _list2.path, null));
+            foreach ((string name, string path) track in tracks)
+                newlist.Add((track.name, track.path, null));
 
             return newlist;
 
@@ -745,7 +745,7 @@ public static class SQL
         {
             // Conversion runs before the busy check, so a null paths list throws even when the
             // call would otherwise be skipped.
-            List<(string name, string path, string created)> tracks = AtoListTrack(paths);
+            List<(string name, string path, string created)> tracks = ToTrackList(paths);
             if (isBusy || string.IsNullOrWhiteSpace(tableName))
                 return;
 
@@ -878,7 +878,7 @@ public static class SQL
         /// Во время выполнения флаг isBusy устанавливается в true, а после завершения сбрасывается в false.
         /// </remarks>
         public static UniTask AddTracks(string tableName, List<(string name, string path)> tracks)
-            => AddTracksInternal(tableName, AtoListTrack(tracks));
+            => AddTracksInternal(tableName, ToTrackList(tracks));
 
         /// <summary>
         /// Добавляет список треков в указанную таблицу базы данных SQLite.
@@ -891,7 +891,7 @@ public static class SQL
         /// Во время выполнения флаг isBusy устанавливается в true, а после завершения сбрасывается в false.
         /// </remarks>
         public static UniTask AddTracks(string tableName, List<string>? paths)
-            => AddTracksInternal(tableName, AtoListTrack(paths));
+            => AddTracksInternal(tableName, ToTrackList(paths));
 
         /// <summary>
         /// Добавляет трек в указанную таблицу базы данных SQLite.
@@ -905,7 +905,7 @@ public static class SQL
         /// Во время выполнения флаг isBusy устанавливается в true, а после завершения сбрасывается в false.
         /// </remarks>
         public static UniTask AddTracks(string tableName, string name, string path)
-            => AddTracksInternal(tableName, AtoListTrack(name, path));
+            => AddTracksInternal(tableName, ToTrackList(name, path));
 
         /// <summary>
         /// Добавляет трек в указанную таблицу базы данных SQLite.
@@ -918,7 +918,7 @@ public static class SQL
         /// Во время выполнения флаг isBusy устанавливается в true, а после завершения сбрасывается в false.
         /// </remarks>
         public static UniTask AddTracks(string tableName, string path)
-            => AddTracksInternal(tableName, AtoListTrack(path));
+            => AddTracksInternal(tableName, ToTrackList(path));
 
         private static async UniTask AddTracksInternal(string tableName, List<(string name, string path, string created)> tracks)
         {
@@ -1054,7 +1054,7 @@ public static class SQL
         /// </summary>
         /// <param name="paths">Список путей для преобразования.</param>
         /// <returns>Список кортежей (string song, string path, string date).</returns>
-        public static List<(string name, string path, string created)> AtoListTrack(List<string>? paths)
+        public static List<(string name, string path, string created)> ToTrackList(List<string>? paths)
         {
             List<(string name, string path, string created)> list = new List<(string name, string path, string created)>();
 
@@ -1075,7 +1075,7 @@ public static class SQL
         /// <param name="name">Строка названия для преобразования.</param>
         /// <param name="path">Строка пути для преобразования.</param>
         /// <returns>Список с одним кортежем (string name, string path).</returns>
-        public static List<(string name, string path, string created)> AtoListTrack(string name, string path)
+        public static List<(string name, string path, string created)> ToTrackList(string name, string path)
             => new List<(string name, string path, string created)> { (name, path, null) };
 
         /// <summary>
@@ -1083,7 +1083,7 @@ public static class SQL
         /// </summary>
         /// <param name="tracks">Список кортежей для преобразования.</param>
         /// <returns>Список кортежей (string song, string path, string date).</returns>
-        public static List<(string name, string path, string created)> AtoListTrack(List<(string name, string path)> tracks)
+        public static List<(string name, string path, string created)> ToTrackList(List<(string name, string path)> tracks)
             => GetNewList(tracks);
 
         /// <summary>
@@ -1091,7 +1091,7 @@ public static class SQL
         /// </summary>
         /// <param name="path">Строка пути для преобразования.</param>
         /// <returns>Список с одним кортежем (string name, string path).</returns>
-        public static List<(string name, string path, string created)> AtoListTrack(string path)
+        public static List<(string name, string path, string created)> ToTrackList(string path)
         {
             string name = Path.GetFileNameWithoutExtension(path);
 
@@ -1119,7 +1119,7 @@ public static class SQL
                     await conn.OpenAsync();
                     // Creates the table if it is missing, so reading a nonexistent playlist
                     // returns an empty list and leaves a new table behind.
-                    await EnsureCreatedColumnExistsAsync(conn, tableName);
+                    await EnsureTableWithCreatedColumnAsync(conn, tableName);
 
                     using (SqliteCommand cmd = conn.CreateCommand())
                     {
@@ -1160,7 +1160,7 @@ public static class SQL
         /// <summary>
         /// Проверяет наличие дополнительного поля в таблице.
         /// </summary>
-        private static async UniTask EnsureCreatedColumnExistsAsync(SqliteConnection conn, string tableName)
+        private static async UniTask EnsureTableWithCreatedColumnAsync(SqliteConnection conn, string tableName)
         {
             try
             {
@@ -1619,7 +1619,7 @@ public static class SQL
             List<string> files = ApplicationData.collectionController.FindAllKfnFiles(path);
             list = PlaylistStatic.GetNewList(new List<(string name, string path)>());
             // Overwrites the empty list built on the previous line.
-            list = PlaylistStatic.AtoListTrack(files);
+            list = PlaylistStatic.ToTrackList(files);
         }
 
         public async UniTask InitializePlaylistAsync()
@@ -1734,7 +1734,7 @@ public static class SQL
 
                         if (response != null)
                         {
-                            // Server date overwrites Date, but isOutDate is computed only in the
+                            // Server date overwrites Date, but isOutdated is computed only in the
                             // constructor and is not refreshed.
                             playlistInfo.Date = response.respDate;
 
@@ -1780,12 +1780,12 @@ public static class SQL
             List<string> files = ApplicationData.collectionController.FindAllKfnFiles(path);
             // Assumes list is not null; on a playlist built from login data this throws until
             // loading succeeds.
-            list.AddRange(PlaylistStatic.AtoListTrack(files));
+            list.AddRange(PlaylistStatic.ToTrackList(files));
         }
 
-        public void AddTracks(List<string> path)
+        public void AddTracks(List<string> paths)
         {
-            list.AddRange(PlaylistStatic.AtoListTrack(path));
+            list.AddRange(PlaylistStatic.ToTrackList(paths));
         }
 
         public void AddTracks(List<(string name, string path)> values)
@@ -1801,7 +1801,7 @@ public static class SQL
         public string Name { get; set; }
         /// <summary>
         /// Only the constructors set Type; the date string given to the full constructor determines
-        /// isOutDate once.
+        /// isOutdated once.
         /// </summary>
         public int Type { get; private set; } // 0 — локальный, 1 — веб, 2 - sftp
         public string? Url { get; private set; }
@@ -1809,7 +1809,7 @@ public static class SQL
         public string? Password { get; private set; }
         public string? Date;
 
-        public bool isOutDate { get; private set; }
+        public bool isOutdated { get; private set; }
 
         /// <summary>
         /// A null name throws; every other constructor shares this rule.
@@ -1841,7 +1841,7 @@ public static class SQL
             Login = login;
             Password = password;
 
-            isOutDate = IsDateOutdated(date);
+            isOutdated = IsDateOutdated(date);
         }
 
         /// <summary>

@@ -162,7 +162,7 @@ public class PlaylistsInfoTests : TestBase
     public void IsOutDate_OnlyForPastDayMonthYearDates(int days, string format, bool expected)
     {
         string date = DateTime.Today.AddDays(days).ToString(format, System.Globalization.CultureInfo.InvariantCulture);
-        Assert.Equal(expected, new SQL.PlaylistInfo("n", 1, date, null, null, null).isOutDate);
+        Assert.Equal(expected, new SQL.PlaylistInfo("n", 1, date, null, null, null).isOutdated);
     }
 }
 
